@@ -14,8 +14,5 @@ static class ApplicationConfiguration
 
         // Rendu texte GDI (TextRenderer) par défaut
         Application.SetCompatibleTextRenderingDefault(false);
-
-        // Mise à l'échelle selon la résolution du système
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

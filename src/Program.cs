@@ -143,7 +143,7 @@ namespace ZalriTix
                     {
                         Outils.Erreur("Indiquez le mot de passe Firebird (SYSDBA) dans le fichier connexion.ini,"
                                       + Environment.NewLine + "à côté de "
-                                      + Path.GetFileName(Environment.ProcessPath) + ".");
+                                      + Path.GetFileName(Application.ExecutablePath) + ".");
                         return;
                     }
                 }

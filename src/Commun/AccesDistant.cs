@@ -46,7 +46,7 @@ public static class AccesDistant
             // A short or malformed file means not paired. Any exception below gives the same
             // result, so a damaged file behaves like no file.
             if (l.Length < 3 || !TunnelTelephone.Hexa(l[0], 32) || !TunnelTelephone.Hexa(l[1], 64)) return null;
-            return (l[0], Convert.FromHexString(l[1]), l[2].Trim());
+            return (l[0], System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(l[1]).Value, l[2].Trim());
         }
         catch (Exception) { return null; }
     }
@@ -60,7 +60,7 @@ public static class AccesDistant
         Directory.CreateDirectory(Dossiers.Rep(dossier));
         File.WriteAllBytes(Fichier(dossier),
             MotDePasseServeur.Dpapi(Encoding.UTF8.GetBytes(idTel + "\n"
-                + Convert.ToHexString(cle) + "\n" + idRelais), true));
+                + BitConverter.ToString(cle).Replace("-", "") + "\n" + idRelais), true));
     }
 
     /// <summary>
@@ -90,8 +90,8 @@ public static class AccesDistant
                 + Environment.NewLine + Environment.NewLine
                 + "Vérifiez que le service « SelviViaTresorerieLicence » tourne sur le PC serveur.");
         // Only the first line of the decrypted answer is used: the key in hex.
-        byte[] cle = Convert.FromHexString(
-            ProtocoleTelephone.Dechiffre(comptoir, reponse).Split('\n')[0]);
+        byte[] cle = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(
+            ProtocoleTelephone.Dechiffre(comptoir, reponse).Split('\n')[0]).Value;
         // An empty relay identifier is still stored. Choisit fills it in later, when the server
         // answers on the local network.
         string idRelais = DemandeIdRelais(hote, alea, cle);
@@ -153,7 +153,7 @@ public static class AccesDistant
         // The decrypted lines are the key in hex, the folder name and the server address. Only the
         // folder name is required.
         string[] id = ProtocoleTelephone.Dechiffre(comptoir, reponse).Split('\n');
-        byte[] cle = Convert.FromHexString(id[0]);
+        byte[] cle = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(id[0]).Value;
         string nomDossier = id.Length > 1 ? id[1].Trim() : "";
         string serveur = id.Length > 2 ? id[2].Trim() : "";
         if (nomDossier == "")

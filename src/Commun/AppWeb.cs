@@ -98,7 +98,7 @@ public static class AppWeb
             Journal.Ecrit("----- Passerelle de l'app web démarrée dans le service de licence (SelviVia Trésorerie).");
             try
             {
-                foreach (string l in Passerelle.Presentation().Split(Environment.NewLine))
+                foreach (string l in Passerelle.Presentation().Split(new[] { Environment.NewLine }, StringSplitOptions.None))
                     Journal.Ecrit(l);
             }
             catch (Exception e)
@@ -126,7 +126,10 @@ public static class AppWeb
         // Past 1,048,576 bytes the log becomes the .old.txt copy, replacing any previous one, and
         // a new file is started.
         if (info.Exists && info.Length > 1048576)
-            File.Move(FichierJournal, Path.ChangeExtension(FichierJournal, ".old.txt"), true);
+        {
+            File.Delete(Path.ChangeExtension(FichierJournal, ".old.txt"));
+            File.Move(FichierJournal, Path.ChangeExtension(FichierJournal, ".old.txt"));
+        }
         File.AppendAllText(FichierJournal, ligne + Environment.NewLine, Encoding.UTF8);
     }
 }

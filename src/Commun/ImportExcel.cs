@@ -24,7 +24,6 @@ public static class ImportExcel
         // OFX detection comes first, so the titles option never applies to OFX files.
         if (Ofx.EstOfx(chemin)) return Ofx.Lit(chemin);
         // l'extension .csv décide du lecteur : un CSV en Windows-1252 par défaut, séparé par ; , ou tabulation
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         // FileShare.ReadWrite lets the file be read while another program still has it open.
         using var flux = File.Open(chemin, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var lecteur = Path.GetExtension(chemin).Equals(".csv", StringComparison.OrdinalIgnoreCase)

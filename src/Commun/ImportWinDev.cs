@@ -437,7 +437,7 @@ public static class ImportWinDev
                 valeurs[l.Colonne] = null;
                 // The link is always emptied. Only a non-empty, non-zero, non-negative value is
                 // counted and noted, so "0" and "-1" pass silently.
-                if (cle != "" && cle != "0" && !cle.StartsWith('-'))
+                if (cle != "" && cle != "0" && !cle.StartsWith("-", StringComparison.Ordinal))
                 {
                     bilan.LiensVides++;
                     bilan.Note($"ligne {csv.NumeroLigne} : {l.Colonne} = « {cle} » absent de {l.TableLiee}, lien vidé");
@@ -468,7 +468,7 @@ public static class ImportWinDev
                     cles[cle].Add(val);
                     // TryAdd keeps the first spelling. When two values differ only in case, links
                     // written in another case are rewritten to the first one imported.
-                    if (v is string) clesMaj[cle].TryAdd(val, val);
+                    if (v is string && !clesMaj[cle].ContainsKey(val)) clesMaj[cle][val] = val;
                 }
             }
             catch (FbException ex)
@@ -671,7 +671,7 @@ public static class ImportWinDev
     /// </summary>
     private static void RecaleCompteurs(FbConnection cnx, Dictionary<string, List<Colonne>> colonnes)
     {
-        foreach ((string table, List<Colonne> liste) in colonnes)
+        foreach (var (table, liste) in colonnes.Select(p => (p.Key, p.Value)))
         {
             foreach (Colonne c in liste.Where(x => x.Identite))
             {
@@ -790,9 +790,6 @@ public static class ImportWinDev
         {
             return lignes;
         }
-        // The code-page provider is registered so that ExcelDataReader can decode legacy workbooks
-        // on .NET.
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         using FileStream flux = new(fichier, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using ExcelDataReader.IExcelDataReader reader = ExcelDataReader.ExcelReaderFactory.CreateReader(flux);
         // Première feuille qui contient des enregistrements : certains classeurs EasySolde ont
@@ -953,7 +950,6 @@ public static class ImportWinDev
             if (lus >= 2 && debut[0] == 0xFE && debut[1] == 0xFF) return Encoding.BigEndianUnicode;
             if (lus >= 3 && debut[0] == 0xEF && debut[1] == 0xBB && debut[2] == 0xBF) return Encoding.UTF8;
             if (lus >= 2 && debut[1] == 0) return Encoding.Unicode;
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(1252);
         }
 

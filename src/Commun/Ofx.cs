@@ -23,8 +23,6 @@ public static class Ofx
       byte[] octets = File.ReadAllBytes(chemin);
       // Only the first 400 bytes are read as ASCII, to find the ENCODING header.
       string defaut = Encoding.ASCII.GetString(octets, 0, Math.Min(octets.Length, 400));
-      // Registering this provider is needed before code page 1252 can be used on .NET.
-      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
       bool utf8 = Regex.IsMatch(defaut, @"ENCODING\s*[:=]\s*""?UTF-?8", RegexOptions.IgnoreCase)
                   || (octets.Length >= 3 && octets[0] == 0xEF && octets[1] == 0xBB);
       string texte = (utf8 ? Encoding.UTF8 : Encoding.GetEncoding(1252)).GetString(octets);
@@ -65,7 +63,6 @@ public static class Ofx
       try { return Utf8Strict.GetString(octets).TrimStart('\uFEFF'); }
       catch (DecoderFallbackException)
       {
-         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
          return Encoding.GetEncoding(1252).GetString(octets);
       }
    }

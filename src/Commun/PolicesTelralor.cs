@@ -99,7 +99,7 @@ public static class PolicesTelralor
         // La police d'origine d'un libellé est mémorisée avant d'être remplacée.
         if (c is Label)
         {
-            Origines.AddOrUpdate(c, f);
+            Origines.Remove(c); Origines.Add(c, f);
         }
         c.Font = Police(f.Style);
     }

@@ -217,7 +217,7 @@ ORDER BY O.DATE_, O.IDOPERATION", ("@C", idCompte), ("@D", debut), ("@F", fin)).
       {
          string cle = Cle(Convert.ToString(r["LIBELLE"]));
          if (cle != "" && r["DC"] is not DBNull)
-            connues.TryAdd((Convert.ToInt32(r["DC"]), cle), Convert.ToInt64(r["IDSOUSFAMILLE"]));
+            if (!connues.ContainsKey((Convert.ToInt32(r["DC"]), cle))) connues[(Convert.ToInt32(r["DC"]), cle)] = Convert.ToInt64(r["IDSOUSFAMILLE"]);
       }
       foreach (var l in lignes)
       {
@@ -231,7 +231,7 @@ ORDER BY O.DATE_, O.IDOPERATION", ("@C", idCompte), ("@D", debut), ("@F", fin)).
       // Clé de comparaison : majuscules, lettres seules, séparées par un espace.
       static string Cle(string libelle) => string.Join(" ",
          Regex.Replace((libelle ?? "").ToUpperInvariant(), @"[^\p{L}]+", " ")
-            .Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
    }
 
    public sealed class Bilan

@@ -110,7 +110,7 @@ namespace ZalriTix.Fenetres
                 }
                 using FileStream fs = new(chemin, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                 byte[] donnees = new byte[fs.Length];
-                fs.ReadExactly(donnees);
+                new BinaryReader(fs).Read(donnees, 0, donnees.Length);
                 return donnees;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -129,7 +129,7 @@ namespace ZalriTix.Fenetres
             try
             {
                 using FileStream fs = new(chemin, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(fs));
+                return BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(fs)).Replace("-", "");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -217,7 +217,7 @@ namespace ZalriTix.Fenetres
                         ("@O", idOperation),
                         ("@N", doc.Nom),
                         ("@L", (long)doc.Donnees.Length),
-                        ("@E", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(doc.Donnees))),
+                        ("@E", BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(doc.Donnees)).Replace("-", "")),
                         ("@D", doc.Donnees),
                         ("@P", Utilisateur),
                         ("@H", DateTime.Now));
@@ -364,7 +364,7 @@ namespace ZalriTix.Fenetres
                     "UPDATE DOCUMENT SET NOMFICHIER = @N, TAILLE = @L, EMPREINTE = @E, CONTENU = @D, MODIFPAR = @P, DATEMODIF = @H WHERE IDDOCUMENT = @I",
                     ("@N", nom),
                     ("@L", (long)donnees.Length),
-                    ("@E", Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(donnees))),
+                    ("@E", BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(donnees)).Replace("-", "")),
                     ("@D", donnees),
                     ("@P", Utilisateur),
                     ("@H", DateTime.Now),

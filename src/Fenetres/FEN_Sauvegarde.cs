@@ -66,8 +66,7 @@ public class FEN_Sauvegarde : FenetreTitre
         using var fbd = new FolderBrowserDialog
         {
             Description = "Sélectionnez un répertoire",
-            UseDescriptionForTitle = true,
-            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         };
         // Cancel or an empty choice keeps the previous folder.
         if (fbd.ShowDialog(this) != DialogResult.OK || fbd.SelectedPath == "") return;

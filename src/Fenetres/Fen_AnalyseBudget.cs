@@ -6,8 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using ZalriTix.Commun;
-using ZalriTix.Commun.Analyses;
-using ZalriTix.Commun.Tresorerie;
+using static ZalriTix.Commun.Analyses;
+using static ZalriTix.Commun.Tresorerie;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -277,7 +277,7 @@ public class Fen_AnalyseBudget : FenetreTitre
 
         // Entries that do not parse become 0. Id 0 stands for the real entries, which are kept
         // apart under AFFICHEREELLES.
-        var sims = Lit("ListeSimul").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out long n) ? n : 0).ToHashSet();
+        var sims = Lit("ListeSimul").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out long n) ? n : 0).ToHashSet();
         // A missing AFFICHEREELLES key reads as "", which is not "0", so real entries are checked
         // by default.
         TABLE_SIMULATION.Items.Add(new Element { Id = 0, Nom = "Écritures réelles" }, Lit("AFFICHEREELLES") != "0");
@@ -288,7 +288,7 @@ public class Fen_AnalyseBudget : FenetreTitre
         }
 
         string liste = Lit("ListeCompte");
-        var cochesInit = liste.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out long n) ? n : 0).ToHashSet();
+        var cochesInit = liste.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out long n) ? n : 0).ToHashSet();
         foreach (DataRow l in Bdd.Requete(ComptesVisibles.Sql("IDCOMPTE, NOMCOMPTE")).Rows)
         {
             long id = Convert.ToInt64(l["IDCOMPTE"]);
@@ -439,8 +439,8 @@ public class Fen_AnalyseBudget : FenetreTitre
         {
             // Expenses turn red above 100 % of the budget. Revenues turn red below it. Total and
             // balance lines keep the default colour.
-            case AnalyseBudget.TypeLigne.Depense or AnalyseBudget.TypeLigne.MouvementDepenses: e.Style.TextColor = p > 100 ? Rouge : Vert; break;
-            case AnalyseBudget.TypeLigne.Recette or AnalyseBudget.TypeLigne.MouvementRevenus: e.Style.TextColor = p < 100 ? Rouge : Vert; break;
+            case AnalyseBudget.TypeLigne.Depense: e.Style.TextColor = p > 100 ? Rouge : Vert; break;
+            case AnalyseBudget.TypeLigne.Revenu: e.Style.TextColor = p < 100 ? Rouge : Vert; break;
         }
     }
 

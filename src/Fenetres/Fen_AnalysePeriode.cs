@@ -399,7 +399,7 @@ namespace ZalriTix.Fenetres
             // The real-entries row (Id 0) is not stored in this list. It lives under
             // AFFICHEREELLES and is checked unless that key is exactly "0", so it is checked by
             // default.
-            var simuls = Lit("ListeSimul").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var n) ? n : 0).ToHashSet();
+            var simuls = Lit("ListeSimul").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var n) ? n : 0).ToHashSet();
             TABLE_SIMULATION.Items.Add(new Element { Id = 0, Nom = "Écritures réelles" }, Lit("AFFICHEREELLES") != "0");
             foreach (DataRow r in Bdd.Requete("SELECT IDSIMULATION, NOMSIMULATION FROM SIMULATION ORDER BY " + Bdd.Alpha("NOMSIMULATION")).Rows)
             {
@@ -408,7 +408,7 @@ namespace ZalriTix.Fenetres
             }
 
             var comptes = Lit("ListeCompte");
-            var listeComptes = comptes.Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var n) ? n : 0).ToHashSet();
+            var listeComptes = comptes.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var n) ? n : 0).ToHashSet();
             foreach (DataRow r in Bdd.Requete(ComptesVisibles.Sql("IDCOMPTE, NOMCOMPTE")).Rows)
             {
                 var id = Convert.ToInt64(r["IDCOMPTE"]);

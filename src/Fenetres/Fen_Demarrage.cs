@@ -75,7 +75,7 @@ public class Fen_Demarrage : Form
         PositionFenetre.Memorise(this, true);
         KeyPreview = true;
         // A missing icon is not an error: the window keeps the default icon.
-        try { Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath); } catch (Exception) { } // NOSONAR: pas d'icône, on continue
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { } // NOSONAR: pas d'icône, on continue
 
         var barre = new StatusStrip { SizingGrip = true, BackColor = Look.BarreEtat, ForeColor = Look.TexteTitre };
         barre.Paint += (s, e) => { using var p = new Pen(Look.Cadre); e.Graphics.DrawLine(p, 0, 0, barre.Width, 0); };
@@ -105,7 +105,7 @@ public class Fen_Demarrage : Form
             // The relaunch happens only after the window is fully closed, and only for "Changer de
             // dossier".
             if (!_changeDossier) return;
-            try { Process.Start(new ProcessStartInfo(Environment.ProcessPath, "/changedossier") { UseShellExecute = false }); }
+            try { Process.Start(new ProcessStartInfo(Application.ExecutablePath, "/changedossier") { UseShellExecute = false }); }
             catch (Exception ex) { Outils.Erreur("Le logiciel n'a pas pu être relancé : relancez-le à la main." + Environment.NewLine + ex.Message); }
         };
 
@@ -620,7 +620,7 @@ public class Fen_Demarrage : Form
         _filtre.Reelles = Lit("AFFICHEREELLES") != "0";
         // "3;7;;x" gives [3, 7]: empty pieces are dropped, and unparsable ones become 0 and are
         // filtered out.
-        _filtre.Simulations = Lit("ListeSimulation").Split(';', StringSplitOptions.RemoveEmptyEntries)
+        _filtre.Simulations = Lit("ListeSimulation").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => long.TryParse(s, out var v) ? v : 0).Where(v => v != 0).ToList();
         _filtre.QuePointees = Lit("QuePointees") == "1";
         _modeSimulation = Lit("ModeEcriture") == "2";

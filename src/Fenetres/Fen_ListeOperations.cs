@@ -225,7 +225,7 @@ public class Fen_ListeOperations : FenetreTitre
         SAI_DATEFIN.Valeur = Date("DATEFIN") ?? new DateTime(aujourd.Year, aujourd.Month, 1).AddMonths(1).AddDays(-1);
         // The list is stored as semicolon-separated ids. Empty entries are dropped, and
         // non-numeric ones become 0.
-        var visibles = Lit("ListeSimul").Split(';', StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var v) ? v : 0L).ToHashSet();
+        var visibles = Lit("ListeSimul").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(x => long.TryParse(x, out var v) ? v : 0L).ToHashSet();
         // Id 0 stands for the real entries, not a simulation. They are shown unless the stored
         // value is exactly "0", so a missing key shows them.
         TABLE_SIMULATION.Items.Add(new Element { Id = 0, Nom = "Écritures réelles" }, Lit("AFFICHEREELLES") != "0");

@@ -78,8 +78,7 @@ namespace ZalriTix.Fenetres
             using var d = new FolderBrowserDialog
             {
                 Description = "Sélectionnez un répertoire...",
-                UseDescriptionForTitle = true,
-                InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+                SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
             };
             // Cancelling the dialog or getting an empty path leaves the previous folder unchanged.
             if (d.ShowDialog(this) == DialogResult.OK && d.SelectedPath != "")

@@ -66,7 +66,7 @@ namespace ZalriTix.Fenetres {
       BoutonCampinGest choisir = new BoutonCampinGest { Text = "...", Location = new System.Drawing.Point(540, 556), Size = new System.Drawing.Size(30, 24), Anchor = System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left };
       Controls.Add(choisir);
       choisir.Click += (s, e) => {
-        using FolderBrowserDialog d = new FolderBrowserDialog { Description = "Dossier où exporter les documents", UseDescriptionForTitle = true };
+        using FolderBrowserDialog d = new FolderBrowserDialog { Description = "Dossier où exporter les documents" };
         if (d.ShowDialog(this) == System.Windows.Forms.DialogResult.OK) _dossier.Valeur = d.SelectedPath;
       };
       _exporter.CheckedChanged += (s, e) => {

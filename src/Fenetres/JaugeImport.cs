@@ -29,7 +29,7 @@ public class JaugeImport : Control
         int etendue = BorneMax - BorneMin;
         // An empty or inverted range shows a full bar. With bounds 1 to 100, a value of 50 gives
         // 49/99, about 49 %.
-        double pourcent = etendue <= 0 ? 1 : Math.Clamp((double)(Valeur - BorneMin) / etendue, 0, 1);
+        double pourcent = etendue <= 0 ? 1 : Math.Max(0, Math.Min((double)(Valeur - BorneMin) / etendue, 1));
         using var remplissage = new System.Drawing.SolidBrush(Theme.Bordeaux);
         e.Graphics.FillRectangle(remplissage, 0, 0, (int)Math.Round(Width * pourcent), Height);
     }

@@ -59,11 +59,11 @@ internal static class SurveillanceDocuments
     }
 
     /// <summary>Fichiers de verrou, cachés ou temporaires des éditeurs : ignorés.</summary>
-    private static bool Ignore(string nom) => nom.StartsWith('~') || nom.StartsWith('.') || nom.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase);
+    private static bool Ignore(string nom) => nom.StartsWith("~", StringComparison.Ordinal) || nom.StartsWith(".", StringComparison.Ordinal) || nom.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase);
 
     private static void Change(object? sender, FileSystemEventArgs e)
     {
-        string[] morceaux = Path.GetRelativePath(DocumentsTresorerie.RacineTemporaire, e.FullPath).Split(Path.DirectorySeparatorChar);
+        string[] morceaux = e.FullPath.Substring(DocumentsTresorerie.RacineTemporaire.Length).TrimStart(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar);
         // Only files directly inside a numbered folder count. For example, "42\facture.pdf" gives
         // id 42, while deeper or root-level paths are ignored.
         if (morceaux.Length != 2 || !long.TryParse(morceaux[0], out long id) || Ignore(morceaux[1])) return;

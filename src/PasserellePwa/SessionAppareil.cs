@@ -41,13 +41,13 @@ public sealed partial class SessionAppareil : IDisposable
     /// Set when the session is disposed. A newer session from the same phone waits on it before
     /// taking over.
     /// </summary>
-    private readonly TaskCompletionSource _rendue =
+    private readonly TaskCompletionSource<bool> _rendue =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
-    private static readonly StringComparer Alpha = StringComparer.Create(
-        Fr, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace);
+    private static readonly IComparer<string> Alpha = Comparer<string>.Create(
+        (a, b) => Fr.CompareInfo.Compare(a, b, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace));
     private const string MessageDroit = "Vous n'avez pas les droits nécessaires pour réaliser cette action.";
     private const int DemoMaxOperations = 100;
     private const string MessageDemo = "Vous ne pouvez plus enregistrer dans cette version DEMO.";
@@ -96,9 +96,9 @@ public sealed partial class SessionAppareil : IDisposable
         _cnx = null;
 
         if (_idTel != "")
-            Actives.TryRemove(new KeyValuePair<string, SessionAppareil>(_idTel, this));
+            ((ICollection<KeyValuePair<string, SessionAppareil>>)Actives).Remove(new KeyValuePair<string, SessionAppareil>(_idTel, this));
 
-        _rendue.TrySetResult();
+        _rendue.TrySetResult(true);
     }
 
     /// <summary>
@@ -1472,8 +1472,8 @@ public sealed partial class SessionAppareil : IDisposable
         _envoi = null;
 
         var recu = e.Recu.ToArray();
-        var empreinte = Convert.ToHexString(SHA256.HashData(recu));
-        // Convert.ToHexString gives upper case, which matches the announced fingerprint once it is
+        var empreinte = BitConverter.ToString(SHA256.Create().ComputeHash(recu)).Replace("-", "");
+        // The hexadecimal text is upper case, which matches the announced fingerprint once it is
         // upper-cased in DocumentEnvoi.
         if (recu.Length != e.Taille || empreinte != e.Empreinte)
             throw new MessageException("Le document reçu est abîmé : réessayez.");
@@ -1535,7 +1535,7 @@ public sealed partial class SessionAppareil : IDisposable
         return new JsonObject
         {
             ["ok"] = true, ["nom"] = nom, ["taille"] = _docLu.Length,
-            ["empreinte"] = Convert.ToHexString(SHA256.HashData(_docLu)),
+            ["empreinte"] = BitConverter.ToString(SHA256.Create().ComputeHash(_docLu)).Replace("-", ""),
         };
     }
 
@@ -1550,7 +1550,7 @@ public sealed partial class SessionAppareil : IDisposable
         // For a 2.5 MiB document read from 2 MiB with 1 MiB asked, 0.5 MiB is sent. Reaching the
         // end frees the buffer, so the next read needs a new "docinfo". A read starting exactly at
         // the end sends an empty chunk and also frees it.
-        var taille = (int)Math.Min(Math.Clamp(longueur, 1L, 1024L * 1024L), _docLu.Length - debut);
+        var taille = (int)Math.Min(Math.Max(1L, Math.Min(longueur, 1024L * 1024L)), _docLu.Length - debut);
         var texte = Convert.ToBase64String(_docLu, (int)debut, taille);
         if (debut + taille >= _docLu.Length) { _docLu = null; _docLuId = 0; }
         return new JsonObject { ["ok"] = true, ["contenu"] = texte };
