@@ -101,7 +101,7 @@ public static class ImportExcel
         }
         // The currency sign and the space characters used as thousand separators are removed
         // before parsing.
-        string s = Texte(v).Replace("€", "").Replace(" ", "").Replace(" ", "").Replace(" ", "").Trim();
+        string s = Texte(v).Replace("€", "").Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", "").Trim();
         if (s == "") return 0m;
         bool negatif = s.StartsWith("(") && s.EndsWith(")");
         if (negatif) s = s.Trim('(', ')');

@@ -462,7 +462,7 @@ public class Fen_Demarrage : Form
         // The timer ticks through the message loop, so its first check runs after the Shown
         // handlers have returned.
         Shown += (s, e) => _verifVersion.Start();
-        FormClosing += (s, e) => _verifVersion.Stop();
+        FormClosed += (s, e) => _verifVersion.Stop();
     }
 
     private static string VersionOperations()

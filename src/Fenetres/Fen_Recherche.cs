@@ -206,7 +206,7 @@ public class Fen_Recherche : FenetreTitre
             if (et != "") conds.Add(et.Substring(" AND ".Length));
             // The currency sign and spaces are removed before parsing. A result of 0 counts as "no
             // amount", so an amount of zero cannot be searched for.
-            decimal m = Outils.Val(Sai_Montant.Valeur.Replace("€", "").Replace(" ", "").Replace(" ", ""));
+            decimal m = Outils.Val(Sai_Montant.Valeur.Replace("€", "").Replace(" ", "").Replace("\u00A0", "").Replace("\u202F", ""));
             if (m != 0)
             {
                 conds.Add("O.MONTANT = @M");
