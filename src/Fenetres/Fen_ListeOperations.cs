@@ -1,3 +1,4 @@
+using QuestPDF.Fluent;
 using Syncfusion.WinForms.DataGrid;
 using System.Data;
 using ZalriTix.Commun;
