@@ -1,0 +1,24 @@
+namespace ZalriTix.Commun;
+
+/// <summary>
+/// Icônes nommées des boutons et des menus (« IA_Nouveau_Bleu_16.png »...), lues dans les ressources du programme.
+/// </summary>
+public static class ImagesCampinGest
+{
+    /// <summary>
+    /// L'icône de ce nom, ou null si le programme ne l'a pas (l'appelant montre alors un texte à la place).
+    /// <paramref name="taille"/> : côté voulu en pixels ; 0 garde la taille de l'image.
+    /// </summary>
+    public static Image? Charge(string nom, int taille = 0)
+    {
+        var programme = typeof(ImagesCampinGest).Assembly;
+        // Embedded resources are named after their folder path, so only the end of the name is compared.
+        string? ressource = programme.GetManifestResourceNames()
+            .FirstOrDefault(r => r.EndsWith("." + nom, StringComparison.OrdinalIgnoreCase));
+        if (ressource == null)
+            return null;
+        using var flux = programme.GetManifestResourceStream(ressource)!;
+        using var image = Image.FromStream(flux);
+        return taille > 0 ? new Bitmap(image, taille, taille) : new Bitmap(image);
+    }
+}
