@@ -7,6 +7,7 @@ public class BoutonCampinGest : Button
 {
     private bool _principal;
     private Color? _textePerso;
+    private bool _peinture;
 
     public BoutonCampinGest()
     {
@@ -28,6 +29,24 @@ public class BoutonCampinGest : Button
     public Color TextePerso
     {
         set { _textePerso = value; Couleurs(); }
+    }
+
+    /// <summary>Vide pendant que le bouton se peint : le texte est dessiné ensuite, sans rognure (voir OnPaint).</summary>
+    public override string Text
+    {
+        get => _peinture ? "" : base.Text;
+        set => base.Text = value;
+    }
+
+    protected override void OnPaint(PaintEventArgs e)
+    {
+        // The stock painting drops a caption that is taller than the button's inner area once padded (24 px
+        // buttons), so it paints only the background, border and image, and the caption is drawn here.
+        _peinture = true;
+        try { base.OnPaint(e); }
+        finally { _peinture = false; }
+        TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? ForeColor : Theme.Gris,
+            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     }
 
     private void Couleurs()

@@ -12,7 +12,7 @@ public class ChampCombo : UserControl
     private int _largeurLibelle = 100;
 
     /// <summary>La liste déroulante elle-même.</summary>
-    public ComboBox Combo { get; } = new() { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, ForeColor = Theme.Texte, MaxDropDownItems = 16 };
+    public ComboBox Combo { get; } = new() { DropDownStyle = ComboBoxStyle.DropDownList, ForeColor = Theme.Texte, MaxDropDownItems = 16 };
 
     /// <summary>L'utilisateur a choisi une ligne (pas quand le programme change la valeur).</summary>
     public event EventHandler? SelectionLigne;

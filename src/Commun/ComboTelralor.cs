@@ -6,7 +6,6 @@ public class ComboTelralor : ComboBox
     public ComboTelralor()
     {
         DropDownStyle = ComboBoxStyle.DropDownList;
-        FlatStyle = FlatStyle.Flat;
         Font = Theme.Police;
         ForeColor = Theme.Texte;
     }

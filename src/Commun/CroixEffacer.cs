@@ -10,7 +10,8 @@ public static class CroixEffacer
     {
         var croix = new Label
         {
-            Text = "×", Dock = DockStyle.Right, Width = 18, Cursor = Cursors.Hand, Visible = false,
+            Text = "×", Bounds = new Rectangle(champ.Saisie.ClientSize.Width - 18, 0, 18, champ.Saisie.ClientSize.Height),
+            Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right, Cursor = Cursors.Hand, Visible = false,
             TextAlign = ContentAlignment.MiddleCenter, ForeColor = Theme.Gris, BackColor = Color.White,
         };
         new ToolTip().SetToolTip(croix, "Effacer");
