@@ -1,4 +1,5 @@
 using Syncfusion.WinForms.DataGrid;
+using Syncfusion.WinForms.DataGrid.Enums;
 
 namespace ZalriTix.Commun;
 
@@ -8,13 +9,11 @@ namespace ZalriTix.Commun;
 public static class CadrageCampinGest
 {
     /// <summary>
-    /// Les colonnes sans largeur propre se partagent la place laissée par les autres, de sorte que la table occupe
-    /// toute sa largeur sans barre de défilement horizontale.
+    /// La liste occupe toute la largeur de la table : si aucune colonne ne prend la place restante, la dernière la prend.
     /// </summary>
     public static void Applique(SfDataGrid table)
     {
-        foreach (var c in table.Columns)
-            if (c.Width <= 0)
-                c.AutoSizeColumnsMode = Syncfusion.WinForms.DataGrid.Enums.AutoSizeColumnsMode.Fill;
+        if (table.Columns.Count > 0 && !table.Columns.Any(c => c.AutoSizeColumnsMode == AutoSizeColumnsMode.Fill))
+            table.Columns[table.Columns.Count - 1].AutoSizeColumnsMode = AutoSizeColumnsMode.Fill;
     }
 }
