@@ -144,13 +144,6 @@ public class FenetreTitre : Form
         return t;
     }
 
-    /// <summary>Exécute une action de la fenêtre ; une erreur est montrée et notée au journal, la fenêtre reste ouverte.</summary>
-    protected void Protege(Action a)
-    {
-        try { a(); }
-        catch (Exception ex) { JournalErreurs.Affiche(ex); }
-    }
-
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

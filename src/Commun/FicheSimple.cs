@@ -93,6 +93,13 @@ public abstract class FicheSimple : FenetreTitre
             c?.Focus();
     }
 
+    /// <summary>Exécute une action de la fiche ; une erreur est montrée et notée au journal, la fiche reste ouverte.</summary>
+    protected void Protege(Action a)
+    {
+        try { a(); }
+        catch (Exception ex) { JournalErreurs.Affiche(ex); }
+    }
+
     /// <summary>Pose un contrôle sur la fiche et le rend.</summary>
     protected T Ajoute<T>(T controle) where T : Control
     {
