@@ -123,7 +123,7 @@ public static class AccesDistant
         using (var c = new System.Net.Sockets.TcpClient())
         {
             // No server address is known before joining, so the relay is the only way in.
-            if (!c.ConnectAsync("203.0.113.7", 443).Wait(10000))
+            if (!c.ConnectAsync(Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")), 443).Wait(10000))
                 throw new InvalidOperationException(
                     "Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
             c.ReceiveTimeout = 20000;

@@ -107,7 +107,7 @@ public static class AppWeb
             }
             marche = new CancellationTokenSource();
             CancellationToken jeton = marche.Token;
-            tache = Task.Run(() => Passerelle.TourneAsync("wss://203.0.113.7:8443", jeton));
+            tache = Task.Run(() => Passerelle.TourneAsync("wss://" + Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")) + ":8443", jeton));
             // The stop check is left to a later round.
             return;
         }

@@ -1,0 +1,35 @@
+using System.IO;
+
+namespace ZalriTix.Commun;
+
+/// <summary>Les codes d'appairage des téléphones et des PC, créés depuis un poste du dossier.</summary>
+public static class Telephones
+{
+    /// <summary>Lettres et chiffres qui ne se confondent pas à la lecture (ni O/0, ni I/1).</summary>
+    private const string Alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+
+    /// <summary>
+    /// Un nouveau code (valable 5 minutes, une seule fois), inscrit auprès du service de licence
+    /// du PC serveur avec le dossier courant : son heure de fin et le code affichable.
+    /// </summary>
+    public static (DateTime Expire, string Code) CreeCode()
+    {
+        string code = new string(ProtocoleTelephone.Octets(8).Select(b => Alphabet[b % Alphabet.Length]).ToArray());
+        code = code.Substring(0, 4) + "-" + code.Substring(4);
+        // Whether remote access is ticked for the folder travels with the code: the service
+        // keeps the latest value for the folder.
+        bool distant = Outils.IniLit("ACCESDISTANT", "ACTIF", "0",
+            Path.Combine(Dossiers.Rep(Globales.gsNomBase), "ACCESDISTANT.ini")) == "1";
+        var (hote, port) = AccesDistant.Cible(Parametres.Serveur, ServiceLicence.Port);
+        using var c = new System.Net.Sockets.TcpClient();
+        if (!c.ConnectAsync(hote, port).Wait(5000))
+            throw new IOException("Le service de licence du PC serveur ne répond pas.");
+        c.ReceiveTimeout = 15000;
+        using var f = c.GetStream();
+        TunnelTelephone.EcritLigne(f, "TELRALOR-TEL-CODE " + code + " " + ProtocoleTelephone.NomVersReseau(Globales.gsNomBase)
+                                      + " " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " " + (distant ? "1" : "0"));
+        if (TunnelTelephone.LitLigne(f).Trim() != "OK")
+            throw new IOException("Le service de licence du PC serveur a refusé le code.");
+        return (DateTime.Now.AddMinutes(5), code);
+    }
+}
