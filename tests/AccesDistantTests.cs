@@ -1,0 +1,140 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using FirebirdSql.Data.FirebirdClient;
+using Remplacants;
+using ZalriTix.Commun;
+
+namespace ZalriTix.Tests;
+
+public class AccesDistantTests
+{
+    [Fact]
+    public void LeProtocoleChiffreEtRefuseUnMessageAbime()
+    {
+        byte[] cle = ProtocoleTelephone.CleConnexion(new byte[32], ProtocoleTelephone.NouvelAlea());
+        string message = ProtocoleTelephone.Chiffre(cle, "{\"op\":\"mois\",\"n\":1} é");
+        Assert.Equal("{\"op\":\"mois\",\"n\":1} é", ProtocoleTelephone.Dechiffre(cle, message));
+
+        byte[] abime = Convert.FromBase64String(message);
+        abime[20] ^= 1;
+        Assert.ThrowsAny<CryptographicException>(() => ProtocoleTelephone.Dechiffre(cle, Convert.ToBase64String(abime)));
+        Assert.ThrowsAny<CryptographicException>(() => ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, "x"), message));
+        // The code typed on the phone matches the one shown, whatever its spacing and case.
+        Assert.Equal(ProtocoleTelephone.Preuve(ProtocoleTelephone.CleAppairage("ABCD-EFGH", "1"), "a", "Tél"),
+                     ProtocoleTelephone.Preuve(ProtocoleTelephone.CleAppairage("abcd efgh", "1"), "a", "Tél"));
+    }
+
+    [Fact]
+    public void UnCodeAppaireUneFoisEtLeServiceDonneLaBase()
+    {
+        string dossier = "Essai " + ProtocoleTelephone.NouvelAlea().Substring(0, 6);
+        Assert.Equal("OK", ServiceLicence.Repond("TELRALOR-TEL-CODE JKLM-NPQR " + ProtocoleTelephone.NomVersReseau(dossier)
+                                                 + " /srv/essai.fdb 0", false));
+        string id = ProtocoleTelephone.NouvelAlea(), alea2 = ProtocoleTelephone.NouvelAlea();
+        byte[] comptoir = ProtocoleTelephone.CleAppairage("jklmnpqr", alea2);
+        string demande = "TELRALOR-TEL-APPAIRE " + id + " " + alea2 + " PC%20portable " + ProtocoleTelephone.Preuve(comptoir, id, "PC portable");
+
+        // Through the relay from outside the office, a folder without remote access refuses the code.
+        Assert.Equal("NONDISTANT", ServiceLicence.Repond(demande, true));
+        Assert.Equal("OK", ServiceLicence.Repond("TELRALOR-TEL-CODE JKLM-NPQR " + ProtocoleTelephone.NomVersReseau(dossier)
+                                                 + " /srv/essai.fdb 0", false));
+        Assert.Equal("REFUS", ServiceLicence.Repond(demande.Replace(" PC%20portable ", " Autre "), false));
+        string[] recu = ProtocoleTelephone.Dechiffre(comptoir, ServiceLicence.Repond(demande, false)).Split('\n');
+        Assert.Equal(64, recu[0].Length);
+        Assert.Equal(dossier, recu[1]);
+        Assert.Equal("REFUS", ServiceLicence.Repond(demande, false));
+
+        byte[] cle = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(recu[0]).Value;
+        string alea = ProtocoleTelephone.NouvelAlea();
+        string[] mdp = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea),
+                                                    ServiceLicence.Repond("TELRALOR-TEL-MDP " + id + " " + alea, false)).Split('\n');
+        Assert.Equal(new[] { "DEMO", "/srv/essai.fdb", dossier, "" }, new[] { mdp[0], mdp[2], mdp[3], mdp[4] });
+        Assert.True(ServeurLocal.RetireAppareil(id));
+        Assert.Equal("INCONNU", ServiceLicence.Repond("TELRALOR-TEL-MDP " + id + " " + alea, false));
+    }
+
+    [Fact]
+    public async Task UnTelephoneOuvreUneSessionParLeRelais()
+    {
+        using var relais = RelaisLocal.Demarre();
+        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
+        string base_ = BaseDEssai();
+        ServiceLicence.Demarre();
+        try
+        {
+            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE STUV-WXYZ Essai " + ProtocoleTelephone.NomVersReseau(base_) + " 0"));
+            TelephoneWeb tel = null;
+            // The gateway may still be joining the relay; it passes the pending codes once joined.
+            for (int i = 0; tel == null; i++)
+                try { tel = await TelephoneWeb.AppaireAsync("127.0.0.1", "stuv wxyz", "Téléphone d'essai"); }
+                catch (InvalidOperationException) when (i < 20) { await Task.Delay(500); }
+            using (tel)
+            {
+                JsonObject bonjour = await tel.BonjourAsync();
+                Assert.True((bool)bonjour["ok"], bonjour.ToJsonString());
+                Assert.Equal("Essai", (string)bonjour["dossier"]);
+                JsonObject liste = await tel.DemandeAsync(new JsonObject { ["op"] = "collaborateurs" });
+                Assert.Equal("Superviseur", (string)liste["liste"][0]["nom"]);
+            }
+        }
+        finally { ServiceLicence.Arrete(); }
+    }
+
+    /// <summary>Une base sur le serveur Firebird (127.0.0.1:3090) avec la table des collaborateurs.</summary>
+    private static string BaseDEssai()
+    {
+        string base_ = Path.Combine(Path.GetTempPath(), "zalritix-essai-" + ProtocoleTelephone.NouvelAlea().Substring(0, 8) + ".fdb");
+        string chaine = ServiceLicence.ChaineConnexion(base_, "ESSAI");
+        FbConnection.CreateDatabase(chaine, 16384, true, true);
+        using var cnx = new FbConnection(chaine);
+        cnx.Open();
+        foreach (string sql in new[]
+        {
+            "CREATE TABLE PERSONNE (PECLEUNIK BIGINT GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY, NOMPRENOM VARCHAR(100), LOGIN VARCHAR(255))",
+            "INSERT INTO PERSONNE (NOMPRENOM, LOGIN) VALUES ('Superviseur', '')",
+        })
+            using (var cmd = new FbCommand(sql, cnx)) cmd.ExecuteNonQuery();
+        return base_;
+    }
+}
+
+/// <summary>Le relais de stubs/Relais lancé pour un essai, et son certificat accepté par Mono.</summary>
+internal sealed class RelaisLocal : IDisposable
+{
+    private readonly Process _p;
+
+    private RelaisLocal(Process p) => _p = p;
+
+    public static RelaisLocal Demarre()
+    {
+        string racine = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(racine, "ZalriTix.slnx"))) racine = Path.GetDirectoryName(racine);
+        string dossier = Path.Combine(Path.GetTempPath(), "zalritix-relais");
+        var p = Process.Start(new ProcessStartInfo("dotnet",
+            "\"" + Path.Combine(racine, "stubs", "Relais", "bin", "Debug", "net10.0", "Relais.dll") + "\" --dossier \"" + dossier + "\"")
+            { UseShellExecute = false });
+        for (int i = 0; !Ecoute(8443); i++)
+        {
+            if (i == 100) { p.Kill(); throw new InvalidOperationException("Le relais local ne démarre pas."); }
+            Thread.Sleep(100);
+        }
+        // Mono's WebSockets check the certificate against its own store only: the relay's goes in
+        // the user's store, as a phone or a server PC trusts the real relay.
+        using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user \"" + Path.Combine(dossier, "relais.crt") + "\"")
+                                            { UseShellExecute = false }))
+            sync.WaitForExit();
+        return new RelaisLocal(p);
+    }
+
+    private static bool Ecoute(int port)
+    {
+        using var c = new TcpClient();
+        try { c.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; }
+    }
+
+    public void Dispose() { _p.Kill(); _p.WaitForExit(); }
+}
