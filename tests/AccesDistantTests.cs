@@ -136,5 +136,9 @@ internal sealed class RelaisLocal : IDisposable
         try { c.Connect(IPAddress.Loopback, port); return true; } catch (SocketException) { return false; }
     }
 
-    public void Dispose() { _p.Kill(); _p.WaitForExit(); }
+    public void Dispose()
+    {
+        if (!_p.HasExited) _p.Kill();
+        _p.WaitForExit();
+    }
 }
