@@ -20,7 +20,7 @@ public class GrilleTresorerie : Control
     private const string FormatOperation = "SelviViaTresorerie.Operation";
 
     private const int HBandeau = 32, HEntete = 26, HTotal = 30, HStats = 30;
-    private const int LJour = 96, LSolde = 130, HJourVide = 30, HCarte = 38, LCarteMin = 150, Ecart = 4;
+    private const int LJour = 110, LSolde = 130, HJourVide = 30, HCarte = 38, LCarteMin = 150, Ecart = 4;
 
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
     private static readonly Color Negatif = Color.FromArgb(192, 0, 0);
