@@ -20,11 +20,9 @@ public static class PositionFenetre
         f.FormClosing += (_, _) => Note(f, principale);
     }
 
-    private static string Section(Form f) => f.Name != "" ? f.Name : f.GetType().Name;
-
     private static void Restaure(Form f, bool principale)
     {
-        string[] v = Outils.IniLit(Section(f), "Position", "", Fichier).Split(';');
+        string[] v = Outils.IniLit(Procedures.NomFenetre(f), "Position", "", Fichier).Split(';');
         if (v.Length != 4 || !v.All(x => int.TryParse(x, out _)))
             return;
         var place = new Rectangle(int.Parse(v[0]), int.Parse(v[1]), int.Parse(v[2]), int.Parse(v[3]));
@@ -34,16 +32,16 @@ public static class PositionFenetre
         f.StartPosition = FormStartPosition.Manual;
         f.Bounds = place;
         if (principale)
-            f.WindowState = Outils.IniLit(Section(f), "Agrandie", "", Fichier) == "1" ? FormWindowState.Maximized : FormWindowState.Normal;
+            f.WindowState = Outils.IniLit(Procedures.NomFenetre(f), "Agrandie", "", Fichier) == "1" ? FormWindowState.Maximized : FormWindowState.Normal;
     }
 
     private static void Note(Form f, bool principale)
     {
         var place = f.WindowState == FormWindowState.Normal ? f.Bounds : f.RestoreBounds;
         Directory.CreateDirectory(Path.GetDirectoryName(Fichier)!);
-        Outils.IniEcrit(Section(f), "Position",
+        Outils.IniEcrit(Procedures.NomFenetre(f), "Position",
             string.Join(";", new[] { place.X, place.Y, place.Width, place.Height }.Select(n => n.ToString(CultureInfo.InvariantCulture))), Fichier);
         if (principale)
-            Outils.IniEcrit(Section(f), "Agrandie", f.WindowState == FormWindowState.Maximized ? "1" : "0", Fichier);
+            Outils.IniEcrit(Procedures.NomFenetre(f), "Agrandie", f.WindowState == FormWindowState.Maximized ? "1" : "0", Fichier);
     }
 }

@@ -1,0 +1,185 @@
+using System.Reflection;
+using ZalriTix.Commun;
+using ZalriTix.Fenetres;
+
+// The open folder is process-wide (Globales), so tests that open one cannot run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalriTix.Tests;
+
+/// <summary>
+/// Les fiches de paramétrage, ouvertes sur une vraie base Firebird embarquée neuve : elles lisent et écrivent
+/// l'enregistrement, et refusent ce que leur code refuse.
+/// </summary>
+public class FichesTests : IDisposable
+{
+    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-fiches-" + Guid.NewGuid().ToString("N"));
+
+    public FichesTests()
+    {
+        Globales.ModeFonctionnement = "MN";
+        Globales.RepDossier = _rep;
+        Globales.gsNomBase = "Essai";
+        Globales.gbActivé = false;
+        Bdd.MetAJourBase();
+        Procedures.CreationBases();
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+    }
+
+    public void Dispose()
+    {
+        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+        // The pooled connections stay open: clearing the pool now and then hangs in the embedded engine under Mono,
+        // and the folder can be removed all the same.
+        try { Directory.Delete(_rep, true); } catch (IOException) { }
+    }
+
+    private static T Ouvre<T>(T fiche) where T : Form
+    {
+        fiche.Show();
+        return fiche;
+    }
+
+    private static List<ChampSaisie> Saisies(Control c) => c.Controls.OfType<ChampSaisie>().ToList();
+
+    private static void Ok(Form f) => f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "OK").PerformClick();
+
+    private static long Ajoute(string table, string id, params (string, object)[] champs) =>
+        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
+
+    private static object Lit(string sql, params (string, object)[] p) => Bdd.Valeur(sql, p);
+
+    [Fact]
+    public void UnModeDePaiementEstCreePuisModifie()
+    {
+        var creation = Ouvre(new Fiche_MODEPAIEMENT("Création", 0));
+        Saisies(creation)[0].Valeur = "  Virement ";
+        Saisies(creation)[1].Valeur = "Virement permanent";
+        Ok(creation);
+        Assert.Equal(DialogResult.OK, creation.DialogResult);
+        long id = creation.IdCree;
+        Assert.Equal("Virement", Lit("SELECT NOMMODEPAIEMENT FROM MODEPAIEMENT WHERE IDMODEPAIEMENT = @I", ("@I", id)));
+
+        var modif = Ouvre(new Fiche_MODEPAIEMENT("Modif", id));
+        Assert.Equal("Virement", Saisies(modif)[0].Valeur);
+        Assert.Equal("Virement permanent", Saisies(modif)[1].Valeur);
+        Saisies(modif)[0].Valeur = "Virement SEPA";
+        Ok(modif);
+        Assert.Equal("Virement SEPA", Lit("SELECT NOMMODEPAIEMENT FROM MODEPAIEMENT WHERE IDMODEPAIEMENT = @I", ("@I", id)));
+    }
+
+    [Fact]
+    public void UnNomVideEstRefuse()
+    {
+        using var messages = new Messages();
+        var fiche = Ouvre(new Fiche_MODEPAIEMENT("Création", 0));
+        Saisies(fiche)[0].Valeur = "   ";
+        Ok(fiche);
+        Assert.Equal(new[] { "Vous devez donner un nom à ce mode de paiement." }, messages.Vus);
+        Assert.True(fiche.Visible);
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM MODEPAIEMENT")));
+    }
+
+    [Fact]
+    public void UnNomDeBudgetEstCreePuisModifie()
+    {
+        var creation = Ouvre(new Fiche_NOMBUDGET("Création", 0));
+        Saisies(creation)[0].Valeur = "Budget 2026";
+        Saisies(creation)[1].Valeur = "Prévisions";
+        Ok(creation);
+        long id = creation.IdCree;
+
+        var modif = Ouvre(new Fiche_NOMBUDGET("Modif", id));
+        Assert.Equal("Prévisions", Saisies(modif)[1].Valeur);
+        Saisies(modif)[0].Valeur = "Budget 2027";
+        Ok(modif);
+        Assert.Equal("Budget 2027", Lit("SELECT NOMBUDGET FROM NOMBUDGET WHERE IDNOMBUDGET = @I", ("@I", id)));
+    }
+
+    [Fact]
+    public void UnCompteGardeSonLogoEtLePerdQuandOnLeRetire()
+    {
+        byte[] logo;
+        using (var image = new Bitmap(8, 8))
+        using (var flux = new MemoryStream())
+        {
+            image.Save(flux, System.Drawing.Imaging.ImageFormat.Png);
+            logo = flux.ToArray();
+        }
+        long id = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Banque"), ("SOLDEINITIAL", 10m), ("LOGO", logo));
+
+        var fiche = Ouvre(new Fiche_COMPTE("Modif", id));
+        Assert.NotNull(fiche.Controls.OfType<PictureBox>().Single().Image);
+        Assert.Equal("10,00", Saisies(fiche)[2].Valeur);
+        Saisies(fiche)[2].Valeur = "1 234,50";
+        Ok(fiche);
+        Assert.Equal(logo, (byte[])Lit("SELECT LOGO FROM COMPTE WHERE IDCOMPTE = @I", ("@I", id)));
+        Assert.Equal(1234.50m, Convert.ToDecimal(Lit("SELECT SOLDEINITIAL FROM COMPTE WHERE IDCOMPTE = @I", ("@I", id))));
+
+        var retrait = Ouvre(new Fiche_COMPTE("Modif", id));
+        retrait.Controls.OfType<BoutonValriLin>().Single(b => b.Text == "Retirer").PerformClick();
+        Ok(retrait);
+        Assert.IsType<DBNull>(Lit("SELECT LOGO FROM COMPTE WHERE IDCOMPTE = @I", ("@I", id)));
+    }
+
+    [Fact]
+    public void UneFamilleEtUneSousFamilleEnCouleursSontCreees()
+    {
+        var famille = Ouvre(new Fiche_FAMILLE("Création", 0, 2));
+        Saisies(famille)[0].Valeur = "Salaires";
+        Ok(famille);
+        long idFamille = Convert.ToInt64(Lit("SELECT IDFAMILLE FROM FAMILLE WHERE FAMILLE = 'Salaires'"));
+        Assert.Equal(2, Convert.ToInt32(Lit("SELECT DEPREVTRANS FROM FAMILLE WHERE IDFAMILLE = @I", ("@I", idFamille))));
+        long mode = Ajoute("MODEPAIEMENT", "IDMODEPAIEMENT", ("NOMMODEPAIEMENT", "Virement"));
+
+        using var messages = new Messages();
+        var sf = Ouvre(new Fiche_SOUSFAMILLE("Création", 0, idFamille));
+        Saisies(sf)[0].Valeur = "Paie";
+        sf.Controls.OfType<ChampCombo>().Last().Valeur = mode;
+        // Without a colour the form says so and opens the colour picker, which is answered with its colour (white).
+        Ok(sf);
+        Assert.Equal("Choisissez la couleur associée à cette sous-famille !", messages.Vus.Single());
+        Assert.True(sf.Visible);
+        Ok(sf);
+        Assert.Equal(0xFFFFFF, Convert.ToInt32(Lit("SELECT COULTYPE FROM SOUSFAMILLE WHERE SOUSFAMILLE = 'Paie' AND IDFAMILLE = @F", ("@F", idFamille))));
+    }
+
+    [Fact]
+    public void UneSousFamilleSansFamilleEstRefusee()
+    {
+        using var messages = new Messages();
+        var sf = Ouvre(new Fiche_SOUSFAMILLE("Création", 0));
+        Saisies(sf)[0].Valeur = "Paie";
+        Ok(sf);
+        Assert.Equal("Choisissez la famille de cette sous-famille.", messages.Vus.Single());
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM SOUSFAMILLE")));
+    }
+}
+
+/// <summary>
+/// Répond aux fenêtres modales que les fiches ouvrent par-dessus elles (messages, sélecteur de couleur) : leur texte est
+/// noté, et elles sont validées (Oui / OK).
+/// </summary>
+internal sealed class Messages : IDisposable
+{
+    private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
+    public readonly List<string> Vus = new();
+
+    public Messages()
+    {
+        _minuterie.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+            {
+                // Mono's message box keeps its text in a private field; other dialogs (colour picker) have none.
+                var texte = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
+                if (texte != null)
+                    Vus.Add(texte);
+                f.DialogResult = texte != null ? DialogResult.Yes : DialogResult.OK;
+            }
+        };
+        _minuterie.Start();
+    }
+
+    public void Dispose() => _minuterie.Dispose();
+}
