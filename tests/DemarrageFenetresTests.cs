@@ -1,0 +1,135 @@
+using System.IO.Compression;
+using ZalriTix.Commun;
+using ZalriTix.Fenetres;
+
+namespace ZalriTix.Tests;
+
+/// <summary>Démarrage (connexion, licence) et fenêtres du menu ? sur une base embarquée neuve.</summary>
+public class DemarrageFenetresTests : IDisposable
+{
+    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-" + Guid.NewGuid().ToString("N"));
+
+    public DemarrageFenetresTests()
+    {
+        Globales.ModeFonctionnement = "MN";
+        Globales.RepDossier = _rep;
+        Globales.gsNomBase = "Essai";
+        Bdd.MetAJourBase();
+        Procedures.CreationBases();
+        Dossiers.EcritVersion();
+    }
+
+    public void Dispose()
+    {
+        Bdd.FermeLecture();
+        try { Directory.Delete(_rep, true); } catch (IOException) { }
+    }
+
+    private static long Ajoute(string table, string id, params (string, object)[] champs) =>
+        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
+
+    private static long Ecriture(long compte, DateTime date, int dc, decimal montant, long sousFamille = 0)
+    {
+        var v = new Dictionary<string, object> { ["IDCOMPTE"] = compte, ["DC"] = dc, ["MONTANT"] = montant, ["LIBELLE"] = "x" };
+        if (sousFamille != 0) v["IDSOUSFAMILLE"] = sousFamille;
+        Tresorerie.DateDans(v, date);
+        return Bdd.AjouteId("OPERATION", v, "IDOPERATION");
+    }
+
+    private static int Nombre(string table) => Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM " + table));
+
+    [Fact]
+    public void LaConnexionVerifieLEmpreinteDuMotDePasse()
+    {
+        long id = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        Assert.NotNull(Fen_Login.Reconnu(id, "n'importe"));   // no password yet
+        Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L", ("@L", Demarrage.EmpreinteMotDePasse("Secret 1")));
+        Assert.NotNull(Fen_Login.Reconnu(id, "Secret 1"));
+        Assert.Null(Fen_Login.Reconnu(id, "secret 1"));
+        Assert.Null(Fen_Login.Reconnu(id, ""));
+    }
+
+    [Fact]
+    public void LaLicenceResteDemoCarLeServeurDActivationRefuse()
+    {
+        var serveur = ServeurActivation.Serveur.Demarre(0);
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        Outils.IniEcrit("LICENCE", "SERVEUR", "127.0.0.1:" + ((System.Net.IPEndPoint)serveur.LocalEndpoint).Port, ini);
+        try
+        {
+            Assert.False(Licence.Enregistre("ABCD-EFGH-1234", out string message));
+            Assert.Contains("refusé", message);
+            Assert.False(Globales.gbActivé);
+            Assert.Equal("", Licence.Cle);
+            Assert.True(Licence.ControleDemarrage());
+            Assert.False(Globales.gbActivé);
+        }
+        finally
+        {
+            serveur.Stop();
+            Outils.IniEcrit("LICENCE", "SERVEUR", "", ini);
+        }
+    }
+
+    [Fact]
+    public void UneSauvegardeRestaureeRameneLesEcrituresSupprimees()
+    {
+        long compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"));
+        Ecriture(compte, DateTime.Today, 1, 12.5m);
+        Ecriture(compte, DateTime.Today, 2, 40m);
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true)) SauvegardeFirebird.Sauvegarde(archive);
+        Bdd.Execute("DELETE FROM OPERATION");
+        Assert.Equal(0, Nombre("OPERATION"));
+
+        zip.Position = 0;
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Read))
+            FEN_Restaure.Restaure(archive, SauvegardeFirebird.EntreeSauvegarde(archive)!);
+        Assert.Equal(2, Nombre("OPERATION"));
+        Assert.Equal(52.5m, Convert.ToDecimal(Bdd.Valeur("SELECT SUM(MONTANT) FROM OPERATION")));
+    }
+
+    [Fact]
+    public void LesSommesDuPlanSontCellesDesEcritures()
+    {
+        int an = DateTime.Today.Year;
+        long compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"), ("SOLDEINITIAL", 100m));
+        long loyer = Ajoute("SOUSFAMILLE", "IDSOUSFAMILLE", ("SOUSFAMILLE", "Loyer"));
+        long salaire = Ajoute("SOUSFAMILLE", "IDSOUSFAMILLE", ("SOUSFAMILLE", "Salaire"));
+        Ecriture(compte, new DateTime(an - 1, 12, 31), 1, 10m, loyer);
+        Ecriture(compte, new DateTime(an, 1, 5), 1, 30m, loyer);
+        Ecriture(compte, new DateTime(an, 1, 20), 1, 5m, loyer);
+        Ecriture(compte, new DateTime(an, 2, 1), 2, 50m, salaire);
+
+        var t = Fen_PlanTresorerie.Table(an, [compte], new Tresorerie.Filtre());
+        decimal Case(PlanTresorerie.TypeLigne type, string colonne) =>
+            Convert.ToDecimal(t.Rows.Cast<System.Data.DataRow>().Single(r => (int)r["TYPE"] == (int)type)[colonne]);
+        Assert.Equal(90m, Case(PlanTresorerie.TypeLigne.SoldePrecedent, "M1"));
+        Assert.Equal(35m, Case(PlanTresorerie.TypeLigne.TotalDepenses, "M1"));
+        Assert.Equal(35m, Case(PlanTresorerie.TypeLigne.TotalDepenses, "M13"));
+        Assert.Equal(50m, Case(PlanTresorerie.TypeLigne.TotalRevenus, "M2"));
+        Assert.Equal(105m, Case(PlanTresorerie.TypeLigne.SoldeFin, "M12"));
+    }
+
+    [Fact]
+    public void LImportDeLAncienneVersionLitLesCsvEtRefuseUneBaseAvecDesEcritures()
+    {
+        string csv = Path.Combine(_rep, "export");
+        Directory.CreateDirectory(csv);
+        foreach (string table in ImportWinDev.TablesAImporter())
+            File.WriteAllText(Path.Combine(csv, table + ".csv"), table switch
+            {
+                "COMPTE" => "IDCOMPTE;NOMCOMPTE;SOLDEINITIAL\r\n1;Compte courant;1234.56\r\n",
+                "OPERATION" => "IDOPERATION;DATE;MONTANT;LIBELLE;DC;IDCOMPTE\r\n1;20240305;42,50;CB CARREFOUR;1;1\r\n",
+                _ => "ID\r\n",
+            }, System.Text.Encoding.GetEncoding(1252));
+
+        var r = ImportWinDev.Importe(Bdd.ChaineConnexion(), csv);
+        Assert.True(r.Reussi, r.Erreur);
+        Assert.Equal(42.50m, Convert.ToDecimal(Bdd.Valeur("SELECT MONTANT FROM OPERATION WHERE IDCOMPTE = 1")));
+
+        var encore = ImportWinDev.Importe(Bdd.ChaineConnexion(), csv);
+        Assert.Equal(ImportWinDev.MessageBaseNonVide, encore.Erreur);
+        Assert.Equal(1, Nombre("OPERATION"));
+    }
+}
