@@ -7,12 +7,11 @@ namespace ZalriTix.Commun;
 public static class Demarrage
 {
     /// <summary>
-    /// Options d'affichage lues avant la connexion : police des titres des graphiques, et clavier
-    /// virtuel des saisies de code (réglage CLAVIERVIRTUEL = 0 de connexion.ini : jamais sur ce PC).
+    /// Options d'affichage de ce poste lues avant la connexion : le clavier virtuel des saisies
+    /// de code n'est pas proposé quand connexion.ini porte [AFFICHAGE] CLAVIERVIRTUEL=0.
     /// </summary>
     public static void LitReglages()
     {
-        Globales.policegraph = new Font(Theme.PoliceTitre.FontFamily, 11f, FontStyle.Bold);
         Globales.bNePasUtiliseClavierVirtuel =
             Outils.IniLit("AFFICHAGE", "CLAVIERVIRTUEL", "1", Path.Combine(AppContext.BaseDirectory, "connexion.ini")).Trim() == "0";
     }

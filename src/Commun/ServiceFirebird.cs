@@ -1,3 +1,4 @@
+using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
 
 namespace ZalriTix.Commun;
@@ -11,7 +12,7 @@ public static class ServiceFirebird
     /// <summary>Écrit la sauvegarde (.fbk) de la base de la chaîne de connexion dans le flux.</summary>
     public static void Sauvegarde(string chaineConnexion, Stream flux)
     {
-        new FbStreamingBackup { ConnectionString = chaineConnexion, OutputStream = flux }.Execute();
+        new FbStreamingBackup { ConnectionString = Service(chaineConnexion), OutputStream = flux }.Execute();
     }
 
     /// <summary>
@@ -20,6 +21,17 @@ public static class ServiceFirebird
     /// </summary>
     public static void Restaure(string chaineConnexion, Stream flux, int options)
     {
-        new FbStreamingRestore { ConnectionString = chaineConnexion, InputStream = flux, Options = (FbRestoreFlags)options }.Execute();
+        new FbStreamingRestore { ConnectionString = Service(chaineConnexion), InputStream = flux, Options = (FbRestoreFlags)options }.Execute();
+    }
+
+    /// <summary>
+    /// The services client refuses a connection string without a password, even for the embedded
+    /// engine, which ignores it: the embedded string gets a placeholder one.
+    /// </summary>
+    private static string Service(string chaineConnexion)
+    {
+        var b = new FbConnectionStringBuilder(chaineConnexion);
+        if (string.IsNullOrEmpty(b.Password)) b.Password = "-";
+        return b.ToString();
     }
 }

@@ -1,6 +1,5 @@
 using System.Data;
 using System.IO.Compression;
-using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
 using ZalriTix.Commun;
 
@@ -37,7 +36,7 @@ public class FEN_Restaure : FenetreTitre
             };
             if (d.ShowDialog(this) == DialogResult.OK) SAI_FICHIER.Valeur = d.FileName;
         };
-        btnOk.Click += (_, _) => Protege(BTN_OK_Clic);
+        btnOk.Click += (_, _) => BTN_OK_Clic();
         btnAnnuler.Click += (_, _) => Close();
         CancelButton = btnAnnuler;
     }
@@ -91,7 +90,6 @@ public class FEN_Restaure : FenetreTitre
     {
         // Replace needs the database free: this program's own connections are closed first.
         Bdd.FermeLecture();
-        FbConnection.ClearAllPools();
         SauvegardeFirebird.Restaure(entree, Bdd.ChaineConnexion(), FbRestoreFlags.Create | FbRestoreFlags.Replace);
         IniDossier.Restaure(archive, Globales.RepDossier, "SAUVEGARDE.INI", "LOGINAUTO.ini");
         // A backup from an older version gets the current structure, as at start-up.

@@ -34,16 +34,16 @@ public class Fen_ChoixSociete : FenetreTitre
         var quitter = Bouton("Quitter", 235, 425);
         Controls.AddRange(new Control[] { LISTE, CASE_AUTO, SAI_NOM, SAI_CODE });
 
-        LISTE.DoubleClick += (s, e) => Protege(() => Ouvre(Choisi));
-        ouvrir.Click += (s, e) => Protege(() => Ouvre(Choisi));
-        parametres.Click += (s, e) => Protege(ParametresServeur);
-        creer.Click += (s, e) => Protege(() => { if (NomLibre() is string nom) { Dossiers.Cree(nom, "MN"); Ouvre(nom); } });
-        serveur.Click += (s, e) => Protege(CreeSurServeur);
-        rejoindre.Click += (s, e) => Protege(Rejoint);
+        LISTE.DoubleClick += (s, e) => Ouvre(Choisi);
+        ouvrir.Click += (s, e) => Ouvre(Choisi);
+        parametres.Click += (s, e) => ParametresServeur();
+        creer.Click += (s, e) => { if (NomLibre() is string nom) { Dossiers.Cree(nom, "MN"); Ouvre(nom); } };
+        serveur.Click += (s, e) => CreeSurServeur();
+        rejoindre.Click += (s, e) => Rejoint();
         quitter.Click += (s, e) => Close();
         AcceptButton = ouvrir;
         CancelButton = quitter;
-        Load += (s, e) => Protege(Initialise);
+        Load += (s, e) => Initialise();
     }
 
     Button Bouton(string texte, int x, int y, bool principal = false)
@@ -62,7 +62,7 @@ public class Fen_ChoixSociete : FenetreTitre
         if (!SansOuvertureAutomatique && Globales.DossierStocké != "" && Dossiers.Existe(Globales.DossierStocké))
         {
             CASE_AUTO.Checked = true;
-            BeginInvoke(new Action(() => Protege(() => Ouvre(Globales.DossierStocké))));
+            BeginInvoke(new Action(() => Ouvre(Globales.DossierStocké)));
         }
         Remplit(Globales.DossierStocké);
     }

@@ -20,7 +20,7 @@ public class Fen_Enregistrement : FenetreTitre
         var liberer = new BoutonCampinGest { Text = "Désenregistrer", Location = new Point(190, 195), Size = new Size(130, 28) };
         var fermer = new BoutonCampinGest { Text = "Fermer", Location = new Point(330, 195), Size = new Size(120, 28) };
         Controls.AddRange(new Control[] { SAI_CLE, enregistrer, liberer, fermer });
-        enregistrer.Click += (s, e) => Protege(() =>
+        enregistrer.Click += (s, e) =>
         {
             if (SAI_CLE.Valeur.Trim() == "") { Outils.Info("Saisissez la clé de la licence achetée."); return; }
             Cursor = Cursors.WaitCursor;
@@ -28,14 +28,14 @@ public class Fen_Enregistrement : FenetreTitre
             Cursor = Cursors.Default;
             Outils.Info(message);
             AfficheEtat();
-        });
-        liberer.Click += (s, e) => Protege(() =>
+        };
+        liberer.Click += (s, e) =>
         {
             if (!Outils.OuiNon("Voulez-vous retirer la licence de ce PC ?")) return;
             Licence.Libere(out string message);
             Outils.Info(message);
             AfficheEtat();
-        });
+        };
         fermer.Click += (s, e) => Close();
         CancelButton = fermer;
         AfficheEtat();

@@ -37,7 +37,7 @@ public class Fen_ImportWinDev : FenetreTitre
             using var d = new FolderBrowserDialog { Description = "Sélectionnez un répertoire...", SelectedPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) };
             if (d.ShowDialog(this) == DialogResult.OK && d.SelectedPath != "") SAI_REP.Valeur = d.SelectedPath;
         };
-        BT_Import.Click += (s, e) => Protege(BT_Import_Clic);
+        BT_Import.Click += (s, e) => BT_Import_Clic();
         BTN_Annuler.Click += (s, e) => Close();
         CancelButton = BTN_Annuler;
     }

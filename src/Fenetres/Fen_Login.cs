@@ -26,11 +26,11 @@ public class Fen_Login : FenetreTitre
         var ok = new BoutonCampinGest { Text = "OK", Location = new Point(120, 185), Size = new Size(90, 28), Principal = true };
         var quitter = new BoutonCampinGest { Text = "Quitter", Location = new Point(216, 185), Size = new Size(90, 28) };
         Controls.AddRange(new Control[] { Combo_PERSONNE, SAI_MOTDEPASSE, CASE_AUTO, ok, quitter });
-        ok.Click += (s, e) => Protege(Valide);
+        ok.Click += (s, e) => Valide();
         quitter.Click += (s, e) => Close();
         AcceptButton = ok;
         CancelButton = quitter;
-        Load += (s, e) => Protege(Initialise);
+        Load += (s, e) => Initialise();
     }
 
     void Initialise()

@@ -37,8 +37,8 @@ public class Fen_PlanTresorerie : FenetreTitre
         var bMoins = new BoutonCampinGest { Text = "‹", Location = new Point(12, 12), Size = new Size(34, 32) };
         var bPlus = new BoutonCampinGest { Text = "›", Location = new Point(192, 12), Size = new Size(34, 32) };
         LIB_Annee = new Label { Location = new Point(48, 12), Size = new Size(142, 32), TextAlign = ContentAlignment.MiddleCenter, Font = Theme.PoliceTitre, ForeColor = Look.TexteTitre };
-        bMoins.Click += (s, e) => Protege(() => { if (_annee > 1583) { _annee--; Calcule(); } });
-        bPlus.Click += (s, e) => Protege(() => { _annee++; Calcule(); });
+        bMoins.Click += (s, e) => { if (_annee > 1583) { _annee--; Calcule(); } };
+        bPlus.Click += (s, e) => { _annee++; Calcule(); };
         annee.Controls.AddRange(new Control[] { bMoins, LIB_Annee, bPlus });
 
         TABLE_SIMULATION = Liste(Carte("Consultation de ?", 0, 92, 240, 170, zone));
@@ -48,8 +48,8 @@ public class Fen_PlanTresorerie : FenetreTitre
         var bas = new Panel { Dock = DockStyle.Bottom, Height = 40, BackColor = Color.White };
         var bTous = new BoutonCampinGest { Text = "Tous", Location = new Point(10, 6), Size = new Size(104, 28) };
         var bAucun = new BoutonCampinGest { Text = "Aucun", Location = new Point(124, 6), Size = new Size(104, 28) };
-        bTous.Click += (s, e) => Protege(() => CocheComptes(true));
-        bAucun.Click += (s, e) => Protege(() => CocheComptes(false));
+        bTous.Click += (s, e) => CocheComptes(true);
+        bAucun.Click += (s, e) => CocheComptes(false);
         bas.Controls.AddRange(new Control[] { bTous, bAucun });
         comptes.Controls.Add(bas);
         TABLE_COMPTE.BringToFront();
@@ -73,7 +73,7 @@ public class Fen_PlanTresorerie : FenetreTitre
         Table_Plan.QueryRowStyle += StyleLigne;
         Controls.Add(Table_Plan);
 
-        Load += (s, e) => Protege(Initialise);
+        Load += (s, e) => Initialise();
     }
 
     static Panel Carte(string titre, int x, int y, int l, int h, Control parent)
@@ -90,7 +90,7 @@ public class Fen_PlanTresorerie : FenetreTitre
     {
         var l = new CheckedListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, CheckOnClick = true, IntegralHeight = false, Font = Theme.Police };
         // ItemCheck comes before the new state: the calculation waits until it is applied.
-        l.ItemCheck += (s, e) => { if (!_remplit) BeginInvoke(new Action(() => Protege(Calcule))); };
+        l.ItemCheck += (s, e) => { if (!_remplit) BeginInvoke(new Action(Calcule)); };
         fond.Controls.Add(l);
         return l;
     }

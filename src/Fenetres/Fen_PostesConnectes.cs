@@ -15,11 +15,11 @@ public class Fen_PostesConnectes : FenetreTitre
         LISTE = new ListBox { Location = new Point(20, 72), Size = new Size(420, 220), Font = Theme.Police, IntegralHeight = false };
         var actualiser = new BoutonCampinGest { Text = "Actualiser", Location = new Point(130, 310), Size = new Size(100, 28) };
         var fermer = new BoutonCampinGest { Text = "Fermer", Location = new Point(236, 310), Size = new Size(90, 28), Principal = true };
-        actualiser.Click += (s, e) => Protege(Remplit);
+        actualiser.Click += (s, e) => Remplit();
         fermer.Click += (s, e) => Close();
         Controls.AddRange(new Control[] { LISTE, actualiser, fermer });
         CancelButton = fermer;
-        Load += (s, e) => Protege(Remplit);
+        Load += (s, e) => Remplit();
     }
 
     void Remplit()
