@@ -12,7 +12,7 @@ public class FEN_TIPSACCESDISTANT : FenetreTitre
         Libelle("L'accès à distance vous permet de travailler sur un dossier client/serveur hors du bureau :" + rc
                 + "- depuis un PC portable (hôtel, domicile, 4G...), comme au bureau ;" + rc
                 + "- depuis un téléphone, avec l'application web SelviVia." + rc + rc
-                + "Les échanges passent chiffrés par le relais d'BELVIDEX ; le PC serveur du bureau doit rester allumé." + rc + rc
+                + "Les échanges passent chiffrés par le relais de BELVIDEX ; le PC serveur du bureau doit rester allumé." + rc + rc
                 + "Il se règle sur le PC serveur : menu Paramétrage › Accès à distance (téléphones, PC portables)."
                 + " Un code y est donné à chaque téléphone ou PC portable à autoriser.",
                 20, 45, 520, 190, ContentAlignment.TopLeft);

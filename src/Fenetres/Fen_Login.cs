@@ -22,7 +22,7 @@ public class Fen_Login : FenetreTitre
         Combo_PERSONNE = new ChampCombo { Libelle = "Collaborateur :", LargeurLibelle = 120, Location = new Point(20, 50), Size = new Size(390, 28) };
         SAI_MOTDEPASSE = new ChampSaisie { Libelle = "Mot de passe :", LargeurLibelle = 120, Location = new Point(20, 88), Size = new Size(390, 28) };
         SAI_MOTDEPASSE.Saisie.UseSystemPasswordChar = true;
-        CASE_AUTO = new CheckBox { Text = "Me connecter automatiquement sur ce PC", Location = new Point(140, 126), Size = new Size(270, 24), ForeColor = Theme.Texte };
+        CASE_AUTO = new CheckBox { Text = "Me connecter automatiquement sur ce PC", Location = new Point(20, 126), AutoSize = true, ForeColor = Theme.Texte };
         var ok = new BoutonCampinGest { Text = "OK", Location = new Point(120, 185), Size = new Size(90, 28), Principal = true };
         var quitter = new BoutonCampinGest { Text = "Quitter", Location = new Point(216, 185), Size = new Size(90, 28) };
         Controls.AddRange(new Control[] { Combo_PERSONNE, SAI_MOTDEPASSE, CASE_AUTO, ok, quitter });
@@ -43,6 +43,7 @@ public class Fen_Login : FenetreTitre
             return;
         }
         Combo_PERSONNE.Remplit(Bdd.Requete("SELECT PECLEUNIK, NOMPRENOM FROM PERSONNE ORDER BY " + Bdd.Alpha("NOMPRENOM")), "NOMPRENOM", "PECLEUNIK");
+        if (Combo_PERSONNE.Combo.Items.Count > 0) Combo_PERSONNE.Combo.SelectedIndex = 0;
         SAI_MOTDEPASSE.Saisie.Focus();
     }
 
