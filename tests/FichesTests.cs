@@ -2,8 +2,6 @@ using System.Reflection;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
 
-// The open folder is process-wide (Globales), so tests that open one cannot run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZalriTix.Tests;
 
