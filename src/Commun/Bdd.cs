@@ -26,7 +26,7 @@ public static class Bdd
     /// <summary>Chaîne de connexion à la base du dossier ouvert.</summary>
     public static string ChaineConnexion()
     {
-        var b = new FbConnectionStringBuilder { UserID = "SYSDBA", Charset = "UTF8", Dialect = 3 };
+        var b = new FbConnectionStringBuilder { UserID = "SYSDBA", Charset = "UTF8", Dialect = 3, Pooling = false };
         if (Embarque)
         {
             b.ServerType = FbServerType.Embedded;
@@ -44,11 +44,37 @@ public static class Bdd
         return b.ToString();
     }
 
-    private static FbConnection Ouvre()
+    private static readonly object Verrou = new();
+    private static FbConnection? _cnx;
+
+    /// <summary>
+    /// Runs the command on the one connection kept open to the base. Pooled connections are not used:
+    /// the pool closing them from its own thread has left the embedded engine spinning on detach.
+    /// A command that fails drops the connection, so the next one starts on a fresh one.
+    /// </summary>
+    private static T Sur<T>(string sql, (string, object)[] parametres, Func<FbCommand, T> action)
     {
-        var cnx = new FbConnection(ChaineConnexion());
-        cnx.Open();
-        return cnx;
+        lock (Verrou)
+        {
+            string chaine = ChaineConnexion();
+            if (_cnx?.ConnectionString != chaine)
+            {
+                FermeLecture();
+                var cnx = new FbConnection(chaine);
+                cnx.Open();
+                _cnx = cnx;
+            }
+            try
+            {
+                using var cmd = Commande(_cnx, sql, parametres);
+                return action(cmd);
+            }
+            catch (Exception)
+            {
+                FermeLecture();
+                throw;
+            }
+        }
     }
 
     internal static FbCommand Commande(FbConnection cnx, string sql, (string, object)[] parametres)
@@ -59,30 +85,18 @@ public static class Bdd
     }
 
     /// <summary>Résultat d'une requête.</summary>
-    public static DataTable Requete(string sql, params (string, object)[] parametres)
+    public static DataTable Requete(string sql, params (string, object)[] parametres) => Sur(sql, parametres, cmd =>
     {
-        using var cnx = Ouvre();
-        using var cmd = Commande(cnx, sql, parametres);
         var table = new DataTable();
         using (var lecteur = new FbDataAdapter(cmd)) lecteur.Fill(table);
         return table;
-    }
+    });
 
     /// <summary>Première valeur de la première ligne ; null s'il n'y a pas de ligne.</summary>
-    public static object Valeur(string sql, params (string, object)[] parametres)
-    {
-        using var cnx = Ouvre();
-        using var cmd = Commande(cnx, sql, parametres);
-        return cmd.ExecuteScalar();
-    }
+    public static object Valeur(string sql, params (string, object)[] parametres) => Sur(sql, parametres, cmd => cmd.ExecuteScalar());
 
     /// <summary>Exécute une commande ; renvoie le nombre de lignes touchées.</summary>
-    public static int Execute(string sql, params (string, object)[] parametres)
-    {
-        using var cnx = Ouvre();
-        using var cmd = Commande(cnx, sql, parametres);
-        return cmd.ExecuteNonQuery();
-    }
+    public static int Execute(string sql, params (string, object)[] parametres) => Sur(sql, parametres, cmd => cmd.ExecuteNonQuery());
 
     /// <summary>Première ligne de la table dont la colonne vaut la valeur (toutes les colonnes), ou null.</summary>
     public static DataRow? LitRecherchePremier(string table, string colonne, object valeur)
@@ -127,8 +141,15 @@ public static class Bdd
         return longueur > 0 && valeur != null && valeur.Length > longueur ? valeur.Substring(0, longueur) : valeur;
     }
 
-    /// <summary>Ferme les connexions restées ouvertes sur la base (avant un import qui la vide).</summary>
-    public static void FermeLecture() => FbConnection.ClearAllPools();
+    /// <summary>Ferme la connexion gardée ouverte sur la base (avant un import qui la vide, par exemple).</summary>
+    public static void FermeLecture()
+    {
+        lock (Verrou)
+        {
+            _cnx?.Dispose();
+            _cnx = null;
+        }
+    }
 
     /// <summary>
     /// Crée la base du dossier la première fois, puis lui ajoute les tables, colonnes, clés et index
@@ -138,7 +159,7 @@ public static class Bdd
     public static void MetAJourBase()
     {
         IndexNonCrees.Clear();
-        try { Ouvre().Dispose(); }
+        try { Valeur("SELECT 1 FROM RDB$DATABASE"); }
         catch (FbException e) when (e.ErrorCode == 335544344)   // I/O error on open: no database file yet
         {
             if (Embarque) Directory.CreateDirectory(Globales.RepDossier);

@@ -15,7 +15,7 @@ public static class Verrous
     /// <summary>The connection that holds this station's locks, kept open for as long as they last.</summary>
     private static FbConnection Connexion()
     {
-        string chaine = new FbConnectionStringBuilder(Bdd.ChaineConnexion()) { Pooling = false }.ToString();
+        string chaine = Bdd.ChaineConnexion();
         if (_cnx == null || chaine != _chaine)
         {
             _cnx?.Dispose();
