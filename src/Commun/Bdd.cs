@@ -47,11 +47,10 @@ public static class Bdd
     private static readonly object Verrou = new();
     private static FbConnection? _cnx;
 
-    /// <summary>
-    /// Runs the command on the one connection kept open to the base. Pooled connections are not used:
-    /// the pool closing them from its own thread has left the embedded engine spinning on detach.
-    /// A command that fails drops the connection, so the next one starts on a fresh one.
-    /// </summary>
+    /// <summary>Exécute la commande sur la connexion gardée ouverte sur la base.</summary>
+    // No connection pool: with pooled connections the embedded engine (Firebird 3.0.11 under Mono) was
+    // seen spinning for ever in isc_detach_database. A failed command drops the connection, so the
+    // next one starts on a fresh one (a server restarted in client/server mode, for instance).
     private static T Sur<T>(string sql, (string, object)[] parametres, Func<FbCommand, T> action)
     {
         lock (Verrou)
