@@ -18,7 +18,7 @@ public static class CopieTables
         var colonnes = t.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).OrderBy(c => c.DisplayIndex).ToList();
         var sb = new StringBuilder(string.Join("\t", colonnes.Select(c => c.HeaderText))).AppendLine();
         foreach (DataGridViewRow r in t.Rows)
-            if (r.Visible)
+            if (r.Visible && !r.IsNewRow)
                 sb.AppendLine(string.Join("\t", colonnes.Select(c => Convert.ToString(r.Cells[c.Index].FormattedValue).Replace('\t', ' ').Replace("\r", "").Replace('\n', ' '))));
         return sb.ToString();
     }
@@ -30,10 +30,8 @@ public static class CopieTables
         public bool PreFilterMessage(ref Message m)
         {
             if (m.Msg != WM_KEYDOWN || ((Keys)(int)m.WParam & Keys.KeyCode) != Keys.C || Control.ModifierKeys != Keys.Control) return false;
-            // The focused control of the active window; a cell being edited keeps its own copy.
-            Control c = Form.ActiveForm;
-            while (c is ContainerControl cc && cc.ActiveControl != null) c = cc.ActiveControl;
-            if (c is not DataGridView t || t.IsCurrentCellInEditMode || t.Rows.Count == 0) return false;
+            // The key goes to the focused control; a cell being edited has its own box and keeps its own copy.
+            if (Control.FromHandle(m.HWnd) is not DataGridView t || t.IsCurrentCellInEditMode || t.Rows.Count == 0) return false;
             Clipboard.SetText(Texte(t));
             return true;
         }
