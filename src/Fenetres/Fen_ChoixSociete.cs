@@ -58,10 +58,10 @@ public class Fen_ChoixSociete : FenetreTitre
     void Initialise()
     {
         Globales.DossierStocké = Dossiers.DossierAuto;
+        CASE_AUTO.Checked = Globales.DossierStocké != "";
         // The stored folder opens by itself unless the user asked to change folder.
         if (!SansOuvertureAutomatique && Globales.DossierStocké != "" && Dossiers.Existe(Globales.DossierStocké))
         {
-            CASE_AUTO.Checked = true;
             BeginInvoke(new Action(() => Ouvre(Globales.DossierStocké)));
         }
         Remplit(Globales.DossierStocké);

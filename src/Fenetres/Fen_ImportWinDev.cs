@@ -25,9 +25,9 @@ public class Fen_ImportWinDev : FenetreTitre
         Theme.StyleBoutonImage(BTN_SEL, "IA_recherche_fichier_disque_gris_24.png");
         Controls.Add(BTN_SEL);
         Libelle("ATTENTION : l'import ne se fait que dans un dossier sans aucune écriture ; ses données actuelles" + RC
-                + "(comptes, familles, budgets...) sont remplacées par celles de l'ancienne version.", 23, 148, 650, 45, ContentAlignment.TopLeft, Theme.PoliceTitre);
-        LIB_Etat = Libelle("", 23, 210, 645, 20, ContentAlignment.TopLeft);
-        JAUGE = new JaugeImport { Name = "JAUGE", Bounds = new Rectangle(23, 235, 645, 10), BorneMin = 0 };
+                + "(comptes, familles, budgets...) sont remplacées par celles de l'ancienne version.", 23, 140, 650, 60, ContentAlignment.TopLeft, Theme.PoliceTitre);
+        LIB_Etat = Libelle("", 23, 212, 645, 20, ContentAlignment.TopLeft);
+        JAUGE = new JaugeImport { Name = "JAUGE", Bounds = new Rectangle(23, 237, 645, 10), BorneMin = 0 };
         Controls.Add(JAUGE);
         BT_Import = BoutonAction("Importer", "IA_ok_gris_24.png", 225, 275, 118, 45);
         BTN_Annuler = BoutonAction("Annuler", "IA_annuler_gris_24.png", 349, 275, 106, 45);
