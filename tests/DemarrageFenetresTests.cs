@@ -2,9 +2,6 @@ using System.IO.Compression;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
 
-// Every class opens its folder through the same Globales (RepDossier, gsNomBase): classes run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ZalriTix.Tests;
 
 /// <summary>Démarrage (connexion, licence) et fenêtres du menu ? sur une base embarquée neuve.</summary>
