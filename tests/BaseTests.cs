@@ -2,6 +2,9 @@ using System.Data;
 using FirebirdSql.Data.FirebirdClient;
 using ZalriTix.Commun;
 
+// The open folder is process-wide (Globales, Bdd): tests that open one run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalriTix.Tests;
 
 /// <summary>La couche de données sur une vraie base Firebird embarquée, neuve pour chaque test.</summary>
