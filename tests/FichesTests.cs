@@ -1,9 +1,8 @@
+using System.Data;
 using System.Reflection;
+using Syncfusion.WinForms.DataGrid;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
-
-// The open folder is process-wide (Globales), so tests that open one cannot run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZalriTix.Tests;
 
@@ -154,6 +153,95 @@ public class FichesTests : IDisposable
         Assert.Equal("Choisissez la famille de cette sous-famille.", messages.Vus.Single());
         Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM SOUSFAMILLE")));
     }
+
+    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
+
+    private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().Single(c => c.Libelle == libelle);
+
+    /// <summary>Choisit dans la liste d'un tableau la ligne de cet identifiant, puis clique le bouton d'action de ce texte.</summary>
+    private static void Action(Form tableau, string bouton, long id = 0)
+    {
+        var table = tableau.Controls.OfType<SfDataGrid>().Single();
+        if (id != 0)
+            table.SelectedItem = ((DataTable)table.DataSource).DefaultView.Cast<DataRowView>().Single(v => Convert.ToInt64(v[0]) == id);
+        tableau.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == bouton).PerformClick();
+    }
+
+    [Fact]
+    public void UnModeEncoreEmployeNeSeSupprimePas()
+    {
+        long mode = Ajoute("MODEPAIEMENT", "IDMODEPAIEMENT", ("NOMMODEPAIEMENT", "Chèque"));
+        long famille = Ajoute("FAMILLE", "IDFAMILLE", ("FAMILLE", "Maison"), ("DEPREVTRANS", 1));
+        long sf = Ajoute("SOUSFAMILLE", "IDSOUSFAMILLE", ("SOUSFAMILLE", "Loyer"), ("IDFAMILLE", famille), ("IDMODEPAIEMENT", mode), ("COULTYPE", 255));
+        using var messages = new Messages();
+        var tableau = Ouvre(new Fen_ModePaiementTableau());
+        Action(tableau, "-", mode);
+        Assert.StartsWith("Le mode de paiement sélectionné est appliqué par défaut pour la sous-famille Loyer.", messages.Vus.Single());
+        Bdd.Execute("DELETE FROM SOUSFAMILLE WHERE IDSOUSFAMILLE = @S", ("@S", sf));
+        Action(tableau, "-", mode);
+        Assert.Equal("Etes vous certain de vouloir supprimer ce mode de paiement ?", messages.Vus.Last());
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM MODEPAIEMENT")));
+    }
+
+    [Fact]
+    public void LaDemoNeCreePasDeTroisiemeBudgetEtUnBudgetSeSupprime()
+    {
+        long premier = Ajoute("NOMBUDGET", "IDNOMBUDGET", ("NOMBUDGET", "Budget 1"));
+        Ajoute("NOMBUDGET", "IDNOMBUDGET", ("NOMBUDGET", "Budget 2"));
+        using var messages = new Messages();
+        var tableau = Ouvre(new Fen_NomBudgetTableau());
+        Action(tableau, "+");
+        Assert.Equal("Vous ne pouvez plus enregistrer dans cette version DEMO.", messages.Vus.Single());
+        Action(tableau, "-", premier);
+        Assert.Equal("Budget 2", Lit("SELECT LIST(NOMBUDGET) FROM NOMBUDGET"));
+    }
+
+    [Fact]
+    public void UnCollaborateurEstCreeAvecSonMotDePasse()
+    {
+        var fiche = Ouvre(new Fiche_Personne("Création", 0));
+        Champ(fiche, "Nom").Valeur = "Marie Durand";
+        Champ(fiche, "E-Mail").Valeur = "marie@exemple.fr";
+        Ok(fiche);
+        long id = Convert.ToInt64(Lit("SELECT PECLEUNIK FROM PERSONNE WHERE NOMPRENOM = 'Marie Durand'"));
+
+        using var messages = new Messages();
+        var passe = Ouvre(new FEN_ModifPasse(id));
+        Champ(passe, "Nouveau Mot de passe :").Valeur = "secret";
+        Champ(passe, "Confirmation Nouveau :").Valeur = "secret2";
+        Ok(passe);
+        Assert.Equal("Les codes saisis ne sont pas les mêmes. Veuillez renouveler l'opération.", messages.Vus.Single());
+        Champ(passe, "Nouveau Mot de passe :").Valeur = "secret";
+        Champ(passe, "Confirmation Nouveau :").Valeur = "secret";
+        Ok(passe);
+        Assert.Equal(Demarrage.EmpreinteMotDePasse("secret"), Lit("SELECT LOGIN FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", id)));
+    }
+
+    [Fact]
+    public void LaDemoNeCreePasDeSixiemeCollaborateur()
+    {
+        for (int i = 2; i <= 5; i++) Ajoute("PERSONNE", "PECLEUNIK", ("NOMPRENOM", "Collaborateur " + i), ("LOGIN", ""));
+        using var messages = new Messages();
+        Action(Ouvre(new Fen_PersonneTableau()), "+");
+        Assert.Equal("En version DEMO, vous ne pouvez pas créer plus de 5 collaborateurs.", messages.Vus.Single());
+    }
+
+    [Fact]
+    public void UnGroupwareGardeSesDroits()
+    {
+        var fiche = Ouvre(new Fiche_GROUPWARE("Création", 0));
+        Champ(fiche, "Nom du Groupware").Valeur = "Saisie";
+        Tous(fiche).OfType<CheckBox>().Single(c => c.Text == "Peut créer des écritures (y compris par Copier/Coller)").Checked = true;
+        Ok(fiche);
+        long id = Convert.ToInt64(Lit("SELECT IDGROUPWARE FROM GROUPWARE WHERE NOMGROUPWARE = 'Saisie'"));
+        Assert.Equal(1, Convert.ToInt32(Lit("SELECT A_OPERATION FROM GROUPWARE WHERE IDGROUPWARE = @G", ("@G", id))));
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT S_OPERATION FROM GROUPWARE WHERE IDGROUPWARE = @G", ("@G", id))));
+
+        var modif = Ouvre(new Fiche_GROUPWARE("Modif", id));
+        Assert.True(Tous(modif).OfType<CheckBox>().Single(c => c.Text == "Peut créer des écritures (y compris par Copier/Coller)").Checked);
+        Assert.Equal(1, Tous(modif).OfType<CheckBox>().Count(c => c.Checked));
+    }
+
 }
 
 /// <summary>
