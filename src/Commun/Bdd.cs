@@ -26,7 +26,9 @@ public static class Bdd
     /// <summary>Chaîne de connexion à la base du dossier ouvert.</summary>
     public static string ChaineConnexion()
     {
-        var b = new FbConnectionStringBuilder { UserID = "SYSDBA", Charset = "UTF8", Dialect = 3, Pooling = false };
+        // The stations are counted by this name in MON$ATTACHMENTS (PostesConnectes).
+        var b = new FbConnectionStringBuilder { UserID = "SYSDBA", Charset = "UTF8", Dialect = 3, Pooling = false,
+                                                ApplicationName = AccesDistant.NomProgramme ?? Licence.Service };
         if (Embarque)
         {
             b.ServerType = FbServerType.Embedded;
@@ -36,8 +38,7 @@ public static class Bdd
         }
         else
         {
-            b.DataSource = Globales.gsAdresseServeur;
-            b.Port = Globales.gnPort;
+            (b.DataSource, b.Port) = AccesDistant.Cible(Globales.gsAdresseServeur, Globales.gnPort);
             b.Database = Globales.gsCheminBaseServeur;
             b.Password = Parametres.MotDePasse;
         }

@@ -55,6 +55,7 @@ public static class Dossiers
     {
         Globales.ModeFonctionnement = "CS";
         Globales.RepDossier = Rep(Globales.gsNomBase);
+        AccesDistant.Choisit(Globales.gsNomBase, Globales.gsAdresseServeur, Globales.gnPort);
         // Connections kept open on the previous base must not be reused.
         Bdd.FermeLecture();
     }
