@@ -8,35 +8,8 @@ using ZalriTix.Commun;
 namespace ZalriTix.Tests;
 
 /// <summary>La couche de données sur une vraie base Firebird embarquée, neuve pour chaque test.</summary>
-public class BaseTests : IDisposable
+public class BaseTests : DossierEssai
 {
-    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-" + Guid.NewGuid().ToString("N"));
-
-    // The engine's lock files stay beside the tests: a Firebird process stuck elsewhere on the
-    // machine, holding the shared lock directory, would otherwise hang them.
-    static BaseTests() => Environment.SetEnvironmentVariable("FIREBIRD_LOCK",
-        Path.Combine(Path.GetDirectoryName(typeof(BaseTests).Assembly.Location)!, "firebird"));
-
-    public BaseTests()
-    {
-        // As the folder choice then Program.Main do for a single-station folder.
-        Globales.ModeFonctionnement = "MN";
-        Globales.RepDossier = _rep;
-        Globales.gsNomBase = "Essai";
-        Bdd.MetAJourBase();
-        Procedures.CreationBases();
-        Dossiers.EcritVersion();
-    }
-
-    public void Dispose()
-    {
-        Bdd.FermeLecture();
-        try { Directory.Delete(_rep, true); } catch (IOException) { }
-    }
-
-    private static long Ajoute(string table, string id, params (string, object)[] champs) =>
-        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
-
     private static int Nombre(string table) => Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM " + table));
 
     /// <summary>Tables, colonnes, clés, index et déclencheurs de la base.</summary>

@@ -5,28 +5,8 @@ using ZalriTix.Fenetres;
 namespace ZalriTix.Tests;
 
 /// <summary>Démarrage (connexion, licence) et fenêtres du menu ? sur une base embarquée neuve.</summary>
-public class DemarrageFenetresTests : IDisposable
+public class DemarrageFenetresTests : DossierEssai
 {
-    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-" + Guid.NewGuid().ToString("N"));
-
-    public DemarrageFenetresTests()
-    {
-        Globales.ModeFonctionnement = "MN";
-        Globales.RepDossier = _rep;
-        Globales.gsNomBase = "Essai";
-        Bdd.MetAJourBase();
-        Procedures.CreationBases();
-        Dossiers.EcritVersion();
-    }
-
-    public void Dispose()
-    {
-        try { Directory.Delete(_rep, true); } catch (IOException) { }
-    }
-
-    private static long Ajoute(string table, string id, params (string, object)[] champs) =>
-        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
-
     private static long Ecriture(long compte, DateTime date, int dc, decimal montant, long sousFamille = 0)
     {
         var v = new Dictionary<string, object> { ["IDCOMPTE"] = compte, ["DC"] = dc, ["MONTANT"] = montant, ["LIBELLE"] = "x" };

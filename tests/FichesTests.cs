@@ -10,27 +10,11 @@ namespace ZalriTix.Tests;
 /// Les fiches de paramétrage, ouvertes sur une vraie base Firebird embarquée neuve : elles lisent et écrivent
 /// l'enregistrement, et refusent ce que leur code refuse.
 /// </summary>
-public class FichesTests : IDisposable
+public class FichesTests : DossierEssai
 {
-    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-fiches-" + Guid.NewGuid().ToString("N"));
-
     public FichesTests()
     {
-        Globales.ModeFonctionnement = "MN";
-        Globales.RepDossier = _rep;
-        Globales.gsNomBase = "Essai";
-        Globales.gbActivé = false;
-        Bdd.MetAJourBase();
-        Procedures.CreationBases();
         Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
-    }
-
-    public void Dispose()
-    {
-        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-        // The pooled connections stay open: clearing the pool now and then hangs in the embedded engine under Mono,
-        // and the folder can be removed all the same.
-        try { Directory.Delete(_rep, true); } catch (IOException) { }
     }
 
     private static T Ouvre<T>(T fiche) where T : Form
@@ -42,9 +26,6 @@ public class FichesTests : IDisposable
     private static List<ChampSaisie> Saisies(Control c) => c.Controls.OfType<ChampSaisie>().ToList();
 
     private static void Ok(Form f) => f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "OK").PerformClick();
-
-    private static long Ajoute(string table, string id, params (string, object)[] champs) =>
-        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
 
     private static object Lit(string sql, params (string, object)[] p) => Bdd.Valeur(sql, p);
 

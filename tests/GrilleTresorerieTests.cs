@@ -3,25 +3,8 @@ using ZalriTix.Commun;
 namespace ZalriTix.Tests;
 
 /// <summary>La grille du mois sur une base Firebird embarquée neuve : report, totaux et soldes.</summary>
-public class GrilleTresorerieTests : IDisposable
+public class GrilleTresorerieTests : DossierEssai
 {
-    private readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-" + Guid.NewGuid().ToString("N"));
-
-    public GrilleTresorerieTests()
-    {
-        Globales.ModeFonctionnement = "MN";
-        Globales.RepDossier = _rep;
-        Globales.gsNomBase = "Essai";
-        Bdd.MetAJourBase();
-        Procedures.CreationBases();
-    }
-
-    public void Dispose()
-    {
-        Bdd.FermeLecture();
-        try { Directory.Delete(_rep, true); } catch (IOException) { }
-    }
-
     private static void Ecriture(long compte, DateTime date, decimal montant, int dc, int simulation = 0)
     {
         var r = new Dictionary<string, object> { ["IDCOMPTE"] = compte, ["MONTANT"] = montant, ["DC"] = dc, ["LIBELLE"] = "x", ["SIMULATION"] = simulation };

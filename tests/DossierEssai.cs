@@ -1,0 +1,38 @@
+using ZalriTix.Commun;
+
+namespace ZalriTix.Tests;
+
+/// <summary>
+/// Un dossier monoposte neuf pour chaque test, sur une vraie base Firebird embarquée, ouvert comme le choix
+/// du dossier puis Program.Main l'ouvrent ; les fenêtres restées ouvertes et le dossier disparaissent après.
+/// </summary>
+public abstract class DossierEssai : IDisposable
+{
+    protected readonly string _rep = Path.Combine(Path.GetTempPath(), "zalritix-" + Guid.NewGuid().ToString("N"));
+
+    // The engine's lock files stay beside the tests: a Firebird process stuck elsewhere on the
+    // machine, holding the shared lock directory, would otherwise hang them.
+    static DossierEssai() => Environment.SetEnvironmentVariable("FIREBIRD_LOCK",
+        Path.Combine(Path.GetDirectoryName(typeof(DossierEssai).Assembly.Location)!, "firebird"));
+
+    protected DossierEssai()
+    {
+        Globales.ModeFonctionnement = "MN";
+        Globales.RepDossier = _rep;
+        Globales.gsNomBase = "Essai";
+        Globales.gbActivé = false;
+        Bdd.MetAJourBase();
+        Procedures.CreationBases();
+        Dossiers.EcritVersion();
+    }
+
+    public virtual void Dispose()
+    {
+        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+        Bdd.FermeLecture();
+        try { Directory.Delete(_rep, true); } catch (IOException) { }
+    }
+
+    protected static long Ajoute(string table, string id, params (string, object)[] champs) =>
+        Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
+}
