@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using FirebirdSql.Data.FirebirdClient;
 using Remplacants;
 using ZalriTix.Commun;
+using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
 
@@ -82,6 +83,52 @@ public class AccesDistantTests
             }
         }
         finally { ServiceLicence.Arrete(); }
+    }
+
+    [Fact]
+    public void LaFenetreDonneUnCodeQuiAppaireEtRetireLAppareil()
+    {
+        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
+        Parametres.Charger();
+        // A client/server folder on this PC, as the folder choice opens one.
+        (Globales.ModeFonctionnement, Globales.gsNomBase, Globales.gsAdresseServeur, Globales.gnPort) = ("CS", "Telephones", "127.0.0.1", 3090);
+        Globales.gsCheminBaseServeur = Path.Combine(Path.GetTempPath(), "zalritix-tel-" + ProtocoleTelephone.NouvelAlea().Substring(0, 8) + ".fdb");
+        Globales.RepDossier = Dossiers.Rep(Globales.gsNomBase);
+        Bdd.MetAJourBase();
+        ServiceLicence.Demarre();
+        try
+        {
+            var f = new Fen_Telephones();
+            f.Show();
+            f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Nouveau code").PerformClick();
+            string code = f.Controls.OfType<Label>().Single(l => l.Text.Contains("valable")).Text.Split('\n')[0].Trim();
+            Assert.NotNull(f.Controls.OfType<PictureBox>().Single().Image);
+
+            // The phone types the code.
+            string id = ProtocoleTelephone.NouvelAlea(), alea2 = ProtocoleTelephone.NouvelAlea();
+            byte[] comptoir = ProtocoleTelephone.CleAppairage(code, alea2);
+            Assert.NotEqual("REFUS", ServeurLocal.Demande("TELRALOR-TEL-APPAIRE " + id + " " + alea2 + " Mon%20t%C3%A9l%C3%A9phone "
+                                                          + ProtocoleTelephone.Preuve(comptoir, id, "Mon téléphone")));
+
+            f = new Fen_Telephones();
+            f.Show();
+            var liste = f.Controls.OfType<ListBox>().Single();
+            Assert.Equal(new object[] { "Mon téléphone" }, liste.Items.Cast<object>());
+            liste.SelectedIndex = 0;
+            using (new Messages())
+                f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Retirer").PerformClick();
+            Assert.Empty(liste.Items);
+            Assert.Equal("INCONNU", ServeurLocal.Demande("TELRALOR-TEL-MDP " + id + " " + alea2));
+        }
+        finally
+        {
+            ServiceLicence.Arrete();
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            Bdd.FermeLecture();
+            File.Delete(ini);
+        }
     }
 
     /// <summary>Une base sur le serveur Firebird (127.0.0.1:3090) avec la table des collaborateurs.</summary>

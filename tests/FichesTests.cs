@@ -227,14 +227,14 @@ public class FichesTests : DossierEssai
 
 /// <summary>
 /// Répond aux fenêtres modales que les fiches ouvrent par-dessus elles (messages, sélecteur de couleur) : leur texte est
-/// noté, et elles sont validées (Oui / OK).
+/// noté, et elles sont validées (Oui, ou la réponse donnée / OK).
 /// </summary>
 internal sealed class Messages : IDisposable
 {
     private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
     public readonly List<string> Vus = new();
 
-    public Messages()
+    public Messages(DialogResult reponse = DialogResult.Yes)
     {
         _minuterie.Tick += (_, _) =>
         {
@@ -244,7 +244,7 @@ internal sealed class Messages : IDisposable
                 var texte = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
                 if (texte != null)
                     Vus.Add(texte);
-                f.DialogResult = texte != null ? DialogResult.Yes : DialogResult.OK;
+                f.DialogResult = texte != null ? reponse : DialogResult.OK;
             }
         };
         _minuterie.Start();

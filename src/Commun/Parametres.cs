@@ -8,8 +8,13 @@ public static class Parametres
     /// <summary>Mot de passe SYSDBA du serveur Firebird.</summary>
     public static string MotDePasse { get; private set; } = "";
 
-    /// <summary>Adresse du PC serveur (appairage de ce PC).</summary>
-    public static string Serveur { get; private set; } = "";
+    private static string _serveur = "";
+
+    /// <summary>
+    /// Adresse du PC serveur (appairage de ce PC) : celle de connexion.ini, sinon le serveur du dossier ouvert,
+    /// sinon ce PC.
+    /// </summary>
+    public static string Serveur => _serveur != "" ? _serveur : Globales.ModeFonctionnement == "CS" ? Globales.gsAdresseServeur : "127.0.0.1";
 
     /// <summary>Lit connexion.ini ; la première fois, le fichier est créé avec la ligne du mot de passe à remplir.</summary>
     public static void Charger()
@@ -17,6 +22,6 @@ public static class Parametres
         if (!File.Exists(Fichier))
             Outils.IniEcrit("FIREBIRD", "MOTDEPASSE", "METTRE_MOT_DE_PASSE_ICI", Fichier);
         MotDePasse = Outils.IniLit("FIREBIRD", "MOTDEPASSE", "", Fichier);
-        Serveur = Outils.IniLit("FIREBIRD", "SERVEUR", "", Fichier);
+        _serveur = Outils.IniLit("FIREBIRD", "SERVEUR", "", Fichier);
     }
 }

@@ -1,0 +1,71 @@
+using System.Reflection;
+using ZalriTix.Commun;
+using ZalriTix.Fenetres;
+
+namespace ZalriTix.Tests;
+
+/// <summary>La fenêtre principale, ouverte comme Program.Main l'ouvre après la connexion du superviseur.</summary>
+public class FenDemarrageTests : DossierEssai
+{
+    private readonly long _compte;
+
+    public FenDemarrageTests()
+    {
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        _compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"), ("SOLDEINITIAL", 1000m));
+        Ecriture("Loyer", 650m);
+    }
+
+    private void Ecriture(string libelle, decimal montant)
+    {
+        var r = new Dictionary<string, object> { ["IDCOMPTE"] = _compte, ["MONTANT"] = montant, ["DC"] = 1, ["LIBELLE"] = libelle };
+        Tresorerie.DateDans(r, DateTime.Today);
+        Bdd.Ajoute("OPERATION", r);
+    }
+
+    private static T Champ<T>(Fen_Demarrage f, string nom) =>
+        (T)typeof(Fen_Demarrage).GetField(nom, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
+
+    private static IEnumerable<string> Libelles(Fen_Demarrage f) => Champ<GrilleTresorerie>(f, "_grille").Operations.Select(o => o.Libelle);
+
+    /// <summary>Laisse tourner la boucle de messages (minuteries comprises) jusqu'à la condition ou la fin du délai.</summary>
+    private static void Attend(Func<bool> condition, int millisecondes)
+    {
+        var fin = DateTime.Now.AddMilliseconds(millisecondes);
+        while (!condition() && DateTime.Now < fin) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
+    private static Fen_Demarrage Ouvre()
+    {
+        var f = new Fen_Demarrage();
+        f.Show();
+        Attend(() => false, 300);
+        return f;
+    }
+
+    [Fact]
+    public void LaFenetrePrincipaleMontreLeDossierEnDemoEtLesEcrituresDuMois()
+    {
+        var f = Ouvre();
+        Assert.Contains("Dossier : Essai", Champ<ToolStripStatusLabel>(f, "Case1").Text);
+        Assert.Contains("Version DEMO", Champ<ToolStripStatusLabel>(f, "Case1").Text);
+        Assert.Contains("Superviseur", Champ<ToolStripStatusLabel>(f, "Case3").Text);
+        Assert.Equal(new[] { "Loyer" }, Libelles(f));
+    }
+
+    [Fact]
+    public void ApresUneFermetureAbandonneeLesEcrituresDAilleursArriventEncore()
+    {
+        var f = Ouvre();
+        using (var messages = new Messages(DialogResult.No))
+        {
+            f.Close();
+            Assert.Single(messages.Vus);
+        }
+        Assert.True(f.Visible);
+        // As another station or a phone would, straight into the base.
+        Ecriture("Assurance", 80m);
+        Attend(() => Libelles(f).Contains("Assurance"), 6000);
+        Assert.Contains("Assurance", Libelles(f));
+    }
+}
