@@ -131,6 +131,41 @@ public class AccesDistantTests
         }
     }
 
+    [Fact]
+    public void UnPCPortableRejointLeDossierAvecUnCodeEtPasseParLeTunnel()
+    {
+        using var relais = RelaisLocal.Demarre();
+        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
+        string base_ = BaseDEssai();
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
+        Parametres.Charger();
+        ServiceLicence.Demarre();
+        string dossier = null;
+        try
+        {
+            // The office ticked remote access for the folder and gave a code.
+            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE ABCD-EFGH Bureau " + ProtocoleTelephone.NomVersReseau(base_) + " 1"));
+            for (int i = 0; dossier == null; i++)
+                try { dossier = AccesDistant.RejointAvecCode("abcd efgh"); }
+                catch (InvalidOperationException) when (i < 20) { Thread.Sleep(500); }
+
+            // Away from the office, the server's address answers neither the licence nor the Firebird port.
+            Outils.IniEcrit("SERVEUR", "ADRESSE", "::1", Path.Combine(Dossiers.Rep(dossier), "DOSSIER.INI"));
+            Dossiers.Ouvre(dossier);
+            Assert.True(AccesDistant.Actif);
+            Assert.Equal("Superviseur", Bdd.Valeur("SELECT NOMPRENOM FROM PERSONNE"));
+        }
+        finally
+        {
+            AccesDistant.Arrete();
+            ServiceLicence.Arrete();
+            Bdd.FermeLecture();
+            File.Delete(ini);
+            if (dossier != null) Directory.Delete(Dossiers.Rep(dossier), true);
+        }
+    }
+
     /// <summary>Une base sur le serveur Firebird (127.0.0.1:3090) avec la table des collaborateurs.</summary>
     private static string BaseDEssai()
     {
