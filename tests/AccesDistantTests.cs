@@ -88,15 +88,8 @@ public class AccesDistantTests
     [Fact]
     public void LaFenetreDonneUnCodeQuiAppaireEtRetireLAppareil()
     {
-        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
-        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
-        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
-        Parametres.Charger();
-        // A client/server folder on this PC, as the folder choice opens one.
-        (Globales.ModeFonctionnement, Globales.gsNomBase, Globales.gsAdresseServeur, Globales.gnPort) = ("CS", "Telephones", "127.0.0.1", 3090);
-        Globales.gsCheminBaseServeur = Path.Combine(Path.GetTempPath(), "zalritix-tel-" + ProtocoleTelephone.NouvelAlea().Substring(0, 8) + ".fdb");
-        Globales.RepDossier = Dossiers.Rep(Globales.gsNomBase);
-        Bdd.MetAJourBase();
+        string ini = ServeurPret();
+        OuvreDossierServeur("Telephones");
         ServiceLicence.Demarre();
         try
         {
@@ -125,9 +118,7 @@ public class AccesDistantTests
         finally
         {
             ServiceLicence.Arrete();
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-            Bdd.FermeLecture();
-            File.Delete(ini);
+            Ferme(ini);
         }
     }
 
@@ -135,11 +126,8 @@ public class AccesDistantTests
     public void UnPCPortableRejointLeDossierAvecUnCodeEtPasseParLeTunnel()
     {
         using var relais = RelaisLocal.Demarre();
-        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
+        string ini = ServeurPret();
         string base_ = BaseDEssai();
-        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
-        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
-        Parametres.Charger();
         ServiceLicence.Demarre();
         string dossier = null;
         try
@@ -160,10 +148,87 @@ public class AccesDistantTests
         {
             AccesDistant.Arrete();
             ServiceLicence.Arrete();
-            Bdd.FermeLecture();
-            File.Delete(ini);
+            Ferme(ini);
             if (dossier != null) Directory.Delete(Dossiers.Rep(dossier), true);
         }
+    }
+
+    [Fact]
+    public void UnDossierClientServeurSeCreeSurLeServeur()
+    {
+        string ini = ServeurPret();
+        string nom = "Reseau " + ProtocoleTelephone.NouvelAlea().Substring(0, 6);
+        try
+        {
+            // As the folder choice's "Sur un serveur" does.
+            Dossiers.Cree(nom, "CS");
+            (Globales.gsAdresseServeur, Globales.gsCheminBaseServeur, Globales.gnPort) = ("", "", 0);
+            var f = new FenChoixModeTravail(nom, true);
+            f.Show();
+            var champs = f.Controls.OfType<ChampSaisie>().ToList();
+            (champs[0].Valeur, champs[1].Valeur) = ("127.0.0.1", "trois");
+            var valider = f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Valider");
+            using (var messages = new Messages())
+            {
+                valider.PerformClick();
+                Assert.Single(messages.Vus);
+            }
+            champs[1].Valeur = "3090";
+            valider.PerformClick();
+            Assert.Equal(DialogResult.OK, f.DialogResult);
+
+            // The next launch opens it on the server.
+            Globales.ModeFonctionnement = "MN";
+            Dossiers.Ouvre(nom);
+            Assert.Equal(("CS", "127.0.0.1", 3090), (Globales.ModeFonctionnement, Globales.gsAdresseServeur, Globales.gnPort));
+            Assert.Equal("Superviseur", Bdd.Valeur("SELECT NOMPRENOM FROM PERSONNE"));
+        }
+        finally
+        {
+            Ferme(ini);
+            Directory.Delete(Dossiers.Rep(nom), true);
+        }
+    }
+
+    [Fact]
+    public void LesPostesConnectesComptentCePoste()
+    {
+        string ini = ServeurPret();
+        OuvreDossierServeur("Postes");
+        try
+        {
+            var f = new Fen_PostesConnectes();
+            f.Show();
+            Assert.StartsWith("1 poste(s) connecté(s) à ce dossier", f.Controls.OfType<Label>().Single(l => l.Text.Contains("poste(s)")).Text);
+            Assert.EndsWith("(ce poste)", (string)f.Controls.OfType<ListBox>().Single().Items[0]);
+        }
+        finally { Ferme(ini); }
+    }
+
+    /// <summary>Le serveur Firebird de ce PC avec le mot de passe SYSDBA préparé, écrit dans connexion.ini (rendu).</summary>
+    private static string ServeurPret()
+    {
+        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
+        Parametres.Charger();
+        return ini;
+    }
+
+    /// <summary>Un dossier client/serveur dont la base neuve est sur le serveur de ce PC, ouvert.</summary>
+    private static void OuvreDossierServeur(string nom)
+    {
+        (Globales.ModeFonctionnement, Globales.gsNomBase, Globales.gsAdresseServeur, Globales.gnPort) = ("CS", nom, "127.0.0.1", 3090);
+        Globales.gsCheminBaseServeur = Path.Combine(Path.GetTempPath(), "zalritix-" + nom + "-" + ProtocoleTelephone.NouvelAlea().Substring(0, 8) + ".fdb");
+        Globales.RepDossier = Dossiers.Rep(nom);
+        Bdd.MetAJourBase();
+    }
+
+    private static void Ferme(string ini)
+    {
+        foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+        Bdd.FermeLecture();
+        File.Delete(ini);
     }
 
     /// <summary>Une base sur le serveur Firebird (127.0.0.1:3090) avec la table des collaborateurs.</summary>

@@ -18,6 +18,30 @@ public class DemarrageFenetresTests : DossierEssai
     private static int Nombre(string table) => Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM " + table));
 
     [Fact]
+    public void AuPremierLancementLExempleSInstalleEtUnNouveauDossierSOuvre()
+    {
+        string racine = Path.Combine(AppContext.BaseDirectory, "Dossiers");
+        try
+        {
+            BaseExemple.InstalleSiPremierLancement();
+            Assert.True(Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION")) > 0);
+            var choix = new Fen_ChoixSociete();
+            choix.Show();
+            Assert.Equal(new object[] { "Exemple" }, choix.Controls.OfType<ListBox>().Single().Items.Cast<object>());
+            choix.Controls.OfType<ChampSaisie>().First().Valeur = "Atelier";
+            choix.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Sur ce PC").PerformClick();
+            Assert.Equal(DialogResult.OK, choix.DialogResult);
+            Assert.Equal(("Atelier", "MN", Path.Combine(racine, "Atelier")), (Globales.gsNomBase, Globales.ModeFonctionnement, Globales.RepDossier));
+            Assert.True(Bdd.Embarque);
+        }
+        finally
+        {
+            Bdd.FermeLecture();
+            Directory.Delete(racine, true);
+        }
+    }
+
+    [Fact]
     public void LaConnexionVerifieLEmpreinteDuMotDePasse()
     {
         long id = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));

@@ -68,4 +68,19 @@ public class FenDemarrageTests : DossierEssai
         Attend(() => Libelles(f).Contains("Assurance"), 6000);
         Assert.Contains("Assurance", Libelles(f));
     }
+
+    [Fact]
+    public void QuitterDemandeConfirmationEtGardeLEcran()
+    {
+        var f = Ouvre();
+        using (var messages = new Messages())
+        {
+            f.Close();
+            Assert.Equal(new[] { "Etes-vous certain de vouloir quitter SelviVia Trésorerie® ?" }, messages.Vus);
+        }
+        Assert.True(f.IsDisposed || !f.Visible);
+        string periode = Path.Combine(_rep, "PERIODE.INI");
+        Assert.Equal(DateTime.Today.Month.ToString("00"), Outils.IniLit("LASTVALUES", "MOIS", "", periode));
+        Assert.Equal(_compte.ToString(), Outils.IniLit("LASTVALUES", "IDCOMPTE", "", periode));
+    }
 }

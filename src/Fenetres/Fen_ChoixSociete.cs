@@ -89,8 +89,6 @@ public class Fen_ChoixSociete : FenetreTitre
                 if (r == DialogResult.Abort) { Close(); return; }
                 if (r != DialogResult.OK) return;
             }
-            // Out of the office, the server is reached through the relay tunnel.
-            AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
         }
         if (CASE_AUTO.Checked) Dossiers.DossierAuto = Globales.DossierStocké = nom;
         DialogResult = DialogResult.OK;
@@ -111,6 +109,8 @@ public class Fen_ChoixSociete : FenetreTitre
     void CreeSurServeur()
     {
         if (NomLibre() is not string nom) return;
+        // The server creates the base in the folder's directory (BaseSurServeur).
+        Dossiers.Cree(nom, "CS");
         Globales.gsAdresseServeur = Globales.gsCheminBaseServeur = "";
         Globales.gnPort = 0;
         using var f = new FenChoixModeTravail(nom, true);
