@@ -83,4 +83,40 @@ public class FenDemarrageTests : DossierEssai
         Assert.Equal(DateTime.Today.Month.ToString("00"), Outils.IniLit("LASTVALUES", "MOIS", "", periode));
         Assert.Equal(_compte.ToString(), Outils.IniLit("LASTVALUES", "IDCOMPTE", "", periode));
     }
+
+    [Fact]
+    public void LeMenuAideOuvreSesFenetres()
+    {
+        var f = Ouvre();
+        var aide = f.Controls.OfType<MenuStrip>().Single().Items.Cast<ToolStripMenuItem>().Single(i => i.Text == "?");
+        using var messages = new Messages();
+        string[] fenetres = { "A propos de SelviVia Trésorerie®", "Besoin d'un accès distant ?", "Licences flottantes : postes connectés" };
+        foreach (string option in fenetres.Append("Prise de contrôle à distance (Société BELVIDEX)"))
+            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == option).PerformClick();
+        Assert.Equal(fenetres, messages.Fenetres);
+        Assert.Equal(new[] { "Le programme de prise de contrôle à distance (AideDistantBELVIDEX.exe) n'est pas installé." }, messages.Vus);
+    }
+
+    [Fact]
+    public void UnInstalleurPlusRecentEstSignale()
+    {
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        string msi = Path.Combine(_rep, "maj", "treso-pc", "PRIDATOR.msi");
+        Directory.CreateDirectory(Path.GetDirectoryName(msi)!);
+        File.WriteAllText(msi, "");
+        File.WriteAllText(ini, "[MISEAJOUR]\nEMPLACEMENT=" + Path.Combine(_rep, "maj") + "\n");
+        try
+        {
+            File.SetLastWriteTime(msi, new DateTime(2001, 1, 1));
+            Assert.Equal("", MiseAJour.Installeur("treso-pc", "PRIDATOR.msi"));
+            File.SetLastWriteTime(msi, DateTime.Now);
+            using var messages = new Messages();
+            var f = new Fen_Demarrage();
+            MiseAJour.Surveille(f, "treso-pc", "PRIDATOR.msi");
+            f.Show();
+            Attend(() => messages.Vus.Count > 0, 3000);
+            Assert.StartsWith("Une nouvelle version de SelviVia Trésorerie est disponible", messages.Vus.Single());
+        }
+        finally { File.Delete(ini); }
+    }
 }

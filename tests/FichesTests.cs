@@ -233,6 +233,8 @@ internal sealed class Messages : IDisposable
 {
     private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
     public readonly List<string> Vus = new();
+    /// <summary>Titres des autres fenêtres modales.</summary>
+    public readonly List<string> Fenetres = new();
 
     public Messages(DialogResult reponse = DialogResult.Yes)
     {
@@ -242,8 +244,7 @@ internal sealed class Messages : IDisposable
             {
                 // Mono's message box keeps its text in a private field; other dialogs (colour picker) have none.
                 var texte = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
-                if (texte != null)
-                    Vus.Add(texte);
+                (texte != null ? Vus : Fenetres).Add(texte ?? f.Text);
                 f.DialogResult = texte != null ? reponse : DialogResult.OK;
             }
         };
