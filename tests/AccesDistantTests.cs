@@ -205,6 +205,29 @@ public class AccesDistantTests
         finally { Ferme(ini); }
     }
 
+    [Fact]
+    public void LeServiceSInstalleRepondPuisSeDesinstalle()
+    {
+        string exe = Path.Combine(AppContext.BaseDirectory, "ZalriTix.exe");
+        void Lance(string mode)
+        {
+            using var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + mode) { UseShellExecute = false });
+            p.WaitForExit();
+        }
+        Lance("/installservice");
+        try
+        {
+            // The service manager's stand-in starts it under mono-service.
+            string postes = null;
+            for (int i = 0; postes == null && i < 50; i++, Thread.Sleep(200))
+                postes = ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN") is { } l ? string.Join("\n", l) : null;
+            Assert.NotNull(postes);
+        }
+        finally { Lance("/desinstallservice"); }
+        Thread.Sleep(500);
+        Assert.Null(ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN"));
+    }
+
     /// <summary>Le serveur Firebird de ce PC avec le mot de passe SYSDBA préparé, écrit dans connexion.ini (rendu).</summary>
     private static string ServeurPret()
     {
