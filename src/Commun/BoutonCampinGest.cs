@@ -6,7 +6,7 @@ namespace ZalriTix.Commun;
 public class BoutonCampinGest : Button
 {
     private bool _principal;
-    private Color? _textePerso;
+    protected Color? _textePerso;
     private bool _peinture;
 
     public BoutonCampinGest()
@@ -49,7 +49,7 @@ public class BoutonCampinGest : Button
             TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     }
 
-    private void Couleurs()
+    protected virtual void Couleurs()
     {
         BackColor = _principal ? Theme.Bordeaux : Color.White;
         ForeColor = _principal ? Color.White : _textePerso ?? Theme.Texte;

@@ -3,57 +3,13 @@ namespace ZalriTix.Commun;
 /// <summary>
 /// Bouton plat des fiches et des listes d'écritures : gris-bleu clair, ou foncé quand il est le bouton principal.
 /// </summary>
-public class BoutonValriLin : Button
+public class BoutonValriLin : BoutonCampinGest
 {
-    private bool _principal;
-    private Color? _textePerso;
-    private bool _peinture;
-
-    public BoutonValriLin()
+    protected override void Couleurs()
     {
-        FlatStyle = FlatStyle.Flat;
-        UseVisualStyleBackColor = false;
-        Font = Theme.Police;
-        Cursor = Cursors.Hand;
-        Couleurs();
-    }
-
-    /// <summary>Bouton mis en avant (action principale).</summary>
-    public bool Principal
-    {
-        get => _principal;
-        set { _principal = value; Couleurs(); }
-    }
-
-    /// <summary>Couleur propre du texte, quand le bouton n'est pas le principal.</summary>
-    public Color TextePerso
-    {
-        set { _textePerso = value; Couleurs(); }
-    }
-
-    /// <summary>Vide pendant que le bouton se peint : le texte est dessiné ensuite, sans rognure (voir OnPaint).</summary>
-    public override string Text
-    {
-        get => _peinture ? "" : base.Text;
-        set => base.Text = value;
-    }
-
-    protected override void OnPaint(PaintEventArgs e)
-    {
-        // The stock painting drops a caption that is taller than the button's inner area once padded (24 px
-        // buttons), so it paints only the background, border and image, and the caption is drawn here.
-        _peinture = true;
-        try { base.OnPaint(e); }
-        finally { _peinture = false; }
-        TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, Enabled ? ForeColor : Theme.Gris,
-            TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
-    }
-
-    private void Couleurs()
-    {
-        BackColor = _principal ? Look.TexteTitre : Look.FondTitre;
-        ForeColor = _principal ? Color.White : _textePerso ?? Look.TexteTitre;
-        FlatAppearance.BorderColor = _principal ? Look.TexteTitre : Look.Cadre;
-        FlatAppearance.MouseOverBackColor = _principal ? ControlPaint.Light(Look.TexteTitre, 0.4f) : Look.Cadre;
+        BackColor = Principal ? Look.TexteTitre : Look.FondTitre;
+        ForeColor = Principal ? Color.White : _textePerso ?? Look.TexteTitre;
+        FlatAppearance.BorderColor = Principal ? Look.TexteTitre : Look.Cadre;
+        FlatAppearance.MouseOverBackColor = Principal ? ControlPaint.Light(Look.TexteTitre, 0.4f) : Look.Cadre;
     }
 }
