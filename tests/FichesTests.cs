@@ -140,12 +140,13 @@ public class FichesTests : DossierEssai
     private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().Single(c => c.Libelle == libelle);
 
     /// <summary>Choisit dans la liste d'un tableau la ligne de cet identifiant, puis clique le bouton d'action de ce texte.</summary>
-    private static void Action(Form tableau, string bouton, long id = 0)
+    private static void Action(Form tableau, string action, long id = 0)
     {
         var table = tableau.Controls.OfType<SfDataGrid>().Single();
         if (id != 0)
             table.SelectedItem = ((DataTable)table.DataSource).DefaultView.Cast<DataRowView>().Single(v => Convert.ToInt64(v[0]) == id);
-        tableau.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == bouton).PerformClick();
+        // The side buttons show blank placeholder icons: the list's context menu names the same actions.
+        table.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == action).PerformClick();
     }
 
     [Fact]
@@ -156,10 +157,10 @@ public class FichesTests : DossierEssai
         long sf = Ajoute("SOUSFAMILLE", "IDSOUSFAMILLE", ("SOUSFAMILLE", "Loyer"), ("IDFAMILLE", famille), ("IDMODEPAIEMENT", mode), ("COULTYPE", 255));
         using var messages = new Messages();
         var tableau = Ouvre(new Fen_ModePaiementTableau());
-        Action(tableau, "-", mode);
+        Action(tableau, "Supprimer", mode);
         Assert.StartsWith("Le mode de paiement sélectionné est appliqué par défaut pour la sous-famille Loyer.", messages.Vus.Single());
         Bdd.Execute("DELETE FROM SOUSFAMILLE WHERE IDSOUSFAMILLE = @S", ("@S", sf));
-        Action(tableau, "-", mode);
+        Action(tableau, "Supprimer", mode);
         Assert.Equal("Etes vous certain de vouloir supprimer ce mode de paiement ?", messages.Vus.Last());
         Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM MODEPAIEMENT")));
     }
@@ -171,9 +172,9 @@ public class FichesTests : DossierEssai
         Ajoute("NOMBUDGET", "IDNOMBUDGET", ("NOMBUDGET", "Budget 2"));
         using var messages = new Messages();
         var tableau = Ouvre(new Fen_NomBudgetTableau());
-        Action(tableau, "+");
+        Action(tableau, "Nouveau");
         Assert.Equal("Vous ne pouvez plus enregistrer dans cette version DEMO.", messages.Vus.Single());
-        Action(tableau, "-", premier);
+        Action(tableau, "Supprimer", premier);
         Assert.Equal("Budget 2", Lit("SELECT LIST(NOMBUDGET) FROM NOMBUDGET"));
     }
 
@@ -203,7 +204,7 @@ public class FichesTests : DossierEssai
     {
         for (int i = 2; i <= 5; i++) Ajoute("PERSONNE", "PECLEUNIK", ("NOMPRENOM", "Collaborateur " + i), ("LOGIN", ""));
         using var messages = new Messages();
-        Action(Ouvre(new Fen_PersonneTableau()), "+");
+        Action(Ouvre(new Fen_PersonneTableau()), "Nouveau");
         Assert.Equal("En version DEMO, vous ne pouvez pas créer plus de 5 collaborateurs.", messages.Vus.Single());
     }
 

@@ -6,36 +6,20 @@ namespace ZalriTix.Commun;
 /// Liste déroulante avec son libellé, remplie d'après une table : on y voit une colonne et on en retient une autre
 /// (l'identifiant).
 /// </summary>
-public class ChampCombo : UserControl
+public class ChampCombo : ChampLibelle
 {
-    private readonly Label _libelle = new() { ForeColor = Theme.Gris, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
-    private int _largeurLibelle = 100;
 
     /// <summary>La liste déroulante elle-même.</summary>
     public ComboBox Combo { get; } = new() { DropDownStyle = ComboBoxStyle.DropDownList, ForeColor = Theme.Texte, MaxDropDownItems = 16 };
+
+    protected override Control Controle => Combo;
 
     /// <summary>L'utilisateur a choisi une ligne (pas quand le programme change la valeur).</summary>
     public event EventHandler? SelectionLigne;
 
     public ChampCombo()
     {
-        Font = Theme.Police;
-        BackColor = Color.Transparent;
-        Controls.Add(Combo);
-        Controls.Add(_libelle);
         Combo.SelectionChangeCommitted += (_, e) => SelectionLigne?.Invoke(this, e);
-    }
-
-    public string Libelle
-    {
-        get => _libelle.Text;
-        set { _libelle.Text = value; PerformLayout(); }
-    }
-
-    public int LargeurLibelle
-    {
-        get => _largeurLibelle;
-        set { _largeurLibelle = value; PerformLayout(); }
     }
 
     /// <summary>
@@ -88,18 +72,10 @@ public class ChampCombo : UserControl
 
     private static bool Nombre(object o) => Type.GetTypeCode(o.GetType()) is >= TypeCode.SByte and <= TypeCode.Decimal;
 
-    protected override void OnGotFocus(EventArgs e)
-    {
-        base.OnGotFocus(e);
-        Combo.Focus();
-    }
-
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        int largeur = _libelle.Text == "" ? 0 : _largeurLibelle;
-        _libelle.Visible = largeur > 0;
-        _libelle.SetBounds(0, 0, largeur, Height);
+        int largeur = PlaceLibelle;
         int h = Combo.Height;
         Combo.SetBounds(largeur, Math.Max(0, (Height - h) / 2), Width - largeur, h);
     }

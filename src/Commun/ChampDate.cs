@@ -5,39 +5,23 @@ namespace ZalriTix.Commun;
 /// <summary>
 /// Saisie d'une date (jj/mm/aaaa) avec son libellé et un calendrier à déplier ; la date peut rester vide.
 /// </summary>
-public class ChampDate : UserControl
+public class ChampDate : ChampLibelle
 {
     private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
-    private readonly Label _libelle = new() { ForeColor = Theme.Gris, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
     private readonly TextBox _saisie = new() { BorderStyle = BorderStyle.FixedSingle, ForeColor = Theme.Texte, MaxLength = 10 };
     private readonly BoutonCampinGest _calendrier = new() { Text = "▾", TabStop = false };
-    private int _largeurLibelle = 100;
+
+    protected override Control Controle => _saisie;
 
     /// <summary>La date change (frappe, calendrier ou programme).</summary>
     public event EventHandler? Modification;
 
     public ChampDate()
     {
-        Font = Theme.Police;
-        BackColor = Color.Transparent;
-        Controls.Add(_saisie);
         Controls.Add(_calendrier);
-        Controls.Add(_libelle);
         _saisie.TextChanged += (_, e) => Modification?.Invoke(this, e);
         _calendrier.Click += (_, _) => Deplie();
-    }
-
-    public string Libelle
-    {
-        get => _libelle.Text;
-        set { _libelle.Text = value; PerformLayout(); }
-    }
-
-    public int LargeurLibelle
-    {
-        get => _largeurLibelle;
-        set { _largeurLibelle = value; PerformLayout(); }
     }
 
     /// <summary>La date saisie ; null si le champ est vide ou ne contient pas une date.</summary>
@@ -58,18 +42,10 @@ public class ChampDate : UserControl
         volet.Show(this, new Point(_saisie.Left, Height));
     }
 
-    protected override void OnGotFocus(EventArgs e)
-    {
-        base.OnGotFocus(e);
-        _saisie.Focus();
-    }
-
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        int largeur = _libelle.Text == "" ? 0 : _largeurLibelle;
-        _libelle.Visible = largeur > 0;
-        _libelle.SetBounds(0, 0, largeur, Height);
+        int largeur = PlaceLibelle;
         int h = _saisie.PreferredHeight;
         int y = Math.Max(0, (Height - h) / 2);
         _saisie.SetBounds(largeur, y, Width - largeur - h, h);

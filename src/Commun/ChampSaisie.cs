@@ -4,24 +4,20 @@ namespace ZalriTix.Commun;
 /// Champ de saisie avec son libellé, à gauche (largeur <see cref="LargeurLibelle"/>) ou au-dessus
 /// (<see cref="LibelleEnHaut"/>) ; la zone de texte prend le reste de la place.
 /// </summary>
-public class ChampSaisie : UserControl
+public class ChampSaisie : ChampLibelle
 {
-    private readonly Label _libelle = new() { ForeColor = Theme.Gris, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
-    private int _largeurLibelle = 100;
     private bool _libelleEnHaut;
 
     /// <summary>La zone de texte elle-même.</summary>
     public TextBox Saisie { get; } = new() { BorderStyle = BorderStyle.FixedSingle, ForeColor = Theme.Texte };
+
+    protected override Control Controle => Saisie;
 
     /// <summary>Le texte change (frappe ou programme).</summary>
     public event EventHandler? Modification;
 
     public ChampSaisie()
     {
-        Font = Theme.Police;
-        BackColor = Color.Transparent;
-        Controls.Add(Saisie);
-        Controls.Add(_libelle);
         Saisie.TextChanged += (_, e) => Modification?.Invoke(this, e);
     }
 
@@ -30,19 +26,6 @@ public class ChampSaisie : UserControl
     {
         get => Saisie.Text;
         set => Saisie.Text = value ?? "";
-    }
-
-    /// <summary>Le libellé du champ ; vide, la zone de texte prend toute la largeur.</summary>
-    public string Libelle
-    {
-        get => _libelle.Text;
-        set { _libelle.Text = value; PerformLayout(); }
-    }
-
-    public int LargeurLibelle
-    {
-        get => _largeurLibelle;
-        set { _largeurLibelle = value; PerformLayout(); }
     }
 
     /// <summary>Nombre maximal de caractères (0 : sans limite).</summary>
@@ -86,17 +69,10 @@ public class ChampSaisie : UserControl
         set { Saisie.ReadOnly = value; Saisie.BackColor = value ? Look.Fond : Color.White; }
     }
 
-    protected override void OnGotFocus(EventArgs e)
-    {
-        base.OnGotFocus(e);
-        Saisie.Focus();
-    }
-
     protected override void OnLayout(LayoutEventArgs e)
     {
         base.OnLayout(e);
-        int largeur = _libelle.Text == "" ? 0 : _largeurLibelle;
-        _libelle.Visible = largeur > 0;
+        int largeur = PlaceLibelle;
         if (_libelleEnHaut && largeur > 0)
         {
             _libelle.SetBounds(0, 0, Width, 20);
@@ -109,7 +85,6 @@ public class ChampSaisie : UserControl
         }
         else
         {
-            _libelle.SetBounds(0, 0, largeur, Height);
             // A one-line box keeps its own height and is centred on the label.
             int h = Saisie.PreferredHeight;
             Saisie.SetBounds(largeur, Math.Max(0, (Height - h) / 2), Width - largeur, h);
