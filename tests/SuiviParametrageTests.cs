@@ -46,9 +46,14 @@ public class SuiviParametrageTests : DossierEssai
         var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
         minuterie.Tick += (_, _) =>
         {
-            // Answered after the tick: a window opened by the answer gets its own tick.
+            // Answered after the tick, so that a window opened by the answer gets its own tick. A window the answer
+            // does not expect (a refusal message) is closed, so that the test fails instead of waiting.
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && vues.Add(f)).ToList())
-                f.BeginInvoke(new Action(() => reponse(f)));
+                f.BeginInvoke(new Action(() =>
+                {
+                    try { reponse(f); }
+                    catch (InvalidOperationException) { f.DialogResult = DialogResult.Cancel; }
+                }));
         };
         minuterie.Start();
         return minuterie;
@@ -123,7 +128,8 @@ public class SuiviParametrageTests : DossierEssai
         cases.BeginEdit(true);
         cases.EditingControl.Text = "300";
         cases.EndEdit();
-        while (!messages.Vus.Any(m => m.StartsWith("Mettre ce montant"))) Application.DoEvents();
+        for (var fin = DateTime.Now.AddSeconds(5); DateTime.Now < fin && !messages.Vus.Any(m => m.StartsWith("Mettre ce montant"));)
+            Application.DoEvents();
         Clic(fen, "Enregistrer");
 
         Choisit(combo, serre);
