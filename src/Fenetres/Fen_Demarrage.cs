@@ -876,9 +876,10 @@ public class Fen_Demarrage : Form
                 TableFAMSSFAM.DoDragDrop(data, DragDropEffects.Copy);
             }
         };
-        TableFAMSSFAM.NodeMouseClick += (s, e) =>
+        // On mouse down: Mono opens the context menu before NodeMouseClick, so its items would follow the old node.
+        TableFAMSSFAM.MouseDown += (s, e) =>
         {
-            if (e.Button == MouseButtons.Right) TableFAMSSFAM.SelectedNode = e.Node;
+            if (e.Button == MouseButtons.Right && TableFAMSSFAM.GetNodeAt(e.Location) is TreeNode n) TableFAMSSFAM.SelectedNode = n;
         };
         TableFAMSSFAM.NodeMouseDoubleClick += (s, e) => Protege(ModifieFamilleSelectionnee);
         TableFAMSSFAM.ContextMenuStrip = MenuFamilles();
