@@ -258,9 +258,9 @@ public class Fen_AnalyseBudget : FenetreTitre
 
         Combo_NOMBUDGET.Remplit(Bdd.Requete($"SELECT IDNOMBUDGET, NOMBUDGET FROM NOMBUDGET ORDER BY {Bdd.Alpha("NOMBUDGET")}"), "NOMBUDGET", "IDNOMBUDGET");
         Combo_NOMBUDGET.Valeur = long.TryParse(Lit("BUDGET"), out long b) ? b : 0;
-        // If the saved budget is not found, the second entry is selected. Count > 1 guarantees
-        // index 1 exists.
-        if (Combo_NOMBUDGET.ValeurId == 0 && Combo_NOMBUDGET.Combo.Items.Count > 1) Combo_NOMBUDGET.Combo.SelectedIndex = 1;
+        // If the saved budget is not found, the first budget is selected: the list has no blank
+        // first row, so index 1 would skip it (and a single budget would leave the grid empty).
+        if (Combo_NOMBUDGET.ValeurId == 0 && Combo_NOMBUDGET.Combo.Items.Count > 0) Combo_NOMBUDGET.Combo.SelectedIndex = 0;
 
         var postes = Bdd.Requete($"SELECT IDPOSTE_ANALYSE, NOMPOSTE FROM POSTE_ANALYSE ORDER BY {Bdd.Alpha("NOMPOSTE")}");
         // Adds a row with id 0 at the top so that 0 can be chosen and saved as a valid item. The
