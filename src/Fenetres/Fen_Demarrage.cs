@@ -1777,7 +1777,7 @@ public class Fen_Demarrage : Form
     {
         // Shortcuts are taken over only when focus is outside text boxes, input fields and combos,
         // so Ctrl+C/X/V and Delete keep their text meaning while typing.
-        if (_grille != null && ActiveControl is not TextBoxBase && ActiveControl is not ChampSaisie && ActiveControl is not ComboBox)
+        if (_grille != null && ActiveControl is not TextBoxBase && ActiveControl is not ChampSaisie && ActiveControl is not (ComboBox or ChampCombo))
         {
             Action k = keyData switch
             {
