@@ -103,6 +103,18 @@ public class SuiviAnalysesTests : DossierEssai
     }
 
     [Fact]
+    public void UnMontantCopieAvecUnEspaceInsecableEstTrouve()
+    {
+        var f = new Fen_Recherche();
+        f.Show();
+        var saisies = Tous(f).OfType<ChampSaisie>().ToList();
+        saisies.Single(s => s.Libelle.StartsWith("Libellé")).Valeur = "";
+        saisies.Single(s => s.Libelle == "Montant").Valeur = "2\u00A0000,00 €";
+        Attend(() => Table(f).Rows.Count == 1);
+        Assert.Equal("Salaire mars", Table(f).Rows.Cast<DataRow>().Single()["LIBELLE"]);
+    }
+
+    [Fact]
     public void LesAnalysesGraphiquesSuiventLaPeriodeLesComptesLaSimulationEtLesDouzeMois()
     {
         Ini("LASTVALUES_ANALYSE", ("DATEDEBUT", "20250101"), ("DATEFIN", "20251231"), ("ListeSimul", _simulation.ToString()), ("MOIS", "12"), ("ANNEE", "2025"));

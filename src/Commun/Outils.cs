@@ -99,11 +99,12 @@ public static class Outils
         l.IndexOf('=') > 0 && string.Equals(l.Substring(0, l.IndexOf('=')).Trim(), cle, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Le nombre au début du texte (virgule ou point décimal, espaces ignorés) ; 0 s'il n'y en a pas.
+    /// Le nombre au début du texte (virgule ou point décimal) ; 0 s'il n'y en a pas. Les séparateurs des milliers
+    /// sont à retirer avant : le nombre s'arrête au premier espace.
     /// </summary>
     public static decimal Val(string texte)
     {
-        string t = new string((texte ?? "").Where(c => !char.IsWhiteSpace(c)).ToArray()).Replace(',', '.');
+        string t = (texte ?? "").Trim().Replace(',', '.');
         Match m = Regex.Match(t, @"^[-+]?(\d+\.?\d*|\.\d+)");
         return m.Success && decimal.TryParse(m.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal d) ? d : 0m;
     }
