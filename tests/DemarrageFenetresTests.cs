@@ -60,8 +60,14 @@ public class DemarrageFenetresTests : DossierEssai
         Outils.IniEcrit("LICENCE", "SERVEUR", "127.0.0.1:" + ((System.Net.IPEndPoint)serveur.LocalEndpoint).Port, ini);
         try
         {
-            Assert.False(Licence.Enregistre("ABCD-EFGH-1234", out string message));
-            Assert.Contains("refusé", message);
+            var f = new Fen_Enregistrement();
+            f.Show();
+            f.Controls.OfType<ChampSaisie>().Single().Valeur = "ABCD-EFGH-1234";
+            using (var messages = new Messages())
+            {
+                f.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Enregistrer").PerformClick();
+                Assert.Contains("refusé", messages.Vus.Single());
+            }
             Assert.False(Globales.gbActivé);
             Assert.Equal("", Licence.Cle);
             Assert.True(Licence.ControleDemarrage());
@@ -72,6 +78,26 @@ public class DemarrageFenetresTests : DossierEssai
             serveur.Stop();
             Outils.IniEcrit("LICENCE", "SERVEUR", "", ini);
         }
+    }
+
+    [Fact]
+    public void LeRepertoireDeSauvegardeAutomatiqueSeRegle()
+    {
+        var f = new FEN_SauvegardeAuto(false);
+        f.Show();
+        var repertoire = f.Controls.OfType<ChampSaisie>().Single();
+        var ok = f.Controls.OfType<Button>().Single(b => b.Text == "OK");
+        repertoire.Valeur = Path.Combine(_rep, "absent");
+        using (var messages = new Messages())
+        {
+            ok.PerformClick();
+            Assert.Equal(new[] { "Vous n'avez pas sélectionné de répertoire accessible pour la sauvegarde." }, messages.Vus);
+        }
+        Assert.Equal("", SauvegardeAuto.Dossier());
+        repertoire.Valeur = _rep;
+        ok.PerformClick();
+        Assert.Equal(DialogResult.OK, f.DialogResult);
+        Assert.True(SauvegardeAuto.EstDossierRegle(_rep));
     }
 
     [Fact]
