@@ -1,0 +1,144 @@
+using System.Data;
+using System.Reflection;
+using ZalriTix.Commun;
+using ZalriTix.Fenetres;
+
+namespace ZalriTix.Tests;
+
+/// <summary>
+/// Les documents joints aux écritures : joints, ouverts, remplacés, supprimés depuis la fiche d'écriture, et purgés.
+/// </summary>
+public class SuiviDocumentsTests : DossierEssai
+{
+    private readonly string _fichiers = Path.Combine(Path.GetTempPath(), "zalritix-docs-" + Guid.NewGuid().ToString("N"));
+    private readonly long _compte;
+    private readonly Reponses _reponses = new();
+
+    public SuiviDocumentsTests()
+    {
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        _compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Banque"), ("SOLDEINITIAL", 0m));
+        Directory.CreateDirectory(_fichiers);
+        foreach (string nom in new[] { "facture.pdf", "ticket.png", "outil.exe" })
+            File.WriteAllText(Path.Combine(_fichiers, nom), "contenu de " + nom);
+        _reponses.Dossier = _fichiers;
+    }
+
+    public override void Dispose()
+    {
+        _reponses.Dispose();
+        base.Dispose();
+        Directory.Delete(_fichiers, true);
+    }
+
+    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
+
+    private static void Clic(Control c, string texte) => Tous(c).OfType<BoutonCampinGest>().First(b => b.Text == texte).PerformClick();
+
+    private static string Noms(long op) => string.Join(",", Bdd.Requete("SELECT NOMFICHIER FROM DOCUMENT WHERE IDOPERATION = @O ORDER BY IDDOCUMENT", ("@O", op)).Rows.Cast<DataRow>().Select(r => r[0]));
+
+    private static void Choisit(ZoneDocuments zone, string nom)
+    {
+        var table = zone.Controls.OfType<Syncfusion.WinForms.DataGrid.SfDataGrid>().Single();
+        table.SelectedItem = ((DataTable)table.DataSource).DefaultView.Cast<DataRowView>().Single(v => (string)v["NOMFICHIER"] == nom);
+    }
+
+    [Fact]
+    public void DesDocumentsSontJointsOuvertsRemplacesPuisSupprimes()
+    {
+        // Created entry: the files wait in the form and are stored once it is saved; the program is refused.
+        var creation = new Fiche_OPERATION("Création", 0, new Fiche_OPERATION.Nouvelle { IdCompte = _compte, Libelle = "Achat" });
+        creation.Show();
+        _reponses.Noms = "\"facture.pdf\" \"ticket.png\" \"outil.exe\"";
+        Clic(creation, "Joindre...");
+        Assert.StartsWith("« outil.exe » n'est pas ajouté.", _reponses.Vus.Single());
+        Clic(creation, "OK");
+        long op = creation.IdOperation;
+        Assert.Equal("facture.pdf,ticket.png", Noms(op));
+
+        var fiche = new Fiche_OPERATION("Modif", op);
+        fiche.Show();
+        var zone = Tous(fiche).OfType<ZoneDocuments>().Single();
+        long id = Convert.ToInt64(Bdd.Valeur("SELECT IDDOCUMENT FROM DOCUMENT WHERE NOMFICHIER = 'facture.pdf'"));
+        string copie = Path.Combine(DocumentsTresorerie.DossierTemporaire(id), "facture.pdf");
+        if (Directory.Exists(Path.GetDirectoryName(copie))) Directory.Delete(Path.GetDirectoryName(copie), true);
+        Choisit(zone, "facture.pdf");
+        Clic(zone, "Ouvrir");
+        Assert.Equal("contenu de facture.pdf", File.ReadAllText(copie));
+
+        // The copy edited on this PC is kept on the next opening, then stored with Remplacer.
+        File.AppendAllText(copie, " corrigé");
+        Clic(zone, "Ouvrir");
+        Assert.Contains(_reponses.Vus, m => m.StartsWith("Ce document a été modifié sur ce PC"));
+        _reponses.Dossier = Path.GetDirectoryName(copie);
+        _reponses.Noms = "facture.pdf";
+        Clic(zone, "Remplacer...");
+        Assert.Equal("contenu de facture.pdf corrigé", System.Text.Encoding.UTF8.GetString((byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id))));
+        Assert.Equal(Globales.gnUtilisateur, Convert.ToInt64(Bdd.Valeur("SELECT MODIFPAR FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id))));
+
+        // A pointed entry keeps its documents.
+        Bdd.Execute("UPDATE OPERATION SET POINTEE = 1 WHERE IDOPERATION = @O", ("@O", op));
+        Choisit(zone, "ticket.png");
+        Clic(zone, "Supprimer");
+        Assert.StartsWith("Cette écriture est pointée", _reponses.Vus.Last());
+        Bdd.Execute("UPDATE OPERATION SET POINTEE = 0 WHERE IDOPERATION = @O", ("@O", op));
+        Clic(zone, "Supprimer");
+        Assert.Equal("facture.pdf", Noms(op));
+    }
+
+    [Fact]
+    public void LaPurgeExporteEtSupprimeLesDocumentsAnciens()
+    {
+        long op = Ajoute("OPERATION", "IDOPERATION", ("IDCOMPTE", _compte), ("DATE_", new DateTime(2020, 3, 1)), ("MONTANT", 10m), ("LIBELLE", "Achat"));
+        byte[] vieux = { 1, 2, 3 };
+        Ajoute("DOCUMENT", "IDDOCUMENT", ("IDOPERATION", op), ("NOMFICHIER", "vieux.pdf"), ("TAILLE", 3L), ("CONTENU", vieux), ("DATEAJOUT", new DateTime(2020, 3, 2)));
+        Ajoute("DOCUMENT", "IDDOCUMENT", ("IDOPERATION", op), ("NOMFICHIER", "recent.pdf"), ("TAILLE", 1L), ("CONTENU", new byte[] { 9 }), ("DATEAJOUT", DateTime.Now));
+
+        var purge = new Fen_PurgeDocuments();
+        purge.Show();
+        Tous(purge).OfType<ChampSaisie>().Single().Valeur = _fichiers;
+        Clic(purge, "Purger");
+        Assert.Equal("Recherchez d'abord les documents à purger.", _reponses.Vus.Single());
+        Clic(purge, "Rechercher les documents");
+        Clic(purge, "Purger");
+        Assert.Equal(vieux, File.ReadAllBytes(Path.Combine(_fichiers, "Banque", "2020-03-01 vieux.pdf")));
+        Assert.Equal("recent.pdf", Noms(op));
+    }
+
+    /// <summary>
+    /// Répond aux fenêtres modales : un sélecteur de fichiers va dans <see cref="Dossier"/> puis ouvre <see cref="Noms"/> ;
+    /// un message est noté puis validé (Oui / OK).
+    /// </summary>
+    private sealed class Reponses : IDisposable
+    {
+        private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
+        private Form? _selecteur;
+        public string Dossier = "", Noms = "";
+        public readonly List<string> Vus = new();
+
+        public Reponses()
+        {
+            _minuterie.Tick += (_, _) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    var ouvrir = Tous(f).OfType<Button>().FirstOrDefault(b => b.Text == "Open");
+                    if (ouvrir == null)
+                    {
+                        Vus.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f));
+                        f.DialogResult = DialogResult.Yes;
+                        continue;
+                    }
+                    // Mono's dialog takes several names only from its current folder, so it goes there first. The
+                    // click waits for the end of this tick: Mono does not tick a timer again while its handler runs.
+                    Tous(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = f == _selecteur ? Noms : Dossier;
+                    _selecteur = f;
+                    f.BeginInvoke(new Action(ouvrir.PerformClick));
+                }
+            };
+            _minuterie.Start();
+        }
+
+        public void Dispose() => _minuterie.Dispose();
+    }
+}
