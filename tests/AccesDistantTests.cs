@@ -143,6 +143,16 @@ public class AccesDistantTests
             Dossiers.Ouvre(dossier);
             Assert.True(AccesDistant.Actif);
             Assert.Equal("Superviseur", Bdd.Valeur("SELECT NOMPRENOM FROM PERSONNE"));
+
+            // A document joined from away goes to the server through its own tunnel, and comes back.
+            Bdd.MetAJourBase();
+            long compte = Bdd.AjouteId("COMPTE", new Dictionary<string, object> { ["NOMCOMPTE"] = "Courant" }, "IDCOMPTE");
+            long ecriture = Bdd.AjouteId("OPERATION", new Dictionary<string, object> { ["IDCOMPTE"] = compte, ["MONTANT"] = 1m, ["DC"] = 1 }, "IDOPERATION");
+            byte[] facture = System.Text.Encoding.UTF8.GetBytes("facture d'essai");
+            long document = DocumentsDistants.Envoie(AccesDistant.FluxDocuments, ecriture, 0, 0, 1, "facture.pdf", facture, null);
+            var (nom, contenu) = DocumentsDistants.Lit(AccesDistant.FluxDocuments, document, null);
+            Assert.Equal("facture.pdf", nom);
+            Assert.Equal(facture, contenu);
         }
         finally
         {
