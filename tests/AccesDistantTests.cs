@@ -59,15 +59,18 @@ public class AccesDistantTests
     }
 
     [Fact]
-    public async Task UnTelephoneOuvreUneSessionParLeRelais()
+    public async Task UnTelephoneOuvreUneSessionParLeRelaisEtTravailleSurLaBase()
     {
         using var relais = RelaisLocal.Demarre();
-        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
-        string base_ = BaseDEssai();
+        string ini = ServeurPret();
+        OuvreDossierServeur("Essai");
+        long superviseur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L", ("@L", Demarrage.EmpreinteMotDePasse("secret")));
+        long compte = Bdd.AjouteId("COMPTE", new Dictionary<string, object> { ["NOMCOMPTE"] = "Courant" }, "IDCOMPTE");
         ServiceLicence.Demarre();
         try
         {
-            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE STUV-WXYZ Essai " + ProtocoleTelephone.NomVersReseau(base_) + " 0"));
+            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE STUV-WXYZ Essai " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " 0"));
             TelephoneWeb tel = null;
             // The gateway may still be joining the relay; it passes the pending codes once joined.
             for (int i = 0; tel == null; i++)
@@ -78,11 +81,35 @@ public class AccesDistantTests
                 JsonObject bonjour = await tel.BonjourAsync();
                 Assert.True((bool)bonjour["ok"], bonjour.ToJsonString());
                 Assert.Equal("Essai", (string)bonjour["dossier"]);
-                JsonObject liste = await tel.DemandeAsync(new JsonObject { ["op"] = "collaborateurs" });
-                Assert.Equal("Superviseur", (string)liste["liste"][0]["nom"]);
+                Task<JsonObject> Demande(string op, params (string, JsonNode)[] champs)
+                {
+                    var d = new JsonObject { ["op"] = op };
+                    foreach (var (cle, valeur) in champs) d[cle] = valeur;
+                    return tel.DemandeAsync(d);
+                }
+                Assert.Equal("Superviseur", (string)(await Demande("collaborateurs"))["liste"][0]["nom"]);
+                Assert.True((bool)(await Demande("login", ("id", superviseur), ("empreinte", Demarrage.EmpreinteMotDePasse("faux"))))["mauvais"]);
+                Assert.True((bool)(await Demande("login", ("id", superviseur), ("empreinte", Demarrage.EmpreinteMotDePasse("secret"))))["ok"]);
+
+                JsonObject ajout = await Demande("ajoute", ("idCompte", compte), ("dc", 1), ("montant", "12.50"), ("date", "2026-12-01"), ("libelle", "Pain"));
+                Assert.True((bool)ajout["ok"], ajout.ToJsonString());
+                long id = Convert.ToInt64(Bdd.Valeur("SELECT IDOPERATION FROM OPERATION WHERE LIBELLE = 'Pain' AND MONTANT = 12.5"));
+                JsonObject r = await Demande("pointe", ("id", id), ("pointee", true));
+                Assert.True((bool)r["ok"], r.ToJsonString());
+                Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT POINTEE FROM OPERATION WHERE IDOPERATION = @I", ("@I", id))));
+                // A pointed entry is not deleted.
+                Assert.False((bool)(await Demande("supprime", ("id", id)))["ok"]);
+                await Demande("pointe", ("id", id), ("pointee", false));
+                r = await Demande("supprime", ("id", id));
+                Assert.True((bool)r["ok"], r.ToJsonString());
+                Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION")));
             }
         }
-        finally { ServiceLicence.Arrete(); }
+        finally
+        {
+            ServiceLicence.Arrete();
+            Ferme(ini);
+        }
     }
 
     [Fact]
@@ -127,7 +154,8 @@ public class AccesDistantTests
     {
         using var relais = RelaisLocal.Demarre();
         string ini = ServeurPret();
-        string base_ = BaseDEssai();
+        OuvreDossierServeur("Bureau");
+        string base_ = Globales.gsCheminBaseServeur;
         ServiceLicence.Demarre();
         string dossier = null;
         try
@@ -145,7 +173,6 @@ public class AccesDistantTests
             Assert.Equal("Superviseur", Bdd.Valeur("SELECT NOMPRENOM FROM PERSONNE"));
 
             // A document joined from away goes to the server through its own tunnel, and comes back.
-            Bdd.MetAJourBase();
             long compte = Bdd.AjouteId("COMPTE", new Dictionary<string, object> { ["NOMCOMPTE"] = "Courant" }, "IDCOMPTE");
             long ecriture = Bdd.AjouteId("OPERATION", new Dictionary<string, object> { ["IDCOMPTE"] = compte, ["MONTANT"] = 1m, ["DC"] = 1 }, "IDOPERATION");
             byte[] facture = System.Text.Encoding.UTF8.GetBytes("facture d'essai");
@@ -262,23 +289,6 @@ public class AccesDistantTests
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         Bdd.FermeLecture();
         File.Delete(ini);
-    }
-
-    /// <summary>Une base sur le serveur Firebird (127.0.0.1:3090) avec la table des collaborateurs.</summary>
-    private static string BaseDEssai()
-    {
-        string base_ = Path.Combine(Path.GetTempPath(), "zalritix-essai-" + ProtocoleTelephone.NouvelAlea().Substring(0, 8) + ".fdb");
-        string chaine = ServiceLicence.ChaineConnexion(base_, "ESSAI");
-        FbConnection.CreateDatabase(chaine, 16384, true, true);
-        using var cnx = new FbConnection(chaine);
-        cnx.Open();
-        foreach (string sql in new[]
-        {
-            "CREATE TABLE PERSONNE (PECLEUNIK BIGINT GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY, NOMPRENOM VARCHAR(100), LOGIN VARCHAR(255))",
-            "INSERT INTO PERSONNE (NOMPRENOM, LOGIN) VALUES ('Superviseur', '')",
-        })
-            using (var cmd = new FbCommand(sql, cnx)) cmd.ExecuteNonQuery();
-        return base_;
     }
 }
 
