@@ -39,8 +39,6 @@ public class AffichageTests : DossierEssai
         Bdd.Ajoute("OPERATION", r);
     }
 
-    private static T Champ<T>(object o, string nom) => (T)o.GetType().GetField(nom, Prive)!.GetValue(o);
-
     private static void Attend(int millisecondes)
     {
         var fin = DateTime.Now.AddMilliseconds(millisecondes);
@@ -79,8 +77,6 @@ public class AffichageTests : DossierEssai
         action();
         return vus;
     }
-
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
 
     private static void Saisit(Form f, string libelle, string valeur) => Tous(f).OfType<ChampSaisie>().Single(c => c.Libelle == libelle).Valeur = valeur;
 

@@ -33,6 +33,13 @@ public abstract class DossierEssai : IDisposable
         try { Directory.Delete(_rep, true); } catch (IOException) { }
     }
 
+    /// <summary>Le contrôle et tous ceux qu'il contient, à toute profondeur.</summary>
+    internal static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
+
+    /// <summary>Un champ privé de l'objet, déclaré par sa classe même.</summary>
+    protected static T Champ<T>(object o, string nom) =>
+        (T)o.GetType().GetField(nom, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o);
+
     protected static long Ajoute(string table, string id, params (string, object)[] champs) =>
         Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
 }

@@ -20,10 +20,6 @@ public class EcrituresTests : DossierEssai
         _compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"), ("SOLDEINITIAL", 1000m));
     }
 
-    private static T Champ<T>(object o, string nom) => (T)o.GetType().GetField(nom, Prive)!.GetValue(o);
-
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     private static void Clic(Control f, string texte) => Tous(f).OfType<Button>().First(b => b.Text == texte).PerformClick();
 
     private static void Attend(Func<bool> condition)

@@ -1,4 +1,3 @@
-using System.Reflection;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
 
@@ -22,9 +21,6 @@ public class FenDemarrageTests : DossierEssai
         Tresorerie.DateDans(r, DateTime.Today);
         Bdd.Ajoute("OPERATION", r);
     }
-
-    private static T Champ<T>(Fen_Demarrage f, string nom) =>
-        (T)typeof(Fen_Demarrage).GetField(nom, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f);
 
     private static IEnumerable<string> Libelles(Fen_Demarrage f) => Champ<GrilleTresorerie>(f, "_grille").Operations.Select(o => o.Libelle);
 

@@ -135,8 +135,6 @@ public class FichesTests : DossierEssai
         Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM SOUSFAMILLE")));
     }
 
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().Single(c => c.Libelle == libelle);
 
     /// <summary>Choisit dans la liste d'un tableau la ligne de cet identifiant, puis clique le bouton d'action de ce texte.</summary>

@@ -46,8 +46,6 @@ public class SuiviAnalysesTests : DossierEssai
         return Bdd.AjouteId("OPERATION", v, "IDOPERATION");
     }
 
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     private static void Clique(Form f, string texte) => Tous(f).OfType<Button>().Single(b => b.Text == texte).PerformClick();
 
     private static DataTable Table(Form f) => (DataTable)Tous(f).OfType<SfDataGrid>().Single().DataSource;
@@ -235,15 +233,13 @@ internal sealed class Dialogues : IDisposable
                     f.DialogResult = DialogResult.Yes;
                     continue;
                 }
-                var controles = Tous(f).ToList();
+                var controles = DossierEssai.Tous(f).ToList();
                 controles.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = fichier;
                 controles.OfType<Button>().First(b => b.Text.Replace("&", "") == "Save").PerformClick();
             }
         };
         _minuterie.Start();
     }
-
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
 
     public void Dispose() => _minuterie.Dispose();
 }

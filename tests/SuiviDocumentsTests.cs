@@ -31,8 +31,6 @@ public class SuiviDocumentsTests : DossierEssai
         Directory.Delete(_fichiers, true);
     }
 
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     private static void Clic(Control c, string texte) => Tous(c).OfType<BoutonCampinGest>().First(b => b.Text == texte).PerformClick();
 
     private static string Noms(long op) => string.Join(",", Bdd.Requete("SELECT NOMFICHIER FROM DOCUMENT WHERE IDOPERATION = @O ORDER BY IDDOCUMENT", ("@O", op)).Rows.Cast<DataRow>().Select(r => r[0]));

@@ -25,8 +25,6 @@ public class SuiviImportsTests : DossierEssai
         _salaire = Ajoute("SOUSFAMILLE", "IDSOUSFAMILLE", ("SOUSFAMILLE", "Salaire"), ("IDFAMILLE", revenus), ("IDMODEPAIEMENT", virement));
     }
 
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     private static void Clique(Control f, string texte) => Tous(f).OfType<Button>().Single(b => b.Text == texte).PerformClick();
 
     private static ChampCombo Combo(Control f, string libelle) => Tous(f).OfType<ChampCombo>().Single(c => c.Libelle == libelle);

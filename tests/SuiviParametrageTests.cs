@@ -24,8 +24,6 @@ public class SuiviParametrageTests : DossierEssai
 
     private static T Ouvre<T>(T f) where T : Form { f.Show(); return f; }
 
-    private static IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => new[] { e }.Concat(Tous(e)));
-
     /// <summary>Le champ (saisie, date, liste) de ce libellé.</summary>
     private static T Champ<T>(Control f, string libelle) where T : Control
         => Tous(f).OfType<T>().Single(c => (string?)typeof(T).GetProperty("Libelle")!.GetValue(c) == libelle);
