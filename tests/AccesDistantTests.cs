@@ -67,6 +67,8 @@ public class AccesDistantTests
         long superviseur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
         Bdd.Execute("UPDATE PERSONNE SET LOGIN = @L", ("@L", Demarrage.EmpreinteMotDePasse("secret")));
         long compte = Bdd.AjouteId("COMPTE", new Dictionary<string, object> { ["NOMCOMPTE"] = "Courant" }, "IDCOMPTE");
+        long mode = Bdd.AjouteId("MODEPAIEMENT", new Dictionary<string, object> { ["NOMMODEPAIEMENT"] = "Prélèvement" }, "IDMODEPAIEMENT");
+        long sousFamille = Bdd.AjouteId("SOUSFAMILLE", new Dictionary<string, object> { ["SOUSFAMILLE"] = "Box" }, "IDSOUSFAMILLE");
         ServiceLicence.Demarre();
         try
         {
@@ -97,12 +99,28 @@ public class AccesDistantTests
                 JsonObject r = await Demande("pointe", ("id", id), ("pointee", true));
                 Assert.True((bool)r["ok"], r.ToJsonString());
                 Assert.Equal(1, Convert.ToInt32(Bdd.Valeur("SELECT POINTEE FROM OPERATION WHERE IDOPERATION = @I", ("@I", id))));
+                // A document goes up in pieces and comes back whole.
+                byte[] ticket = System.Text.Encoding.UTF8.GetBytes("ticket de caisse");
+                string empreinte = BitConverter.ToString(SHA256.Create().ComputeHash(ticket)).Replace("-", "");
+                await Demande("docenvoi", ("idOperation", id), ("taille", ticket.Length), ("nom", "ticket.txt"), ("empreinte", empreinte));
+                await Demande("docmorceau", ("contenu", Convert.ToBase64String(ticket, 0, 6)));
+                await Demande("docmorceau", ("contenu", Convert.ToBase64String(ticket, 6, ticket.Length - 6)));
+                long document = (long)(await Demande("docfin"))["id"];
+                Assert.Equal(empreinte, (string)(await Demande("docinfo", ("id", document)))["empreinte"]);
+                Assert.Equal(Convert.ToBase64String(ticket), (string)(await Demande("doclit", ("id", document), ("debut", 0), ("longueur", 1000)))["contenu"]);
+                Assert.Equal(ticket, (byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", document)));
                 // A pointed entry is not deleted.
                 Assert.False((bool)(await Demande("supprime", ("id", id)))["ok"]);
                 await Demande("pointe", ("id", id), ("pointee", false));
                 r = await Demande("supprime", ("id", id));
                 Assert.True((bool)r["ok"], r.ToJsonString());
                 Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION")));
+
+                // A monthly subscription over three months makes its three entries.
+                r = await Demande("creeabonnement", ("idCompte", compte), ("idSousFamille", sousFamille), ("idMode", mode), ("frequence", 11),
+                                  ("debut", "2027-01-10"), ("fin", "2027-03-10"), ("nom", "Box"), ("montant", "30.00"), ("dc", 1));
+                Assert.True((bool)r["ok"], r.ToJsonString());
+                Assert.Equal(3, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION WHERE IDABONNEMENT = @A", ("@A", (long)r["id"]))));
             }
         }
         finally
