@@ -143,6 +143,7 @@ public class FichesTests : DossierEssai
         var table = tableau.Controls.OfType<SfDataGrid>().Single();
         if (id != 0)
             table.SelectedItem = ((DataTable)table.DataSource).DefaultView.Cast<DataRowView>().Single(v => Convert.ToInt64(v[0]) == id);
+        // The side buttons show blank placeholder icons: the list's context menu names the same actions.
         table.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == action).PerformClick();
     }
 

@@ -30,6 +30,10 @@ public class SuiviParametrageTests : DossierEssai
 
     private static void Clic(Control f, string texte) => Tous(f).OfType<BoutonCampinGest>().Single(b => b.Text == texte).PerformClick();
 
+    /// <summary>Le n-ième bouton à icône seule, de haut en bas (les icônes sont des images vierges).</summary>
+    private static void ClicIcone(Control f, int n) =>
+        Tous(f).OfType<BoutonCampinGest>().Where(b => b.Text == "" && b.Image != null).OrderBy(b => b.Top).ElementAt(n).PerformClick();
+
     /// <summary>Choisit une ligne comme l'utilisateur (la fenêtre n'écoute que ce choix-là).</summary>
     private static void Choisit(ChampCombo c, object valeur)
     {
@@ -95,7 +99,7 @@ public class SuiviParametrageTests : DossierEssai
         var tableau = Ouvre(new Fen_AbonnementTableau());
         var table = Tous(tableau).OfType<SfDataGrid>().Single();
         table.SelectedItem = ((DataTable)table.DataSource).DefaultView[0];
-        Clic(tableau, "-");
+        table.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Supprimer").PerformClick();
         Assert.StartsWith("Voulez-vous supprimer l'enregistrement?", messages.Vus.Single());
         Assert.Equal(0, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION")));
     }
@@ -113,8 +117,8 @@ public class SuiviParametrageTests : DossierEssai
         DataTable Lignes() => (DataTable)grille.DataSource;
 
         Choisit(combo, annee);
-        Clic(fen, "+");
-        Clic(fen, "+");
+        ClicIcone(fen, 0);
+        ClicIcone(fen, 0);
         Clic(fen, "Enregistrer");
         Assert.StartsWith("Certaines lignes n'ont pas de sous famille sélectionnée.", messages.Vus.Last());
         Lignes().Rows[0]["IDSOUSFAMILLE"] = _sf;
@@ -131,7 +135,7 @@ public class SuiviParametrageTests : DossierEssai
         Clic(fen, "Enregistrer");
 
         Choisit(combo, serre);
-        Clic(fen, "+");
+        ClicIcone(fen, 0);
         Lignes().Rows[0]["IDSOUSFAMILLE"] = _sf;
         Lignes().Rows[0]["JUIN"] = 150m;
         Clic(fen, "Enregistrer");

@@ -6,17 +6,20 @@ namespace ZalriTix.Commun;
 public static class ImagesCampinGest
 {
     /// <summary>
-    /// L'icône de ce nom, ou null si le programme ne l'a pas (l'appelant montre alors un texte à la place).
+    /// L'icône de ce nom ; vierge, de la taille que son nom indique (« …_24.png »), si le programme ne l'a pas.
     /// <paramref name="taille"/> : côté voulu en pixels ; 0 garde la taille de l'image.
     /// </summary>
-    public static Image? Charge(string nom, int taille = 0)
+    public static Image Charge(string nom, int taille = 0)
     {
         var programme = typeof(ImagesCampinGest).Assembly;
         // Embedded resources are named after their folder path, so only the end of the name is compared.
         string? ressource = programme.GetManifestResourceNames()
             .FirstOrDefault(r => r.EndsWith("." + nom, StringComparison.OrdinalIgnoreCase));
         if (ressource == null)
-            return null;
+        {
+            int cote = taille > 0 ? taille : int.TryParse(Path.GetFileNameWithoutExtension(nom).Split('_').Last(), out int n) ? n : 16;
+            return new Bitmap(cote, cote);
+        }
         using var flux = programme.GetManifestResourceStream(ressource)!;
         using var image = Image.FromStream(flux);
         return taille > 0 ? new Bitmap(image, taille, taille) : new Bitmap(image);
