@@ -454,14 +454,8 @@ public class GrilleTresorerie : Control
     private void DessineCarte(Graphics g, Rectangle z, Tresorerie.Operation op)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        using (var chemin = new GraphicsPath())
+        using (var chemin = Theme.Arrondi(z, 12))
         {
-            const int r = 12;
-            chemin.AddArc(z.Left, z.Top, r, r, 180, 90);
-            chemin.AddArc(z.Right - r, z.Top, r, r, 270, 90);
-            chemin.AddArc(z.Right - r, z.Bottom - r, r, r, 0, 90);
-            chemin.AddArc(z.Left, z.Bottom - r, r, r, 90, 90);
-            chemin.CloseFigure();
             using var brosse = new SolidBrush(Tresorerie.Fond(op.CoulType));
             g.FillPath(brosse, chemin);
             bool choisie = op.Id == _idSelection;
