@@ -237,7 +237,7 @@ public static class AccesDistant
     }
 
     /// <summary>Une ligne envoyée à un service du PC serveur, la ligne reçue en réponse.</summary>
-    private static string Demande(string hote, int port, string ligne, int delai = 5000)
+    internal static string Demande(string hote, int port, string ligne, int delai = 5000)
     {
         using var c = new System.Net.Sockets.TcpClient();
         // The connection time is limited by delai, and reads and writes are then limited to 15 s

@@ -21,14 +21,8 @@ public static class Telephones
         bool distant = Outils.IniLit("ACCESDISTANT", "ACTIF", "0",
             Path.Combine(Dossiers.Rep(Globales.gsNomBase), "ACCESDISTANT.ini")) == "1";
         var (hote, port) = AccesDistant.Cible(Parametres.Serveur, ServiceLicence.Port);
-        using var c = new System.Net.Sockets.TcpClient();
-        if (!c.ConnectAsync(hote, port).Wait(5000))
-            throw new IOException("Le service de licence du PC serveur ne répond pas.");
-        c.ReceiveTimeout = 15000;
-        using var f = c.GetStream();
-        TunnelTelephone.EcritLigne(f, "TELRALOR-TEL-CODE " + code + " " + ProtocoleTelephone.NomVersReseau(Globales.gsNomBase)
-                                      + " " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " " + (distant ? "1" : "0"));
-        if (TunnelTelephone.LitLigne(f).Trim() != "OK")
+        if (AccesDistant.Demande(hote, port, "TELRALOR-TEL-CODE " + code + " " + ProtocoleTelephone.NomVersReseau(Globales.gsNomBase)
+                                 + " " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " " + (distant ? "1" : "0")) != "OK")
             throw new IOException("Le service de licence du PC serveur a refusé le code.");
         return (DateTime.Now.AddMinutes(5), code);
     }

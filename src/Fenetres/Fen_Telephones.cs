@@ -1,6 +1,5 @@
 using System.Data;
 using System.IO;
-using System.Net.Sockets;
 using ZalriTix.Commun;
 
 namespace ZalriTix.Fenetres;
@@ -86,15 +85,7 @@ public class Fen_Telephones : FenetreTitre
     internal static void Retire(string id)
     {
         var (hote, port) = AccesDistant.Cible(Parametres.Serveur, ServiceLicence.Port);
-        using (var c = new TcpClient())
-        {
-            if (!c.ConnectAsync(hote, port).Wait(5000))
-                throw new IOException("Le service de licence du PC serveur ne répond pas.");
-            c.ReceiveTimeout = 15000;
-            using var f = c.GetStream();
-            TunnelTelephone.EcritLigne(f, "TELRALOR-TEL-RETIRE " + id);
-            TunnelTelephone.LitLigne(f);
-        }
+        AccesDistant.Demande(hote, port, "TELRALOR-TEL-RETIRE " + id);
         Bdd.Execute("DELETE FROM TELEPHONE WHERE CODETEL = @id", ("id", id));
     }
 }
