@@ -61,21 +61,9 @@ public class AffichageTests : DossierEssai
     /// </summary>
     private static List<string> Pendant(Action action, Action<Form> remplit = null)
     {
-        var vus = new List<string>();
-        var faites = new HashSet<Form>();
-        using var minuterie = new System.Windows.Forms.Timer { Interval = 50 };
-        minuterie.Tick += (_, _) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-            {
-                if (f.GetType().GetField("msgbox_text", Prive)?.GetValue(f) is string texte) { vus.Add(texte); f.DialogResult = DialogResult.Yes; }
-                // Queued, so that the form's own message boxes are answered by the next ticks.
-                else if (faites.Add(f)) f.BeginInvoke((Action)(() => remplit(f)));
-            }
-        };
-        minuterie.Start();
+        using var reponses = new Reponses(remplit ?? (_ => { }));
         action();
-        return vus;
+        return reponses.Vus;
     }
 
     private static void Saisit(Form f, string libelle, string valeur) => Tous(f).OfType<ChampSaisie>().Single(c => c.Libelle == libelle).Valeur = valeur;

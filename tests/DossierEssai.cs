@@ -43,3 +43,34 @@ public abstract class DossierEssai : IDisposable
     protected static long Ajoute(string table, string id, params (string, object)[] champs) =>
         Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
 }
+
+/// <summary>
+/// Répond aux fenêtres modales comme l'utilisateur : les messages sont notés et reçoivent Oui ; toute autre fenêtre est confiée,
+/// une seule fois, à l'action donnée.
+/// </summary>
+internal sealed class Reponses : IDisposable
+{
+    private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
+    private readonly HashSet<Form> _vues = new();
+    public readonly List<string> Vus = new();
+
+    public Reponses(Action<Form> autre)
+    {
+        _minuterie.Tick += (_, _) =>
+        {
+            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && _vues.Add(f)).ToList())
+            {
+                if (f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) is string texte)
+                {
+                    Vus.Add(texte);
+                    f.DialogResult = DialogResult.Yes;
+                }
+                // Run later, outside this tick: the message boxes the action opens are answered by the next ticks.
+                else f.BeginInvoke(new Action(() => autre(f)));
+            }
+        };
+        _minuterie.Start();
+    }
+
+    public void Dispose() => _minuterie.Dispose();
+}

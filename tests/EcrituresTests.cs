@@ -218,32 +218,4 @@ public class EcrituresTests : DossierEssai
         Attend(() => Affichees(f).Length == 1);
         Assert.Equal(new[] { simulee }, Affichees(f));
     }
-
-    /// <summary>
-    /// Répond aux fenêtres modales comme l'utilisateur : Oui aux messages (leur texte est gardé), et une fois
-    /// à chaque autre fenêtre par l'action donnée.
-    /// </summary>
-    private sealed class Reponses : IDisposable
-    {
-        private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
-        private readonly HashSet<Form> _vues = new();
-        public readonly List<string> Vus = new();
-
-        public Reponses(Action<Form> fiche)
-        {
-            _minuterie.Tick += (_, _) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                {
-                    // Mono's message box keeps its text in a private field.
-                    if (f.GetType().GetField("msgbox_text", Prive)?.GetValue(f) is string texte)
-                    { Vus.Add(texte); f.DialogResult = DialogResult.Yes; }
-                    else if (_vues.Add(f)) fiche(f);
-                }
-            };
-            _minuterie.Start();
-        }
-
-        public void Dispose() => _minuterie.Dispose();
-    }
 }

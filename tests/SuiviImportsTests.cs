@@ -147,34 +147,3 @@ public class SuiviImportsTests : DossierEssai
         Assert.Contains("IDSOUSFAMILLE = « 99 » absent de SOUSFAMILLE, lien vidé", File.ReadAllText(Path.Combine(rep, "Import_donnees_EasySolde.txt")));
     }
 }
-
-/// <summary>
-/// Répond aux fenêtres modales des imports : les messages sont notés et reçoivent Oui ; toute autre fenêtre est confiée,
-/// une seule fois, à l'action donnée.
-/// </summary>
-internal sealed class Reponses : IDisposable
-{
-    private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
-    private readonly HashSet<Form> _vues = new();
-    public readonly List<string> Vus = new();
-
-    public Reponses(Action<Form> autre)
-    {
-        _minuterie.Tick += (_, _) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && _vues.Add(f)).ToList())
-            {
-                if (f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) is string texte)
-                {
-                    Vus.Add(texte);
-                    f.DialogResult = DialogResult.Yes;
-                }
-                // Run later, outside this tick: the message boxes the action opens are answered by the next ticks.
-                else f.BeginInvoke(new Action(() => autre(f)));
-            }
-        };
-        _minuterie.Start();
-    }
-
-    public void Dispose() => _minuterie.Dispose();
-}
