@@ -409,7 +409,7 @@ public sealed partial class SessionAppareil : IDisposable
     /// <summary>
     /// Les sessions encore vivantes de la base, pour la limite flottante.
     /// </summary>
-    private static List<PostesConnectes.Poste> Postes(FbConnection cnx)
+    internal static List<PostesConnectes.Poste> Postes(FbConnection cnx)
     {
         var attachements = new List<(string, string, bool, DateTime?)>();
         using (var cmd = new FbCommand("SELECT MON$REMOTE_HOST || COALESCE('|' || TRIM(MON$REMOTE_OS_USER), ''), MON$REMOTE_PROCESS, " +
