@@ -5,8 +5,9 @@ using System.Text;
 namespace ZalriTix.Commun;
 
 /// <summary>
-/// Le mot de passe SYSDBA du serveur Firebird de ce PC, tiré au hasard une fois et gardé
-/// protégé par la machine (DPAPI sous Windows), et la protection des petits fichiers secrets.
+/// Le mot de passe SYSDBA du serveur Firebird de ce PC, celui que les postes donnent dans
+/// connexion.ini (ou, à défaut, tiré au hasard une fois), gardé protégé par la machine (DPAPI sous
+/// Windows), et la protection des petits fichiers secrets.
 /// </summary>
 public static class MotDePasseServeur
 {
@@ -39,14 +40,22 @@ public static class MotDePasseServeur
             : Convert.FromBase64String(ProtocoleTelephone.Dechiffre(cle, Encoding.UTF8.GetString(donnees)));
     }
 
-    /// <summary>Tire le mot de passe du serveur s'il n'existe pas encore (il ne change plus ensuite).</summary>
+    /// <summary>
+    /// Prépare le mot de passe du serveur : celui de connexion.ini ([FIREBIRD] MOTDEPASSE), que les postes
+    /// emploient aussi ; s'il n'y en a pas, un mot de passe tiré au hasard, une fois.
+    /// </summary>
     public static void Prepare()
     {
-        if (File.Exists(Fichier)) return;
+        Parametres.Charger();
+        string mdp = Parametres.MotDePasse;
+        if (mdp == "" || mdp == "METTRE_MOT_DE_PASSE_ICI")
+        {
+            if (File.Exists(Fichier)) return;
+            // 18 random bytes give 24 base-64 characters; '+' and '/' are swapped so the password
+            // also goes through command lines and connection strings untouched.
+            mdp = Convert.ToBase64String(ProtocoleTelephone.Octets(18)).Replace('+', 'x').Replace('/', 'y');
+        }
         Directory.CreateDirectory(Dossier);
-        // 18 random bytes give 24 base-64 characters; '+' and '/' are swapped so the password
-        // also goes through command lines and connection strings untouched.
-        string mdp = Convert.ToBase64String(ProtocoleTelephone.Octets(18)).Replace('+', 'x').Replace('/', 'y');
         File.WriteAllBytes(Fichier, Dpapi(Encoding.UTF8.GetBytes(mdp), true));
     }
 
