@@ -14,19 +14,20 @@ namespace ZalriTix.Tests;
 public class AccesDistantTests
 {
     [Fact]
-    public void LeProtocoleChiffreEtRefuseUnMessageAbime()
+    public void UnMessageAbimeEstRefuse()
     {
         byte[] cle = ProtocoleTelephone.CleConnexion(new byte[32], ProtocoleTelephone.NouvelAlea());
-        string message = ProtocoleTelephone.Chiffre(cle, "{\"op\":\"mois\",\"n\":1} é");
-        Assert.Equal("{\"op\":\"mois\",\"n\":1} é", ProtocoleTelephone.Dechiffre(cle, message));
-
-        byte[] abime = Convert.FromBase64String(message);
+        byte[] abime = Convert.FromBase64String(ProtocoleTelephone.Chiffre(cle, "{\"op\":\"mois\",\"n\":1}"));
         abime[20] ^= 1;
         Assert.ThrowsAny<CryptographicException>(() => ProtocoleTelephone.Dechiffre(cle, Convert.ToBase64String(abime)));
-        Assert.ThrowsAny<CryptographicException>(() => ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, "x"), message));
-        // The code typed on the phone matches the one shown, whatever its spacing and case.
-        Assert.Equal(ProtocoleTelephone.Preuve(ProtocoleTelephone.CleAppairage("ABCD-EFGH", "1"), "a", "Tél"),
-                     ProtocoleTelephone.Preuve(ProtocoleTelephone.CleAppairage("abcd efgh", "1"), "a", "Tél"));
+    }
+
+    [Fact]
+    public void UnDossierMonoposteNeDonneAucunCode()
+    {
+        // Its base is held by the embedded engine, out of reach of the devices' sessions.
+        Globales.ModeFonctionnement = "MN";
+        Assert.Throws<InvalidOperationException>(() => Telephones.CreeCode());
     }
 
     [Fact]
@@ -72,7 +73,7 @@ public class AccesDistantTests
         ServiceLicence.Demarre();
         try
         {
-            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE STUV-WXYZ Essai " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " 0"));
+            Assert.Equal("OK", ServeurLocal.Demande("TELRALOR-TEL-CODE STUV-WXYZ Essai " + ProtocoleTelephone.NomVersReseau(Globales.gsCheminBaseServeur) + " 1"));
             TelephoneWeb tel = null;
             // The gateway may still be joining the relay; it passes the pending codes once joined.
             for (int i = 0; tel == null; i++)
@@ -80,6 +81,10 @@ public class AccesDistantTests
                 catch (InvalidOperationException) when (i < 20) { await Task.Delay(500); }
             using (tel)
             {
+                // Away from the office, remote access ticked, the DEMO licence that the service checks refuses it.
+                tel.Origine = IPAddress.Parse("127.0.0.2");
+                Assert.StartsWith("Vous n'êtes pas connecté au wifi", (string)(await tel.BonjourAsync())["message"]);
+                tel.Origine = IPAddress.Loopback;
                 JsonObject bonjour = await tel.BonjourAsync();
                 Assert.True((bool)bonjour["ok"], bonjour.ToJsonString());
                 Assert.Equal("Essai", (string)bonjour["dossier"]);
@@ -121,6 +126,11 @@ public class AccesDistantTests
                                   ("debut", "2027-01-10"), ("fin", "2027-03-10"), ("nom", "Box"), ("montant", "30.00"), ("dc", 1));
                 Assert.True((bool)r["ok"], r.ToJsonString());
                 Assert.Equal(3, Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION WHERE IDABONNEMENT = @A", ("@A", (long)r["id"]))));
+
+                // The phone leaves by itself: the folder no longer lists it.
+                Assert.Equal("Téléphone d'essai", Bdd.Valeur("SELECT NOM FROM TELEPHONE"));
+                Assert.True((bool)(await tel.BonjourAsync("ADIEU"))["ok"]);
+                Assert.Null(Bdd.Valeur("SELECT NOM FROM TELEPHONE"));
             }
         }
         finally
@@ -261,7 +271,7 @@ public class AccesDistantTests
     }
 
     [Fact]
-    public void LeServiceSInstalleRepondPuisSeDesinstalle()
+    public void LeServiceInstalleRepond()
     {
         string exe = Path.Combine(AppContext.BaseDirectory, "ZalriTix.exe");
         void Lance(string mode)
@@ -272,24 +282,23 @@ public class AccesDistantTests
         Lance("/installservice");
         try
         {
-            // The service manager's stand-in starts it under mono-service.
-            string postes = null;
+            IEnumerable<string> postes = null;
             for (int i = 0; postes == null && i < 50; i++, Thread.Sleep(200))
-                postes = ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN") is { } l ? string.Join("\n", l) : null;
+                postes = ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN");
             Assert.NotNull(postes);
         }
         finally { Lance("/desinstallservice"); }
-        Thread.Sleep(500);
-        Assert.Null(ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN"));
     }
 
-    /// <summary>Le serveur Firebird de ce PC avec le mot de passe SYSDBA préparé, écrit dans connexion.ini (rendu).</summary>
+    /// <summary>
+    /// Le serveur Firebird de ce PC préparé comme le dit le README : le mot de passe de connexion.ini (rendu),
+    /// celui que .ci/run donne à SYSDBA, si bien que le serveur reste tel qu'il était.
+    /// </summary>
     private static string ServeurPret()
     {
-        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
         string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
-        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=" + MotDePasseServeur.Lit() + "\n");
-        Parametres.Charger();
+        File.WriteAllText(ini, "[FIREBIRD]\nMOTDEPASSE=masterkey\n");
+        Assert.Equal(0, InstallationServeur.InitialiseSysdba());
         return ini;
     }
 

@@ -16,6 +16,7 @@ public static class Licence
     internal const string Service = "SOFTYGESTTRESORERIE2";
 
     /// <summary>Postes simultanés que la licence confirmée autorise ; 0 tant qu'elle ne l'est pas.</summary>
+    internal static int PostesAutorises => _postes;
     private static int _postes;
 
     private static string Fichier => Path.Combine(AppContext.BaseDirectory, "connexion.ini");

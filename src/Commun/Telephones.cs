@@ -14,6 +14,11 @@ public static class Telephones
     /// </summary>
     public static (DateTime Expire, string Code) CreeCode()
     {
+        // A device reaches the folder's base through the Firebird server, which a monoposte
+        // folder's base, held by the embedded engine, is not on.
+        if (Globales.ModeFonctionnement != "CS")
+            throw new InvalidOperationException("Les téléphones et les PC à distance travaillent sur un dossier client/serveur."
+                + Environment.NewLine + "Ce dossier est monoposte : sa base n'est pas sur le serveur Firebird.");
         string code = new string(ProtocoleTelephone.Octets(8).Select(b => Alphabet[b % Alphabet.Length]).ToArray());
         code = code.Substring(0, 4) + "-" + code.Substring(4);
         // Whether remote access is ticked for the folder travels with the code: the service

@@ -1,6 +1,10 @@
 // Remplaçant (stubs/) : l'application web du téléphone, réduite à son protocole (appairage par
 // code à travers le relais, ouverture de session, messages chiffrés numérotés). Écrit d'après
-// SessionAppareil, Passerelle et ProtocoleTelephone ; sert aux essais.
+// SessionAppareil, Passerelle et ProtocoleTelephone ; sert aux essais. Ses sessions partent d'une
+// adresse de bouclage au choix : une autre que celle du PC serveur (127.0.0.2) le met hors du bureau.
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -16,7 +20,9 @@ public sealed class TelephoneWeb : IDisposable
     public string IdRelais { get; }
     public string Id { get; }
     public byte[] Cle { get; }
-    private ClientWebSocket _ws;
+    /// <summary>L'adresse de bouclage d'où partent ses sessions : une autre que celle du PC serveur, il est hors du bureau.</summary>
+    public IPAddress Origine { get; set; } = IPAddress.Loopback;
+    private WebSocket _ws;
     private byte[] _cleSession;
     private long _n;
 
@@ -25,7 +31,7 @@ public sealed class TelephoneWeb : IDisposable
     /// <summary>Appairage avec le code du bureau (ce que fait le QR code) ; l'exception dit le refus.</summary>
     public static async Task<TelephoneWeb> AppaireAsync(string relais, string code, string nom)
     {
-        using var ws = await ConnecteAsync(relais, "/appaire");
+        using var ws = await ConnecteAsync(relais, "/appaire", IPAddress.Loopback);
         await EnvoieAsync(ws, "APPAIRE " + ProtocoleTelephone.EmpreinteCode(code));
         string[] ok = (await LitAsync(ws) ?? "").Split(' ');
         if (ok.Length != 2 || ok[0] != "OK") throw new InvalidOperationException("Code inconnu du relais.");
@@ -42,7 +48,8 @@ public sealed class TelephoneWeb : IDisposable
     /// <summary>Ouvre la session (BONJOUR) ; la réponse du PC serveur, ou "ok":false avec "message" si INCONNU.</summary>
     public async Task<JsonObject> BonjourAsync(string mot = "BONJOUR")
     {
-        _ws = await ConnecteAsync(Relais, "/telephone/" + IdRelais);
+        _ws?.Dispose();
+        _ws = await ConnecteAsync(Relais, "/telephone/" + IdRelais, Origine);
         string alea = ProtocoleTelephone.NouvelAlea();
         _cleSession = ProtocoleTelephone.CleConnexion(Cle, alea);
         _n = 0;
@@ -64,11 +71,20 @@ public sealed class TelephoneWeb : IDisposable
 
     public void Dispose() => _ws?.Dispose();
 
-    private static async Task<ClientWebSocket> ConnecteAsync(string relais, string chemin)
+    private static async Task<WebSocket> ConnecteAsync(string relais, string chemin, IPAddress origine)
     {
-        var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri("wss://" + relais + ":8443" + chemin), CancellationToken.None);
-        return ws;
+        // The relay sees the address the connection comes from, so the socket is bound to it.
+        var c = new TcpClient(new IPEndPoint(origine, 0));
+        await c.ConnectAsync(relais, 8443);
+        var ssl = new SslStream(c.GetStream(), false);
+        await ssl.AuthenticateAsClientAsync(relais);
+        byte[] demande = Encoding.ASCII.GetBytes("GET " + chemin + " HTTP/1.1\r\nHost: " + relais + ":8443\r\nUpgrade: websocket\r\n"
+            + "Connection: Upgrade\r\nSec-WebSocket-Version: 13\r\nSec-WebSocket-Key: " + Convert.ToBase64String(ProtocoleTelephone.Octets(16)) + "\r\n\r\n");
+        await ssl.WriteAsync(demande, 0, demande.Length);
+        var reponse = new StringBuilder();
+        for (int o; !reponse.ToString().EndsWith("\r\n\r\n") && (o = ssl.ReadByte()) >= 0;) reponse.Append((char)o);
+        if (!reponse.ToString().StartsWith("HTTP/1.1 101")) throw new InvalidOperationException(reponse.ToString());
+        return WebSocket.CreateClientWebSocket(ssl, null, 65536, 65536, TimeSpan.FromSeconds(30), false, WebSocket.CreateClientBuffer(65536, 65536));
     }
 
     private static Task EnvoieAsync(WebSocket ws, string t) =>
