@@ -61,7 +61,7 @@ public class AffichageTests : DossierEssai
     /// </summary>
     private static List<string> Pendant(Action action, Action<Form> remplit = null)
     {
-        using var reponses = new Reponses(remplit ?? (_ => { }));
+        using var reponses = new Messages(remplit);
         action();
         return reponses.Vus;
     }

@@ -45,28 +45,36 @@ public abstract class DossierEssai : IDisposable
 }
 
 /// <summary>
-/// Répond aux fenêtres modales comme l'utilisateur : les messages sont notés et reçoivent Oui ; toute autre fenêtre est confiée,
-/// une seule fois, à l'action donnée.
+/// Répond aux fenêtres modales comme l'utilisateur : les messages sont notés et reçoivent la réponse donnée (Oui) ; toute autre
+/// fenêtre est confiée, une seule fois, à l'action donnée, ou sans action notée par son titre et validée (OK).
 /// </summary>
-internal sealed class Reponses : IDisposable
+internal sealed class Messages : IDisposable
 {
     private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
     private readonly HashSet<Form> _vues = new();
     public readonly List<string> Vus = new();
+    /// <summary>Titres des autres fenêtres modales.</summary>
+    public readonly List<string> Fenetres = new();
 
-    public Reponses(Action<Form> autre)
+    public Messages(Action<Form>? autre = null, DialogResult reponse = DialogResult.Yes)
     {
         _minuterie.Tick += (_, _) =>
         {
             foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && _vues.Add(f)).ToList())
             {
+                // Mono's message box keeps its text in a private field; other dialogs (colour picker) have none.
                 if (f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f) is string texte)
                 {
                     Vus.Add(texte);
-                    f.DialogResult = DialogResult.Yes;
+                    f.DialogResult = reponse;
                 }
                 // Run later, outside this tick: the message boxes the action opens are answered by the next ticks.
-                else f.BeginInvoke(new Action(() => autre(f)));
+                else if (autre != null) f.BeginInvoke(new Action(() => autre(f)));
+                else
+                {
+                    Fenetres.Add(f.Text);
+                    f.DialogResult = DialogResult.OK;
+                }
             }
         };
         _minuterie.Start();

@@ -89,7 +89,7 @@ public class EcrituresTests : DossierEssai
         long sf = SousFamille("Virement livret", 3);
         var f = Ouvre();
         var (debit, jour) = Case(Grille(f), 0, 1);
-        using (new Reponses(fiche =>
+        using (new Messages(fiche =>
         {
             if (fiche is Popup_Compte p) { Champ<ChampCombo>(p, "Combo_IDCompteTransfert").Valeur = livret; Clic(p, "OK"); }
             else if (fiche is Fiche_OPERATION o) Montant(o, "150,00");
@@ -115,7 +115,7 @@ public class EcrituresTests : DossierEssai
         long id = Ecriture(80m);
         var f = Ouvre();
         var g = Grille(f);
-        using var reponses = new Reponses(_ => { });
+        using var reponses = new Messages();
         g.Selectionne(id);
         Touche(f, Keys.Control | Keys.B);
         Assert.Equal(1, Convert.ToInt32(Lit("SELECT POINTEE FROM OPERATION WHERE IDOPERATION = @I", id)));
@@ -157,7 +157,7 @@ public class EcrituresTests : DossierEssai
     {
         var f = Ouvre();
         string nom = "Livret";
-        using var reponses = new Reponses(fiche =>
+        using var reponses = new Messages(fiche =>
         {
             if (fiche is not Fiche_COMPTE c) return;
             Champ<ChampSaisie>(c, "SAI_NOMCOMPTE").Valeur = nom;
@@ -188,7 +188,7 @@ public class EcrituresTests : DossierEssai
         long reelle = Ecriture(40m);
         long sf = SousFamille("Travaux", 1);
         var f = Ouvre();
-        using var reponses = new Reponses(fiche =>
+        using var reponses = new Messages(fiche =>
         {
             if (fiche is Fiche_SIMULATION s) { Tous(s).OfType<ChampSaisie>().First().Valeur = "Cuisine"; Clic(s, "OK"); }
             else if (fiche is Fiche_OPERATION o) Montant(o, "900,00");

@@ -53,7 +53,7 @@ public class FenDemarrageTests : DossierEssai
     public void ApresUneFermetureAbandonneeLesEcrituresDAilleursArriventEncore()
     {
         var f = Ouvre();
-        using (var messages = new Messages(DialogResult.No))
+        using (var messages = new Messages(reponse: DialogResult.No))
         {
             f.Close();
             Assert.Single(messages.Vus);

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Reflection;
 using Syncfusion.WinForms.DataGrid;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
@@ -222,33 +221,4 @@ public class FichesTests : DossierEssai
         Assert.Equal(1, Tous(modif).OfType<CheckBox>().Count(c => c.Checked));
     }
 
-}
-
-/// <summary>
-/// Répond aux fenêtres modales que les fiches ouvrent par-dessus elles (messages, sélecteur de couleur) : leur texte est
-/// noté, et elles sont validées (Oui, ou la réponse donnée / OK).
-/// </summary>
-internal sealed class Messages : IDisposable
-{
-    private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
-    public readonly List<string> Vus = new();
-    /// <summary>Titres des autres fenêtres modales.</summary>
-    public readonly List<string> Fenetres = new();
-
-    public Messages(DialogResult reponse = DialogResult.Yes)
-    {
-        _minuterie.Tick += (_, _) =>
-        {
-            foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-            {
-                // Mono's message box keeps its text in a private field; other dialogs (colour picker) have none.
-                var texte = f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f) as string;
-                (texte != null ? Vus : Fenetres).Add(texte ?? f.Text);
-                f.DialogResult = texte != null ? reponse : DialogResult.OK;
-            }
-        };
-        _minuterie.Start();
-    }
-
-    public void Dispose() => _minuterie.Dispose();
 }

@@ -1,5 +1,4 @@
 using System.Data;
-using System.Reflection;
 using ZalriTix.Commun;
 using ZalriTix.Fenetres;
 
@@ -12,7 +11,8 @@ public class SuiviDocumentsTests : DossierEssai
 {
     private readonly string _fichiers = Path.Combine(Path.GetTempPath(), "zalritix-docs-" + Guid.NewGuid().ToString("N"));
     private readonly long _compte;
-    private readonly Reponses _reponses = new();
+    private readonly Messages _reponses;
+    private string _dossier, _noms = "";
 
     public SuiviDocumentsTests()
     {
@@ -21,7 +21,17 @@ public class SuiviDocumentsTests : DossierEssai
         Directory.CreateDirectory(_fichiers);
         foreach (string nom in new[] { "facture.pdf", "ticket.png", "outil.exe" })
             File.WriteAllText(Path.Combine(_fichiers, nom), "contenu de " + nom);
-        _reponses.Dossier = _fichiers;
+        _dossier = _fichiers;
+        // Mono's file dialog takes several names only from its current folder, so it goes there first.
+        _reponses = new Messages(f =>
+        {
+            var nom = Tous(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+            var ouvrir = Tous(f).OfType<Button>().First(b => b.Text == "Open");
+            nom.Text = _dossier;
+            ouvrir.PerformClick();
+            nom.Text = _noms;
+            ouvrir.PerformClick();
+        });
     }
 
     public override void Dispose()
@@ -47,7 +57,7 @@ public class SuiviDocumentsTests : DossierEssai
         // Created entry: the files wait in the form and are stored once it is saved; the program is refused.
         var creation = new Fiche_OPERATION("Création", 0, new Fiche_OPERATION.Nouvelle { IdCompte = _compte, Libelle = "Achat" });
         creation.Show();
-        _reponses.Noms = "\"facture.pdf\" \"ticket.png\" \"outil.exe\"";
+        _noms = "\"facture.pdf\" \"ticket.png\" \"outil.exe\"";
         Clic(creation, "Joindre...");
         Assert.StartsWith("« outil.exe » n'est pas ajouté.", _reponses.Vus.Single());
         Clic(creation, "OK");
@@ -68,8 +78,8 @@ public class SuiviDocumentsTests : DossierEssai
         File.AppendAllText(copie, " corrigé");
         Clic(zone, "Ouvrir");
         Assert.Contains(_reponses.Vus, m => m.StartsWith("Ce document a été modifié sur ce PC"));
-        _reponses.Dossier = Path.GetDirectoryName(copie);
-        _reponses.Noms = "facture.pdf";
+        _dossier = Path.GetDirectoryName(copie);
+        _noms = "facture.pdf";
         Clic(zone, "Remplacer...");
         Assert.Equal("contenu de facture.pdf corrigé", System.Text.Encoding.UTF8.GetString((byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id))));
         Assert.Equal(Globales.gnUtilisateur, Convert.ToInt64(Bdd.Valeur("SELECT MODIFPAR FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id))));
@@ -101,42 +111,5 @@ public class SuiviDocumentsTests : DossierEssai
         Clic(purge, "Purger");
         Assert.Equal(vieux, File.ReadAllBytes(Path.Combine(_fichiers, "Banque", "2020-03-01 vieux.pdf")));
         Assert.Equal("recent.pdf", Noms(op));
-    }
-
-    /// <summary>
-    /// Répond aux fenêtres modales : un sélecteur de fichiers va dans <see cref="Dossier"/> puis ouvre <see cref="Noms"/> ;
-    /// un message est noté puis validé (Oui / OK).
-    /// </summary>
-    private sealed class Reponses : IDisposable
-    {
-        private readonly System.Windows.Forms.Timer _minuterie = new() { Interval = 50 };
-        private Form? _selecteur;
-        public string Dossier = "", Noms = "";
-        public readonly List<string> Vus = new();
-
-        public Reponses()
-        {
-            _minuterie.Tick += (_, _) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                {
-                    var ouvrir = Tous(f).OfType<Button>().FirstOrDefault(b => b.Text == "Open");
-                    if (ouvrir == null)
-                    {
-                        Vus.Add((string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(f));
-                        f.DialogResult = DialogResult.Yes;
-                        continue;
-                    }
-                    // Mono's dialog takes several names only from its current folder, so it goes there first. The
-                    // click waits for the end of this tick: Mono does not tick a timer again while its handler runs.
-                    Tous(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = f == _selecteur ? Noms : Dossier;
-                    _selecteur = f;
-                    f.BeginInvoke(new Action(ouvrir.PerformClick));
-                }
-            };
-            _minuterie.Start();
-        }
-
-        public void Dispose() => _minuterie.Dispose();
     }
 }

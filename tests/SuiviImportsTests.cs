@@ -57,7 +57,7 @@ public class SuiviImportsTests : DossierEssai
             [new DateTime(2026, 3, 3), "CB PHARMACIE", 33.6, null, "ordonnance"],
             ["10/03/2026", "VIREMENT RECU", null, "1 250,00", null],
             [null, "Total", 33.6, 1250]);
-        using var reponses = new Reponses(f => { Tous(f).OfType<ChampSaisie>().Single().Valeur = "Banque XL"; Clique(f, "OK"); });
+        using var reponses = new Messages(f => { Tous(f).OfType<ChampSaisie>().Single().Valeur = "Banque XL"; Clique(f, "OK"); });
         var import = new FEN_ImportOperation(_compte);
         import.Show();
         Tous(import).OfType<ChampSaisie>().Single().Valeur = fichier;
@@ -102,7 +102,7 @@ public class SuiviImportsTests : DossierEssai
             + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260310<TRNAMT>-50.00<NAME>FACTURE CARTE<MEMO>DEBIT DIFFERE\n"
             + "<STMTTRN><TRNTYPE>DEBIT<DTPOSTED>20260310<TRNAMT>-4.50<MEMO>FRAIS TENUE DE COMPTE\n"
             + "</BANKTRANLIST></STMTRS></STMTTRNRS></BANKMSGSRSV1></OFX>\n");
-        using var reponses = new Reponses(f => { Clique(f, "Tout cocher"); Clique(f, "Valider"); });
+        using var reponses = new Messages(f => { Clique(f, "Tout cocher"); Clique(f, "Valider"); });
         var import = new FEN_ImportOperation(_compte);
         import.Show();
         Tous(import).OfType<ChampSaisie>().Single().Valeur = fichier;
@@ -132,7 +132,7 @@ public class SuiviImportsTests : DossierEssai
         Classeur(Table("OPERATION"), ["Id", "Date", "Montant", "Libellé", "DC", "Note", "SF", "Mois", "Année", "Compte"],
             [1, new DateTime(2026, 11, 5), 650, "Loyer novembre", 1, null, 1, null, null, 1],
             [2, new DateTime(2026, 11, 30), 58.4, "EDF", 1, null, 99, null, null, 2]);
-        using var reponses = new Reponses(_ => { });
+        using var reponses = new Messages();
         var fen = new Fen_MigrationEasySolde();
         fen.Show();
         Tous(fen).OfType<ChampSaisie>().Single().Valeur = rep;
