@@ -34,12 +34,14 @@ public class GrilleTresorerieTests : DossierEssai
         using var grille = new GrilleTresorerie { Size = new Size(900, 600) };
         grille.Affiche(2025, 3, Tresorerie.OperationsMois(compte, 2025, 3, filtre), Tresorerie.SoldeInitial(compte), depenses, recettes, false);
 
-        Assert.Equal(850m, grille.Report);
-        Assert.Equal(704.20m, grille.TotalDebits);
-        Assert.Equal(2550.49m, grille.TotalCredits);
-        Assert.Equal(2650.50m, grille.SoldeDuJour(1));
-        Assert.Equal(2596.30m, grille.SoldeDuJour(3));
-        Assert.Equal(2596.30m, grille.SoldeDuJour(30));
-        Assert.Equal(2696.29m, grille.SoldeDuJour(31));
+        // What the grid paints: the balance brought forward, the month's totals and each day's balance.
+        var soldes = Champ<System.Collections.IList>(grille, "_jours").Cast<object>().Select(j => (decimal)j.GetType().GetField("Solde").GetValue(j)).ToList();
+        Assert.Equal(850m, Champ<decimal>(grille, "_report"));
+        Assert.Equal(704.20m, Champ<decimal>(grille, "_totalDebits"));
+        Assert.Equal(2550.49m, Champ<decimal>(grille, "_totalCredits"));
+        Assert.Equal(2650.50m, soldes[0]);
+        Assert.Equal(2596.30m, soldes[2]);
+        Assert.Equal(2596.30m, soldes[29]);
+        Assert.Equal(2696.29m, soldes[30]);
     }
 }

@@ -80,15 +80,6 @@ public class GrilleTresorerie : Control
     /// <summary>Les écritures affichées (celles du dernier <see cref="Affiche"/>).</summary>
     public IEnumerable<Tresorerie.Operation> Operations => _ops;
 
-    /// <summary>Solde reporté au premier jour du mois.</summary>
-    internal decimal Report => _report;
-    /// <summary>Total des débits du mois.</summary>
-    internal decimal TotalDebits => _totalDebits;
-    /// <summary>Total des crédits du mois.</summary>
-    internal decimal TotalCredits => _totalCredits;
-    /// <summary>Solde au soir d'un jour du mois (1 = premier jour).</summary>
-    internal decimal SoldeDuJour(int jour) => _jours[jour - 1].Solde;
-
     /// <summary>
     /// Affiche un mois : ses écritures (triées par date, sens, identifiant), le solde initial du
     /// compte et les cumuls des dépenses et recettes antérieures au mois, qui donnent le report.
