@@ -118,8 +118,8 @@ namespace ZalriTix.Fenetres
 
         private void Decale(int dx)
         {
-            // Left ranges from max to 0. Math.Min keeps max at or below 0, so Math.Clamp never
-            // gets min > max. Example: with a 600 px view and 1000 px of tabs, max = -400.
+            // Left ranges from max to 0. Math.Min keeps max at or below 0, so Math.Max(max, …) never
+            // goes past 0. Example: with a 600 px view and 1000 px of tabs, max = -400.
             int max = Math.Min(0, _vue.ClientSize.Width - Onglets.Width);
             Onglets.Left = Math.Max(max, Math.Min(Onglets.Left - dx, 0));
             MajFleches();
