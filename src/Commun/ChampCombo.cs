@@ -59,7 +59,7 @@ public class ChampCombo : ChampLibelle
     public long ValeurId => Valeur is null or DBNull ? 0 : Convert.ToInt64(Valeur);
 
     /// <summary>
-    /// Ids come back from the database as INTEGER or BIGINT and callers pass long: numbers are compared by value.
+    /// Les identifiants reviennent de la base en INTEGER ou BIGINT et les appelants passent des long : les nombres sont comparés par valeur.
     /// </summary>
     private static bool Egales(object? a, object? b)
     {

@@ -72,7 +72,7 @@ public class GrapheBarres : ScrollableControl
 
     private int HautLegende => Series.Count > 1 ? Legende().Max(p => p.Y) + Theme.Police.Height + 4 : 0;
 
-    /// <summary>Position of each series' legend entry (chip then name), wrapping onto new lines as the width requires.</summary>
+    /// <summary>Position de l'entrée de légende de chaque série (pastille puis nom), à la ligne quand la largeur l'exige.</summary>
     private List<Point> Legende()
     {
         var positions = new List<Point>();
@@ -88,8 +88,8 @@ public class GrapheBarres : ScrollableControl
     }
 
     /// <summary>
-    /// Horizontal bars need at least <see cref="LigneMin"/> pixels per bar: beyond what the height
-    /// holds, the chart scrolls instead of squeezing the labels on top of each other.
+    /// Les barres horizontales demandent au moins <see cref="LigneMin"/> pixels chacune : au-delà de ce que
+    /// la hauteur contient, le graphique défile au lieu de tasser les libellés les uns sur les autres.
     /// </summary>
     private void AjusteDefilement()
     {

@@ -136,8 +136,8 @@ public class GrilleTresorerie : Control
     }
 
     /// <summary>
-    /// Places the days one under the other and the entries of each day as cards that fill their
-    /// column, wrapping onto a new line when the column is full. Also computes the balances.
+    /// Place les jours l'un sous l'autre et les écritures de chaque jour en cartes qui remplissent leur
+    /// colonne, à la ligne quand la colonne est pleine. Calcule aussi les soldes.
     /// </summary>
     private void Disposition()
     {
@@ -319,7 +319,7 @@ public class GrilleTresorerie : Control
         return string.Join(" - ", morceaux);
     }
 
-    /// <summary>Data this grid accepts: an entry of its own (move) or a sub-family from the tree (copy).</summary>
+    /// <summary>Les données que cette grille accepte : une de ses écritures (déplacement) ou une sous-famille de l'arbre (copie).</summary>
     private DragDropEffects Effet(DragEventArgs e) =>
         e.Data.GetDataPresent(FormatOperation) ? DragDropEffects.Move
         : e.Data.GetDataPresent(FormatSousFamille) ? DragDropEffects.Copy : DragDropEffects.None;
@@ -441,7 +441,7 @@ public class GrilleTresorerie : Control
         TextRenderer.DrawText(g, "▼   Voir les statistiques par sous-familles pour le mois en cours   ▼", _gras, ZoneStats, Look.TexteTitre, centre);
     }
 
-    /// <summary>An entry as a rounded card in its sub-family colours: amount above, label below, marks on the right.</summary>
+    /// <summary>Une écriture en carte arrondie aux couleurs de sa sous-famille : montant en haut, libellé en bas, repères à droite.</summary>
     private void DessineCarte(Graphics g, Rectangle z, Tresorerie.Operation op)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;

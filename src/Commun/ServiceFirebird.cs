@@ -25,8 +25,8 @@ public static class ServiceFirebird
     }
 
     /// <summary>
-    /// The services client refuses a connection string without a password, even for the embedded
-    /// engine, which ignores it: the embedded string gets a placeholder one.
+    /// Le client des services refuse une chaîne de connexion sans mot de passe, même pour le moteur
+    /// embarqué, qui l'ignore : la chaîne du moteur embarqué en reçoit un factice.
     /// </summary>
     private static string Service(string chaineConnexion)
     {

@@ -12,7 +12,7 @@ public static class Verrous
     private static string _chaine = "";
     private static long _connexion;
 
-    /// <summary>The connection that holds this station's locks, kept open for as long as they last.</summary>
+    /// <summary>La connexion qui tient les verrous de ce poste, gardée ouverte tant qu'ils durent.</summary>
     private static FbConnection Connexion()
     {
         string chaine = Bdd.ChaineConnexion();

@@ -84,7 +84,7 @@ public static class Passerelle
 
     /// <summary>
     /// Un tunnel d'un appareil appairé vers la licence ('L'), Firebird ('F') ou les documents
-    /// ('D') de son dossier. An unknown device gets no answer, so the relay gives up on it.
+    /// ('D') de son dossier. Un appareil inconnu n'a pas de réponse, et le relais l'abandonne.
     /// </summary>
     private static void Tunnel(string hote, string numero, string idTel, char cible, string alea)
     {

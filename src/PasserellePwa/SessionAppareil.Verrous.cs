@@ -4,8 +4,8 @@ public sealed partial class SessionAppareil
 {
     /// <summary>
     /// Le poste qui tient un verrou sur l'écriture, comme les verrous du PC le disent (table
-    /// VERROU, verrou vivant tant que sa connexion l'est) ; "" si personne. The query runs on the
-    /// session's own connection: the gateway serves several folders, none of them the PC's current one.
+    /// VERROU, verrou vivant tant que sa connexion l'est) ; "" si personne. La requête passe par la
+    /// connexion propre à la session : la passerelle sert plusieurs dossiers, dont aucun n'est le dossier courant du PC.
     /// </summary>
     private string BloqueePar(long idOperation)
     {
