@@ -27,7 +27,13 @@ public class DemarrageFenetresTests : DossierEssai
             Assert.True(Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM OPERATION")) > 0);
             var choix = new Fen_ChoixSociete();
             choix.Show();
-            Assert.Equal(new object[] { "Exemple" }, choix.Controls.OfType<ListBox>().Single().Items.Cast<object>());
+            var liste = choix.Controls.OfType<ListBox>().Single();
+            Assert.Equal(new object[] { "Exemple" }, liste.Items.Cast<object>());
+            // A folder on a server whose settings window is closed stays on disk, and in the list.
+            choix.Controls.OfType<ChampSaisie>().First().Valeur = "Reseau";
+            using (new Messages(serveur => serveur.Close()))
+                choix.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Sur un serveur").PerformClick();
+            Assert.Equal(new object[] { "Exemple", "Reseau" }, liste.Items.Cast<object>());
             choix.Controls.OfType<ChampSaisie>().First().Valeur = "Atelier";
             choix.Controls.OfType<BoutonCampinGest>().Single(b => b.Text == "Sur ce PC").PerformClick();
             Assert.Equal(DialogResult.OK, choix.DialogResult);
@@ -106,16 +112,24 @@ public class DemarrageFenetresTests : DossierEssai
         long compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"));
         Ecriture(compte, DateTime.Today, 1, 12.5m);
         Ecriture(compte, DateTime.Today, 2, 40m);
+        string periode = Path.Combine(_rep, "PERIODE.INI");
+        File.WriteAllText(periode, "[AFFICHAGE]\nREPERES=1\n");
         var zip = new MemoryStream();
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true)) SauvegardeFirebird.Sauvegarde(archive);
+        // As FEN_Sauvegarde writes it: the base, then the folder's settings files.
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            SauvegardeFirebird.Sauvegarde(archive);
+            IniDossier.Ajoute(archive);
+        }
         Bdd.Execute("DELETE FROM OPERATION");
-        Assert.Equal(0, Nombre("OPERATION"));
+        File.Delete(periode);
 
         zip.Position = 0;
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Read))
             FEN_Restaure.Restaure(archive, SauvegardeFirebird.EntreeSauvegarde(archive)!);
         Assert.Equal(2, Nombre("OPERATION"));
         Assert.Equal(52.5m, Convert.ToDecimal(Bdd.Valeur("SELECT SUM(MONTANT) FROM OPERATION")));
+        Assert.Equal("1", Outils.IniLit("AFFICHAGE", "REPERES", "", periode));
     }
 
     [Fact]
@@ -153,9 +167,19 @@ public class DemarrageFenetresTests : DossierEssai
                 _ => "ID\r\n",
             }, System.Text.Encoding.GetEncoding(1252));
 
-        var r = ImportWinDev.Importe(Bdd.ChaineConnexion(), csv);
-        Assert.True(r.Reussi, r.Erreur);
+        // From the main window's ? menu, which then shows the imported account.
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        var f = new Fen_Demarrage();
+        f.Show();
+        var aide = (ToolStripMenuItem)f.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "?");
+        using (new Messages(import =>
+        {
+            Tous(import).OfType<ChampSaisie>().Single().Valeur = csv;
+            Tous(import).OfType<Button>().Single(b => b.Text == "Importer").PerformClick();
+        }))
+            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Importer les données d'une ancienne version").PerformClick();
         Assert.Equal(42.50m, Convert.ToDecimal(Bdd.Valeur("SELECT MONTANT FROM OPERATION WHERE IDCOMPTE = 1")));
+        Assert.Equal(new[] { "Compte courant" }, Tous(f).OfType<OngletCompte>().Select(o => o.Text));
 
         var encore = ImportWinDev.Importe(Bdd.ChaineConnexion(), csv);
         Assert.Equal(ImportWinDev.MessageBaseNonVide, encore.Erreur);

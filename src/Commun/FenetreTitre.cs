@@ -144,6 +144,14 @@ public class FenetreTitre : Form
         return t;
     }
 
+    /// <summary>Le bandeau suit le titre, même changé après l'ouverture (« Gestion de : … »).</summary>
+    protected override void OnTextChanged(EventArgs e)
+    {
+        base.OnTextChanged(e);
+        // The base constructor sets Text before the band exists.
+        if (RADTITRE != null) RADTITRE.Text = "  " + Text;
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);

@@ -23,7 +23,8 @@ public static class IniDossier
         // Only the single-user mode "MN" carries its settings files into the archive.
         if (Globales.ModeFonctionnement != "MN" || !Directory.Exists(Globales.RepDossier))
             return;
-        foreach (string f in Directory.GetFiles(Globales.RepDossier, "*.ini"))
+        // Every settings file, whatever the case of its name (DOSSIER.INI, PERIODE.INI...), as on Windows.
+        foreach (string f in Directory.GetFiles(Globales.RepDossier).Where(f => EstIni(Path.GetFileName(f))))
             archive.CreateEntryFromFile(f, Path.GetFileName(f), CompressionLevel.Fastest);
     }
 

@@ -115,6 +115,8 @@ public class Fen_ChoixSociete : FenetreTitre
         Globales.gnPort = 0;
         using var f = new FenChoixModeTravail(nom, true);
         if (f.ShowDialog(this) == DialogResult.OK) Ouvre(nom);
+        // Closed or failed, the folder stays on disk: it is listed, to be set with "Serveur...".
+        else Remplit(nom);
     }
 
     /// <summary>Adresse et port du serveur d'un dossier client/serveur de la liste.</summary>

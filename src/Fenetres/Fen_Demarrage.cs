@@ -337,7 +337,8 @@ public class Fen_Demarrage : Form
         Menu_AnnuleAutomatismeDossier.Enabled = false;
         ANNULE_TOASTS = Option(aide, "Ne pas faire apparaître les messages au démarrage sur l'automatisme", BasculeToasts);
         Separateur(aide);
-        Option(aide, "Importer les données d'une ancienne version", () => { if (!Droit("P_RESTAURE")) return; using var f = new Fen_ImportWinDev(); f.ShowDialog(this); });
+        Option(aide, "Importer les données d'une ancienne version", () => { if (!Droit("P_RESTAURE")) return; using var f = new Fen_ImportWinDev(); f.ShowDialog(this);
+            if (f.Importe) RepartAZero(); });
         Separateur(aide);
         Option(aide, "Prise de contrôle à distance (Société BELVIDEX)", () =>
         {

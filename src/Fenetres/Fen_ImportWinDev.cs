@@ -15,6 +15,9 @@ public class Fen_ImportWinDev : FenetreTitre
     readonly JaugeImport JAUGE;
     readonly Label LIB_Etat;
 
+    /// <summary>Vrai après un import réussi : la fenêtre principale repart à zéro.</summary>
+    public bool Importe { get; private set; }
+
     public Fen_ImportWinDev() : base("Import des données d'une ancienne version", 693, 340, false)
     {
         Libelle("Indiquez le répertoire où l'ancienne version de SelviVia Trésorerie a extrait ses données" + RC
@@ -59,6 +62,7 @@ public class Fen_ImportWinDev : FenetreTitre
                 etat => { LIB_Etat.Text = etat; LIB_Etat.Update(); Application.DoEvents(); },
                 (fait, total) => { JAUGE.BorneMax = total; JAUGE.Valeur = fait; });
             Cursor = Cursors.Default;
+            Importe = r.Reussi;
             // Nothing imported (non-empty folder, missing files...): the window stays open.
             if (!r.Reussi && r.Tables.Count == 0) { Outils.Info(r.Erreur); return; }
             string msg = r.Reussi
