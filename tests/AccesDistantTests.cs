@@ -52,8 +52,25 @@ public class AccesDistantTests
 
         byte[] cle = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(recu[0]).Value;
         string alea = ProtocoleTelephone.NouvelAlea();
-        string[] mdp = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea),
-                                                    ServiceLicence.Repond("TELRALOR-TEL-MDP " + id + " " + alea, false)).Split('\n');
+        // A key is set and the activation server stays silent: the login asks it nothing.
+        var muet = new TcpListener(IPAddress.Loopback, 0);
+        muet.Start();
+        string ini = Path.Combine(AppContext.BaseDirectory, "connexion.ini");
+        Outils.IniEcrit("LICENCE", "SERVEUR", "127.0.0.1:" + ((IPEndPoint)muet.LocalEndpoint).Port, ini);
+        Outils.IniEcrit("LICENCE", "CLE", "ABCD-EFGH-1234", ini);
+        string[] mdp;
+        try
+        {
+            mdp = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea),
+                                               ServiceLicence.Repond("TELRALOR-TEL-MDP " + id + " " + alea, false)).Split('\n');
+            Assert.False(muet.Pending());
+        }
+        finally
+        {
+            muet.Stop();
+            Outils.IniEcrit("LICENCE", "SERVEUR", "", ini);
+            Outils.IniEcrit("LICENCE", "CLE", "", ini);
+        }
         Assert.Equal(new[] { "DEMO", "/srv/essai.fdb", dossier, "" }, new[] { mdp[0], mdp[2], mdp[3], mdp[4] });
         Assert.True(ServeurLocal.RetireAppareil(id));
         Assert.Equal("INCONNU", ServiceLicence.Repond("TELRALOR-TEL-MDP " + id + " " + alea, false));
@@ -319,10 +336,14 @@ public class AccesDistantTests
     }
 }
 
-/// <summary>Le relais de stubs/Relais lancé pour un essai, et son certificat accepté par Mono.</summary>
+/// <summary>Le relais de stubs/Relais lancé pour un essai, et son certificat accepté par Mono le temps de l'essai.</summary>
 internal sealed class RelaisLocal : IDisposable
 {
+    private static readonly string Magasins = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono");
     private readonly Process _p;
+    // The user's Mono stores as they were before the trial, put back after it.
+    private readonly Dictionary<string, byte[]>? _magasins = Directory.Exists(Magasins)
+        ? Directory.GetFiles(Magasins, "*", SearchOption.AllDirectories).ToDictionary(f => f, File.ReadAllBytes) : null;
 
     private RelaisLocal(Process p) => _p = p;
 
@@ -339,12 +360,15 @@ internal sealed class RelaisLocal : IDisposable
             if (i == 100) { p.Kill(); throw new InvalidOperationException("Le relais local ne démarre pas."); }
             Thread.Sleep(100);
         }
+        var relais = new RelaisLocal(p);
         // Mono's WebSockets check the certificate against its own store only: the relay's goes in
-        // the user's store, as a phone or a server PC trusts the real relay.
-        using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user \"" + Path.Combine(dossier, "relais.crt") + "\"")
-                                            { UseShellExecute = false }))
-            sync.WaitForExit();
-        return new RelaisLocal(p);
+        // the user's store, as a phone or a server PC trusts the real relay. Over another relay's
+        // certificate, the first pass only takes that one out.
+        for (int i = 0; i < 2; i++)
+            using (var sync = Process.Start(new ProcessStartInfo("cert-sync", "--quiet --user \"" + Path.Combine(dossier, "relais.crt") + "\"")
+                                                { UseShellExecute = false }))
+                sync.WaitForExit();
+        return relais;
     }
 
     private static bool Ecoute(int port)
@@ -357,5 +381,8 @@ internal sealed class RelaisLocal : IDisposable
     {
         if (!_p.HasExited) _p.Kill();
         _p.WaitForExit();
+        if (_magasins == null) { Directory.Delete(Magasins, true); return; }
+        foreach (string f in Directory.GetFiles(Magasins, "*", SearchOption.AllDirectories).Where(f => !_magasins.ContainsKey(f))) File.Delete(f);
+        foreach (var f in _magasins) File.WriteAllBytes(f.Key, f.Value);
     }
 }

@@ -107,29 +107,39 @@ public class DemarrageFenetresTests : DossierEssai
     }
 
     [Fact]
-    public void UneSauvegardeRestaureeRameneLesEcrituresSupprimees()
+    public void UneSauvegardeRestaureeRameneLesEcrituresSupprimeesEtLaFenetreRepartDeZero()
     {
         long compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"));
         Ecriture(compte, DateTime.Today, 1, 12.5m);
         Ecriture(compte, DateTime.Today, 2, 40m);
-        string periode = Path.Combine(_rep, "PERIODE.INI");
+        string periode = Path.Combine(_rep, "PERIODE.INI"), zip = Path.Combine(_rep, "sauvegarde.zip");
         File.WriteAllText(periode, "[AFFICHAGE]\nREPERES=1\n");
-        var zip = new MemoryStream();
         // As FEN_Sauvegarde writes it: the base, then the folder's settings files.
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
             SauvegardeFirebird.Sauvegarde(archive);
             IniDossier.Ajoute(archive);
         }
         Bdd.Execute("DELETE FROM OPERATION");
         File.Delete(periode);
+        Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Livret"));
 
-        zip.Position = 0;
-        using (var archive = new ZipArchive(zip, ZipArchiveMode.Read))
-            FEN_Restaure.Restaure(archive, SauvegardeFirebird.EntreeSauvegarde(archive)!);
+        // From the main window's ? menu, which then shows the restored accounts only.
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        var f = new Fen_Demarrage();
+        f.Show();
+        var aide = (ToolStripMenuItem)f.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "?");
+        using (new Messages(fenetre =>
+        {
+            if (fenetre is not FEN_Restaure) { fenetre.Close(); return; }
+            Tous(fenetre).OfType<ChampSaisie>().Single().Valeur = zip;
+            Tous(fenetre).OfType<Button>().Single(b => b.Text == "Restaurer").PerformClick();
+        }))
+            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Restaurer une sauvegarde").PerformClick();
         Assert.Equal(2, Nombre("OPERATION"));
         Assert.Equal(52.5m, Convert.ToDecimal(Bdd.Valeur("SELECT SUM(MONTANT) FROM OPERATION")));
         Assert.Equal("1", Outils.IniLit("AFFICHAGE", "REPERES", "", periode));
+        Assert.Equal(new[] { "Courant" }, Tous(f).OfType<OngletCompte>().Select(o => o.Text));
     }
 
     [Fact]

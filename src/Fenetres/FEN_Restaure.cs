@@ -13,6 +13,8 @@ public class FEN_Restaure : FenetreTitre
 {
     static readonly string RC = Environment.NewLine;
     readonly ChampSaisie SAI_FICHIER;
+    /// <summary>Vrai une fois la sauvegarde restaurée : l'appelant repart à zéro.</summary>
+    public bool Restauree { get; private set; }
 
     public FEN_Restaure() : base("Restauration d'une sauvegarde", 695, 320, false)
     {
@@ -78,6 +80,7 @@ public class FEN_Restaure : FenetreTitre
             attente.Dispose();
         }
         Cursor = Cursors.Default;
+        Restauree = true;
         Outils.InfoDelai("La restauration des données s'est bien déroulée.", 300);
         Close();
     }

@@ -321,6 +321,7 @@ public class Fen_Demarrage : Form
                 { Outils.Info("D'autres postes sont connectés à ce dossier :" + Environment.NewLine + Environment.NewLine + string.Join(Environment.NewLine, aRejoindre.Take(10)) + Environment.NewLine + Environment.NewLine + "Fermez SelviVia Trésorerie sur ces postes (et sur les téléphones), puis relancez la restauration."); return; }
             }
             using var f = new FEN_Restaure(); f.ShowDialog(this);
+            if (f.Restauree) RepartAZero();
         });
         Option(aide, "Récupérer les données venant d'EasySolde", () => { if (!Droit("P_RESTAURE")) return;
             using var f = new Fen_MigrationEasySolde(); f.ShowDialog(this);

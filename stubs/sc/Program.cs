@@ -21,9 +21,11 @@ switch (args[0])
         return 0;
     case "start":
         if (!File.Exists(fichier)) { Note("service inconnu"); return 1; }
-        // binPath is "\"exe\" arguments": the program runs under mono-service with its arguments.
+        // binPath is "\"exe\" arguments": the program runs under mono-service with its arguments, in the
+        // exe's folder, which mono-service makes its base as Windows' service manager does.
         string ligne = File.ReadAllText(fichier).Trim();
-        Process.Start(new ProcessStartInfo("mono-service", "-l:\"" + verrou + "\" " + ligne) { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo("mono-service", "-d:\"" + Path.GetDirectoryName(ligne.Split('"')[1]) + "\" -l:\"" + verrou + "\" " + ligne)
+            { UseShellExecute = false });
         return 0;
     case "stop":
         if (File.Exists(verrou) && int.TryParse(File.ReadAllText(verrou).Trim(), out int pid))
