@@ -17,6 +17,18 @@ public class DemarrageFenetresTests : DossierEssai
 
     private static int Nombre(string table) => Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM " + table));
 
+    /// <summary>La fenêtre principale du superviseur, après l'option du menu ? dont les fenêtres vont à l'action donnée.</summary>
+    private static Fen_Demarrage DepuisAide(string option, Action<Form> fenetres)
+    {
+        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
+        var f = new Fen_Demarrage();
+        f.Show();
+        var aide = (ToolStripMenuItem)f.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "?");
+        using (new Messages(fenetres))
+            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == option).PerformClick();
+        return f;
+    }
+
     [Fact]
     public void AuPremierLancementLExempleSInstalleEtUnNouveauDossierSOuvre()
     {
@@ -125,17 +137,12 @@ public class DemarrageFenetresTests : DossierEssai
         Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Livret"));
 
         // From the main window's ? menu, which then shows the restored accounts only.
-        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
-        var f = new Fen_Demarrage();
-        f.Show();
-        var aide = (ToolStripMenuItem)f.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "?");
-        using (new Messages(fenetre =>
+        var f = DepuisAide("Restaurer une sauvegarde", fenetre =>
         {
             if (fenetre is not FEN_Restaure) { fenetre.Close(); return; }
             Tous(fenetre).OfType<ChampSaisie>().Single().Valeur = zip;
             Tous(fenetre).OfType<Button>().Single(b => b.Text == "Restaurer").PerformClick();
-        }))
-            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Restaurer une sauvegarde").PerformClick();
+        });
         Assert.Equal(2, Nombre("OPERATION"));
         Assert.Equal(52.5m, Convert.ToDecimal(Bdd.Valeur("SELECT SUM(MONTANT) FROM OPERATION")));
         Assert.Equal("1", Outils.IniLit("AFFICHAGE", "REPERES", "", periode));
@@ -178,16 +185,11 @@ public class DemarrageFenetresTests : DossierEssai
             }, System.Text.Encoding.GetEncoding(1252));
 
         // From the main window's ? menu, which then shows the imported account.
-        Globales.gnUtilisateur = Convert.ToInt64(Bdd.Valeur("SELECT PECLEUNIK FROM PERSONNE"));
-        var f = new Fen_Demarrage();
-        f.Show();
-        var aide = (ToolStripMenuItem)f.MainMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "?");
-        using (new Messages(import =>
+        var f = DepuisAide("Importer les données d'une ancienne version", import =>
         {
             Tous(import).OfType<ChampSaisie>().Single().Valeur = csv;
             Tous(import).OfType<Button>().Single(b => b.Text == "Importer").PerformClick();
-        }))
-            aide.DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Text == "Importer les données d'une ancienne version").PerformClick();
+        });
         Assert.Equal(42.50m, Convert.ToDecimal(Bdd.Valeur("SELECT MONTANT FROM OPERATION WHERE IDCOMPTE = 1")));
         Assert.Equal(new[] { "Compte courant" }, Tous(f).OfType<OngletCompte>().Select(o => o.Text));
 
