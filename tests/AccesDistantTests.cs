@@ -131,6 +131,11 @@ public class AccesDistantTests
                 Assert.Equal(empreinte, (string)(await Demande("docinfo", ("id", document)))["empreinte"]);
                 Assert.Equal(Convert.ToBase64String(ticket), (string)(await Demande("doclit", ("id", document), ("debut", 0), ("longueur", 1000)))["contenu"]);
                 Assert.Equal(ticket, (byte[])Bdd.Valeur("SELECT CONTENU FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", document)));
+                // Once the account is closed to the collaborator, the refused "docinfo" leaves nothing to read.
+                Bdd.Execute("UPDATE PERSONNE SET COMPTESLIMITES = 1");
+                Assert.Equal("Ce compte ne vous est pas ouvert.", (string)(await Demande("docinfo", ("id", document)))["message"]);
+                Assert.Null((await Demande("doclit", ("id", document), ("debut", 0), ("longueur", 1000)))["contenu"]);
+                Bdd.Execute("UPDATE PERSONNE SET COMPTESLIMITES = 0");
                 // A pointed entry is not deleted.
                 Assert.False((bool)(await Demande("supprime", ("id", id)))["ok"]);
                 await Demande("pointe", ("id", id), ("pointee", false));

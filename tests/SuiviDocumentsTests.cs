@@ -60,6 +60,14 @@ public class SuiviDocumentsTests : DossierEssai
         _noms = "\"facture.pdf\" \"ticket.png\" \"outil.exe\"";
         Clic(creation, "Joindre...");
         Assert.StartsWith("« outil.exe » n'est pas ajouté.", _reponses.Vus.Single());
+        // Sorted from Z to A, the list shows ticket.png first; Supprimer still takes the file chosen.
+        var attente = Tous(creation).OfType<ZoneDocuments>().Single();
+        var grille = attente.Controls.OfType<Syncfusion.WinForms.DataGrid.SfDataGrid>().Single().TableControl;
+        grille.Sort(grille.Columns[0], System.ComponentModel.ListSortDirection.Descending);
+        Choisit(attente, "ticket.png");
+        Clic(attente, "Supprimer");
+        _noms = "ticket.png";
+        Clic(attente, "Joindre...");
         Clic(creation, "OK");
         long op = creation.IdOperation;
         Assert.Equal("facture.pdf,ticket.png", Noms(op));

@@ -137,6 +137,8 @@ public static bool ReporteModification(long idAbonnement, DateTime dateEffet,
               + "WHERE IDABONNEMENT = @A AND DATE_ >= @D AND COALESCE(POINTEE, 0) = 0",
               ("@M", r["MONTANT"]), ("@S", r["IDSOUSFAMILLE"]), ("@P", r["IDMODEPAIEMENT"]),
               ("@A", idAbonnement), ("@D", dateEffet.Date));
+    // Without an end, as CreeEcritures takes it, there is nothing to delete or create.
+    if (r["DATEFIN"] is DBNull) return true;
     DateTime nouvelleFin = Convert.ToDateTime(r["DATEFIN"]).Date;
     // The comparison uses dates only, so an unchanged end neither deletes nor creates. Entries
     // linked to a document survive a shortened end. An extended end only adds dates after the old

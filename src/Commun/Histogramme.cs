@@ -83,9 +83,9 @@ public class Histogramme
         int hTitre = PoliceTitre.Height + 6;
         Texte(g, Titre, PoliceTitre, new Rectangle(0, 2, largeur, hTitre), gris, TextFormatFlags.Top | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
 
-        decimal max = Donnees.Count == 0 ? 0 : Donnees.Max(d => d.Valeur);
-        // The minimum is capped at zero, so the scale always includes the zero line the bars grow
-        // from.
+        // The maximum and minimum are capped at zero, so the scale always includes the zero line
+        // the bars grow from.
+        decimal max = Donnees.Count == 0 ? 0 : Math.Max(0, Donnees.Max(d => d.Valeur));
         decimal min = Donnees.Count == 0 ? 0 : Math.Min(0, Donnees.Min(d => d.Valeur));
         decimal pas = Pas(max - min);
         // L'échelle va d'un multiple du pas sous le minimum à un multiple du pas au-dessus du maximum.
@@ -168,7 +168,7 @@ public class Histogramme
         // The scale covers every value of every series, including values past the last category,
         // which are never drawn.
         var toutes = Series.SelectMany(se => se.Valeurs).ToList();
-        decimal max = toutes.Count == 0 ? 0 : toutes.Max();
+        decimal max = toutes.Count == 0 ? 0 : Math.Max(0, toutes.Max());
         decimal min = toutes.Count == 0 ? 0 : Math.Min(0, toutes.Min());
         decimal pas = Pas(max - min);
         decimal haut = pas == 0 ? 1 : Math.Ceiling(max / pas) * pas;

@@ -111,6 +111,8 @@ public static class PeriodePredefinie
                 menu.Items.Add(futur, null, (s, e) => { var p = calculAvenir(); choix(p.Item1, p.Item2); });
             }
         }
+        // Released once closed, after the chosen item's click has run.
+        menu.Closed += (s, e) => bouton.BeginInvoke(new Action(menu.Dispose));
         // The point is relative to the button, so the menu opens just under it.
         menu.Show(bouton, new System.Drawing.Point(0, bouton.Height));
     }

@@ -28,6 +28,9 @@ public static class PolicesTelralor
         // ConditionalWeakTable.Add throws on an existing key, hence the check first; keys are held
         // weakly, so closed windows are not kept alive.
         _traites.Add(f, null);
+        // Parcourt takes the mark as its subscription, so the window's own later controls are
+        // subscribed here.
+        f.ControlAdded += (_, e) => Parcourt(e.Control!);
         // Fenêtre gelée le temps du traitement : les contrôles ne se réorganisent
         // pas un par un.
         f.SuspendLayout();

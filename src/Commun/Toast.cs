@@ -33,6 +33,7 @@ public static class Toast
                 Padding = new System.Windows.Forms.Padding(16, 10, 16, 10),
             };
             fenetre.Controls.Add(etiquette);
+            fenetre.Disposed += (s, e) => etiquette.Font.Dispose();
 
             // Text wraps at 520 px. The window adds 40 px across and 26 down for padding, capped
             // at 560 wide. A 300×20 measure gives a 340×46 client area.

@@ -106,8 +106,11 @@ public class Fen_AccesParamMobile : FenetreAccesParam
 
     protected override string MotDePasseAttendu()
     {
+        // The prefix is the maker's secret, kept out of the program; without it no code is accepted.
+        string prefixe = SecretsLus.Lit("PrefixeCodeAdmin");
+        if (prefixe == "") return "";
         DateTime now = DateTime.Now;
-        return "SELVIVIA" + now.ToString("dd/MM/yyyy") + now.ToString("HH");
+        return prefixe + now.ToString("dd/MM/yyyy") + now.ToString("HH");
     }
 
     /// <summary>True si mot de passe correct.</summary>

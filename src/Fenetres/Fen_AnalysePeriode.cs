@@ -250,6 +250,7 @@ namespace ZalriTix.Fenetres
             FormClosing += delegate { Protege(Sauve); };
             // _gras is created on first use in RemplitArbre, so it may still be null here.
             FormClosed += delegate { _gras?.Dispose(); };
+            Disposed += delegate { menuPeriode.Dispose(); };
         }
 
         void Protege(Action a)

@@ -261,7 +261,7 @@ public class Fen_Rapprochement : FenetreTitre
 		try
 		{
 			// Choix de sous-famille déjà saisis pour cette fenêtre : on les conserve s'il suffit de changer la tolérance.
-			Dictionary<int, long> sfParLigne = _lignes.Where(l => !l.SousFamilleApprise && l.IdSousFamille != 0)
+			Dictionary<int, long> sfParLigne = _lignes.Where(l => !l.SousFamilleApprise)
 				.ToDictionary(l => l.Mouvement.Ligne, l => l.IdSousFamille);
 			// Rapprochements avec plusieurs écritures déjà établis pour cette fenêtre.
 			Dictionary<int, List<Ecriture>> groupeParLigne = _lignes.Where(l => l.GroupeManuel && l.Groupe.Count > 0)

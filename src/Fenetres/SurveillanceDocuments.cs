@@ -75,16 +75,18 @@ internal static class SurveillanceDocuments
         // Waits while no form of the application is active, so the question is never asked over
         // another program.
         if (_enCours || WinForms.Form.ActiveForm == null) return;
-        List<long> ids;
+        List<KeyValuePair<long, DateTime>> ids;
         // An id is examined once no event has arrived for 1.5 s. With an event at t = 0, the first
         // tick at or after t = 1.5 s takes it.
-        lock (Verrou) ids = [.. _enAttente.Where(kv => (DateTime.Now - kv.Value).TotalSeconds >= 1.5).Select(kv => kv.Key)];
+        lock (Verrou) ids = [.. _enAttente.Where(kv => (DateTime.Now - kv.Value).TotalSeconds >= 1.5)];
         if (ids.Count == 0) return;
         _enCours = true;
         try
         {
-            foreach (long id in ids)
-                if (Examine(id)) lock (Verrou) _enAttente.Remove(id);
+            // Only the event that was examined is removed: one that came while the question was
+            // open stays, so its newer content is proposed in turn.
+            foreach (var kv in ids)
+                if (Examine(kv.Key)) lock (Verrou) ((ICollection<KeyValuePair<long, DateTime>>)_enAttente).Remove(kv);
         }
         catch (Exception ex)
         {

@@ -17,8 +17,8 @@ internal class ZoneDocuments : Panel
     private long _idOperation;
     private bool _creation;
     /// <summary>
-    /// Files waiting to be attached in creation mode. Their order matches the grid rows, which
-    /// Supprimer relies on to remove by index.
+    /// Files waiting to be attached in creation mode. Their order matches the rows of the pending
+    /// table, which Supprimer relies on to remove by index.
     /// </summary>
     private readonly List<DocumentsTresorerie.EnAttente> _attente = [];
 
@@ -116,6 +116,7 @@ internal class ZoneDocuments : Panel
     {
         _creation = true;
         _idOperation = 0;
+        _attente.Clear();
         Rafraichit();
     }
 
@@ -195,7 +196,8 @@ internal class ZoneDocuments : Panel
 
     private void Supprimer()
     {
-        if (_creation) { int i = _table.SelectedIndex; if (i >= 0 && i < _attente.Count) { _attente.RemoveAt(i); Rafraichit(); } return; }
+        // The index is taken in the pending table, not in the grid, whose order follows a sort.
+        if (_creation) { int i = _table.SelectedItem is System.Data.DataRowView v ? v.Row.Table.Rows.IndexOf(v.Row) : -1; if (i >= 0 && i < _attente.Count) { _attente.RemoveAt(i); Rafraichit(); } return; }
         if (DocumentsTresorerie.Supprime(IdSelectionne, NomSelectionne)) Rafraichit();
     }
 

@@ -1509,29 +1509,33 @@ public sealed partial class SessionAppareil : IDisposable
     /// </summary>
     private JsonObject DocumentInfo(long id)
     {
+        // A new "docinfo" drops what an earlier one held, even when it is refused.
+        _docLu = null;
         string nom;
         long idOperation;
+        byte[] contenu;
         using (var cmd = Cmd("SELECT NOMFICHIER, CONTENU, IDOPERATION FROM DOCUMENT WHERE IDDOCUMENT = @I", ("@I", id)))
         using (var r = cmd.ExecuteReader())
         {
             if (!r.Read()) return new JsonObject { ["ok"] = true, ["absent"] = true };
             nom = NomPropre(S(r, 0));
-            // The whole content stays in memory until the last chunk is read. One document at a
-            // time is held; a new "docinfo" replaces it.
-            _docLu = r.IsDBNull(1) ? [] : (byte[])r.GetValue(1);
-            _docLuId = id;
+            contenu = r.IsDBNull(1) ? [] : (byte[])r.GetValue(1);
             idOperation = L(r, 2);
         }
         var etat = Etat(idOperation);
         if (etat != null) ExigeCompte(etat.Value.compte);
 
         // The type check runs again on reading, so a document stored under a refused type is never
-        // sent. The held content is dropped first.
+        // sent: nothing is held for it.
         if (DocumentsDistants.TypeInterdit(nom))
         {
             _docLu = null;
             throw new MessageException("Les programmes, scripts et raccourcis ne sont pas acceptés comme documents (sécurité).");
         }
+        // Held only once the account and type checks pass, so a refused "docinfo" leaves nothing
+        // for "doclit" to send. The whole content stays in memory until the last chunk is read.
+        _docLu = contenu;
+        _docLuId = id;
         return new JsonObject
         {
             ["ok"] = true, ["nom"] = nom, ["taille"] = _docLu.Length,
