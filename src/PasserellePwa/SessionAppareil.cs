@@ -1526,10 +1526,9 @@ public sealed partial class SessionAppareil : IDisposable
         if (etat != null) ExigeCompte(etat.Value.compte);
 
         // The type check runs again on reading, so a document stored under a refused type is never
-        // sent: nothing is held for it.
+        // sent.
         if (DocumentsDistants.TypeInterdit(nom))
         {
-            _docLu = null;
             throw new MessageException("Les programmes, scripts et raccourcis ne sont pas acceptés comme documents (sécurité).");
         }
         // Held only once the account and type checks pass, so a refused "docinfo" leaves nothing
