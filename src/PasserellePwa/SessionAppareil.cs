@@ -380,7 +380,7 @@ public sealed partial class SessionAppareil : IDisposable
         return new JsonObject
         {
             ["ok"] = true,
-            ["logiciel"] = "TRESORERIE",
+            ["logiciel"] = Logiciel.Code,
             ["dossier"] = dossier,
             ["demo"] = !_active,
             ["licences"] = licences.Count,
