@@ -95,6 +95,9 @@ public sealed partial class SessionAppareil : IDisposable
         try { _cnx?.Dispose(); } catch { }
         _cnx = null;
 
+        // Removing the pair, not just the key, means only this session's own entry is taken out.
+        // If a newer session already holds the same phone key, it stays registered. Setting
+        // _rendue wakes a replacing session that is waiting in RemplaceAncienneAsync.
         if (_idTel != "")
             ((ICollection<KeyValuePair<string, SessionAppareil>>)Actives).Remove(new KeyValuePair<string, SessionAppareil>(_idTel, this));
 
@@ -1225,9 +1228,6 @@ public sealed partial class SessionAppareil : IDisposable
     private static void ControleAbonnement(string nom, DateTime debut, DateTime fin, long idSf, long idMode)
     {
         if (nom.Trim() == "") throw new MessageException("Vous devez donner un nom à votre abonnement.");
-        // Removing the pair, not just the key, means only this session's own entry is taken out.
-        // If a newer session already holds the same phone key, it stays registered. Setting
-        // _rendue wakes a replacing session that is waiting in RemplaceAncienneAsync.
         if (debut > fin) throw new MessageException("La date de début ne peut être supérieure à la date de fin.");
         if (idSf == 0) throw new MessageException("Vous devez impérativement sélectionner une sous-famille.");
         if (idMode == 0) throw new MessageException("Vous devez impérativement sélectionner un mode de paiement par défaut.");
