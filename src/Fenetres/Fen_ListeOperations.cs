@@ -9,7 +9,7 @@ using Syncfusion.WinForms.DataGrid.Events;
 
 namespace ZalriTix.Fenetres;
 
-//////// Liste des opérations - portage de FRM_LISTEOPERATION ---------------
+//////// Liste des opérations ---------------
 // Période prédéfinie ; consultation de la période en cours, d'une ou
 // plusieurs simulations et/ou des écritures réelles. Pointage au clic sur
 // la coche, suppression des écritures sélectionnées, exports.
@@ -164,7 +164,7 @@ public class Fen_ListeOperations : FenetreTitre
         return carte;
     }
 
-    //////// Menu de la période prédéfinie (portage d'Evt_PSAI_DATEMENU_Click)
+    //////// Menu de la période prédéfinie
 
     private static readonly Color Rouge = Color.FromArgb(198, 40, 40);
     private static readonly Color Bleu = Color.FromArgb(31, 95, 174);
@@ -211,7 +211,7 @@ public class Fen_ListeOperations : FenetreTitre
     /// </summary>
     private static DateTime Lundi(DateTime d) => d.AddDays(-(((int)d.DayOfWeek + 6) % 7));
 
-    //////// Initialisation (portage d'INITVAR)
+    //////// Initialisation
 
     private void Initialise()
     {
@@ -285,7 +285,7 @@ public class Fen_ListeOperations : FenetreTitre
         _bandeauComptes.MontreOnglet(ZR_COMPTE.Controls.OfType<OngletCompte>().FirstOrDefault(o => o.Selectionne));
     }
 
-    //////// Affichage des écritures (portage d'AFFICHEELEMENT)
+    //////// Affichage des écritures
 
     private void Affiche()
     {
@@ -378,7 +378,7 @@ public class Fen_ListeOperations : FenetreTitre
 
     private static int Ent(object v) => v == null || v is DBNull ? 0 : Convert.ToInt32(v);
 
-    //////// Pointage au clic sur la coche (portage de CellClick)
+    //////// Pointage au clic sur la coche
 
     private void ClicPointee(CellClickEventArgs e)
     {
@@ -412,7 +412,7 @@ public class Fen_ListeOperations : FenetreTitre
         Modifie = true;
     }
 
-    //////// Suppression des lignes sélectionnées (portage de BOUTONSUPPRESS)
+    //////// Suppression des lignes sélectionnées
 
     private void Supprime()
     {
