@@ -314,11 +314,11 @@ public class Fen_ListeOperations : FenetreTitre
                 Reelles = coches.Contains(0),
                 Simulations = coches.Where(id => id != 0).ToList()
             };
-            var (cr, dr) = Tresorerie.CumulsAvant(_idCompte, debut, filtre);
+            var (depenses, recettes) = Tresorerie.CumulsAvant(_idCompte, debut, filtre);
             // The previous balance is the account's initial balance plus the second value of
             // CumulsAvant minus the first. Both values are counted with the same filter as the
             // list. Example: initial 1,000, second 300, first 450 gives 850.
-            _soldePrecedent = Tresorerie.SoldeInitial(_idCompte) + dr - cr;
+            _soldePrecedent = Tresorerie.SoldeInitial(_idCompte) + recettes - depenses;
             Lib_SoldePrecedent.Text = "Solde précédent au " + debut.ToString("dd/MM/yyyy") + " : " + Tresorerie.Montant(_soldePrecedent) + " €";
             Lib_SoldePrecedent.ForeColor = _soldePrecedent < 0 ? Rouge : Look.TexteTitre;
 
