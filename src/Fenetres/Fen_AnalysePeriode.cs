@@ -174,11 +174,11 @@ namespace ZalriTix.Fenetres
                 if (!_remplit) BeginInvoke(new Action(() => Protege(Calcule)));
             };
             var liste2 = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White };
-            var bouClients = new BoutonCampinGest { Text = "Tous", Location = new Point(10, 6), Size = new Size(104, 28) };
-            var bouFrs = new BoutonCampinGest { Text = "Aucun", Location = new Point(124, 6), Size = new Size(104, 28) };
-            bouClients.Click += delegate { Protege(() => CocheComptes(true)); };
-            bouFrs.Click += delegate { Protege(() => CocheComptes(false)); };
-            liste2.Controls.AddRange(new Control[] { bouClients, bouFrs });
+            var bouTous = new BoutonCampinGest { Text = "Tous", Location = new Point(10, 6), Size = new Size(104, 28) };
+            var bouAucun = new BoutonCampinGest { Text = "Aucun", Location = new Point(124, 6), Size = new Size(104, 28) };
+            bouTous.Click += delegate { Protege(() => CocheComptes(true)); };
+            bouAucun.Click += delegate { Protege(() => CocheComptes(false)); };
+            liste2.Controls.AddRange(new Control[] { bouTous, bouAucun });
             fCart2.Controls.Add(TABLE_COMPTE);
             fCart2.Controls.Add(liste2);
             // Docking is laid out from the back of the z-order forward. Bringing the filled list
@@ -367,9 +367,9 @@ namespace ZalriTix.Fenetres
             }
             // The lower bound matches the one ChangeMois refuses to cross. An out-of-range saved
             // year keeps the current year.
-            if (int.TryParse(Lit("ANNEE"), out var hier) && hier > 1583 && hier < 3000)
+            if (int.TryParse(Lit("ANNEE"), out var annee) && annee > 1583 && annee < 3000)
             {
-                _annee = hier;
+                _annee = annee;
             }
             // Without saved dates, the period runs from January 1 of the current year to today.
             SAI_DATEDEBUT.Valeur = Date("DATEDEBUT") ?? new DateTime(DateTime.Today.Year, 1, 1);
