@@ -354,7 +354,7 @@ namespace ZalriTix.Fenetres
             {
                 // Only exact yyyyMMdd text is accepted. Anything else yields null, and the
                 // caller's default applies.
-                return DateTime.TryParseExact(Lit(cle), "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var d) ? (DateTime?)d : null;
+                return DateTime.TryParseExact(Lit(cle), "yyyyMMdd", null, System.Globalization.DateTimeStyles.None, out var d) ? d : null;
             }
 
             WindowState = FormWindowState.Maximized;
