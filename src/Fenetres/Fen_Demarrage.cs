@@ -170,9 +170,9 @@ public class Fen_Demarrage : Form
 
     private void MonMotDePasse()
     {
-        var logedDV = Bdd.LitRecherchePremier("PERSONNE", "PECLEUNIK", Globales.gnUtilisateur);
-        if (logedDV == null) { Outils.Info("Aucun collaborateur n'est connecté."); return; }
-        if (Convert.ToString(logedDV["LOGIN"]).Trim() == "")
+        var collaborateur = Bdd.LitRecherchePremier("PERSONNE", "PECLEUNIK", Globales.gnUtilisateur);
+        if (collaborateur == null) { Outils.Info("Aucun collaborateur n'est connecté."); return; }
+        if (Convert.ToString(collaborateur["LOGIN"]).Trim() == "")
             Outils.Info("Vous n'avez pas encore de mot de passe." + Environment.NewLine + Environment.NewLine +
                         "Dans la fenêtre qui va s'ouvrir, laissez l'ancien mot de passe vide et saisissez 2 fois le mot de passe que vous souhaitez.");
         using var f = new FEN_ModifPasse(Globales.gnUtilisateur);
@@ -181,11 +181,11 @@ public class Fen_Demarrage : Form
 
     private void AfficheBienvenue()
     {
-        var logedDV = Bdd.LitRecherchePremier("PERSONNE", "PECLEUNIK", Globales.gnUtilisateur);
-        if (logedDV == null) return;
-        int civ = logedDV["CIVILITE"] is DBNull ? 0 : Convert.ToInt32(logedDV["CIVILITE"]);
+        var collaborateur = Bdd.LitRecherchePremier("PERSONNE", "PECLEUNIK", Globales.gnUtilisateur);
+        if (collaborateur == null) return;
+        int civ = collaborateur["CIVILITE"] is DBNull ? 0 : Convert.ToInt32(collaborateur["CIVILITE"]);
         string personne = civ switch { 1 => "Madame", 2 => "Mademoiselle", 3 => "Monsieur", _ => "" };
-        Case3.Text = " Bienvenue, " + personne + " " + Convert.ToString(logedDV["NOMPRENOM"]).Trim();
+        Case3.Text = " Bienvenue, " + personne + " " + Convert.ToString(collaborateur["NOMPRENOM"]).Trim();
     }
 
     // Le barre d'état se voit de loin : on nomme le dossier ouvert et on dit s'il est client/serveur.
