@@ -16,7 +16,7 @@ namespace ZalriTix.Fenetres
     /// </summary>
     public class Fen_RapprochementGroupe : FenetreTitre
     {
-        private readonly ZalriTix.Commun.ImportExcel.Mouvement _m;
+        private readonly ZalriTix.Commun.ImportExcel.Mouvement _mouvement;
         private readonly Func<bool, List<ZalriTix.Commun.Rapprochement.Ecriture>> _lit;
         private List<ZalriTix.Commun.Rapprochement.Ecriture> _candidats = new();
         private readonly DataTable _table = new();
@@ -34,7 +34,7 @@ namespace ZalriTix.Fenetres
             Func<bool, List<ZalriTix.Commun.Rapprochement.Ecriture>> lit, HashSet<long> cochees, bool avecPointees)
             : base("Rapprocher avec plusieurs écritures", 820, 600, false)
         {
-            _m = m;
+            _mouvement = m;
             _lit = lit;
             StartPosition = FormStartPosition.CenterParent;
             BackColor = Look.Fond;
@@ -135,9 +135,9 @@ namespace ZalriTix.Fenetres
             var somme = cochees.Sum(r => Convert.ToDecimal(r["MONTANT"]));
             // The decimals are compared exactly, with no tolerance. For example, a bank amount of
             // 150.00 with ticked entries of 100.00 and 30.00 leaves a gap of 20.00, shown in red.
-            var ecart = _m.Montant - somme;
+            var ecart = _mouvement.Montant - somme;
             LibTotal.Text = cochees.Count + " écriture(s) cochée(s) : " + somme.ToString("N2", Fr)
-                            + "    Banque : " + _m.Montant.ToString("N2", Fr) + Environment.NewLine
+                            + "    Banque : " + _mouvement.Montant.ToString("N2", Fr) + Environment.NewLine
                             + (ecart == 0 ? "Le total correspond." : "Écart : " + ecart.ToString("N2", Fr));
             LibTotal.ForeColor = ecart == 0 ? Color.FromArgb(46, 139, 87) : Color.FromArgb(198, 40, 40);
             // Both tests are needed. With no ticked row the sum is 0, so a bank amount of 0 would
