@@ -70,34 +70,34 @@ public static class AnalyseBudget
         string[] moisCol = { "JANVIER", "FEVRIER", "MARS", "AVRIL", "MAI", "JUIN",
                              "JUILLET", "AOUT", "SEPTEMBRE", "OCTOBRE", "NOVEMBRE", "DECEMBRE" };
         Ligne? totalDep = null, totalRev = null;
-        foreach (int core in new[] { 1, 2 })   // dépenses puis revenus
+        foreach (int sens in new[] { 1, 2 })   // dépenses puis revenus
         {
             var sous = new List<Ligne>();
             foreach (System.Data.DataRow r in lb.Rows)
             {
                 // DEPREVTRANS 1 is an expense, and every other value falls on the income side.
                 int dep = Ent(r["DEPREVTRANS"]) == 1 ? 1 : 2;
-                if (dep != core) continue;
+                if (dep != sens) continue;
                 // Budget rows without a sub-family use key 0, which never matches an actual
                 // because those exclude null sub-families.
                 long sf = r["IDSOUSFAMILLE"] is DBNull ? 0 : Convert.ToInt64(r["IDSOUSFAMILLE"]);
-                var l = new Ligne { Type = core == 1 ? TypeLigne.Depense : TypeLigne.Revenu,
-                                    Mouvement = core == 1 ? "Dépense" : "Revenu",
+                var l = new Ligne { Type = sens == 1 ? TypeLigne.Depense : TypeLigne.Revenu,
+                                    Mouvement = sens == 1 ? "Dépense" : "Revenu",
                                     SousFamille = r["NOMSF"] is DBNull ? "" : Convert.ToString(r["NOMSF"])!.Trim() };
                 for (int m = 0; m < 12; m++)
                 {
                     // The month columns are read in calendar order, so m + 1 is the month number
                     // used in the actuals key.
                     l.Budget[m] = Dec(r[moisCol[m]]);
-                    l.Realise[m] = real.TryGetValue((core, sf, m + 1), out var v) ? v : 0m;
+                    l.Realise[m] = real.TryGetValue((sens, sf, m + 1), out var v) ? v : 0m;
                 }
                 sous.Add(l);
             }
             // A side with no budget line gets no total, and the balance is then left out as well.
             if (sous.Count == 0) continue;
             sous.Sort((x, y) => string.Compare(x.SousFamille, y.SousFamille, StringComparison.CurrentCultureIgnoreCase));
-            var tot = new Ligne { Type = core == 1 ? TypeLigne.TotalDepenses : TypeLigne.TotalRevenus,
-                                  Mouvement = core == 1 ? "Total Dépenses" : "Total Revenus" };
+            var tot = new Ligne { Type = sens == 1 ? TypeLigne.TotalDepenses : TypeLigne.TotalRevenus,
+                                  Mouvement = sens == 1 ? "Total Dépenses" : "Total Revenus" };
             foreach (var l in sous)
             {
                 for (int m = 0; m < 12; m++)
@@ -108,7 +108,7 @@ public static class AnalyseBudget
             }
             lignes.AddRange(sous);
             lignes.Add(tot);
-            if (core == 1) totalDep = tot; else totalRev = tot;
+            if (sens == 1) totalDep = tot; else totalRev = tot;
         }
 
         if (totalDep != null && totalRev != null)
