@@ -170,20 +170,20 @@ public static class AccesDistant
         // The third line gives the database path on the server. When it is empty, the path is
         // derived from the folder name.
         string base_ = info.Length > 2 ? info[2].Trim() : "";
-        string base2 = nomDossier;
+        string nomLocal = nomDossier;
         // Avoids overwriting a local folder of the same name: "Compta" becomes "Compta 2", then
         // "Compta 3".
-        for (int n = 2; Dossiers.Existe(base2); n++) base2 = nomDossier + " " + n;
-        Dossiers.Cree(base2, "CS");
+        for (int n = 2; Dossiers.Existe(nomLocal); n++) nomLocal = nomDossier + " " + n;
+        Dossiers.Cree(nomLocal, "CS");
         // The globals are filled before the connection of the new folder is recorded.
         Globales.gsAdresseServeur = serveur != "" ? serveur : "localhost";
         Globales.gnPort = 3090;
         Globales.gsCheminBaseServeur = base_ != "" ? base_ : Dossiers.BaseSurServeur(nomDossier);
-        Dossiers.EnregistreConnexionClientServeur(base2);
+        Dossiers.EnregistreConnexionClientServeur(nomLocal);
         // The identity is written last. If anything above fails, no identity file exists and
         // Choisit treats the folder as not paired.
-        Enregistre(base2, alea, cle, idRelais);
-        return base2;
+        Enregistre(nomLocal, alea, cle, idRelais);
+        return nomLocal;
     }
 
     /// <summary>
