@@ -78,10 +78,9 @@ public static class AccesDistant
         string alea2 = ProtocoleTelephone.NouvelAlea();
         byte[] comptoir = ProtocoleTelephone.CleAppairage(code, alea2);
         string nomPC = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
-        string reponse;
         // Sent straight to the server host on 3095, without the relay. The proof ties the key to
         // alea and to the decoded PC name.
-        reponse = Demande(hote, 3095,
+        string reponse = Demande(hote, 3095,
             "TELRALOR-TEL-APPAIRE " + alea + " " + alea2 + " " + nomPC + " "
             + ProtocoleTelephone.Preuve(comptoir, alea, ProtocoleTelephone.NomDepuisReseau(nomPC)));
         if (reponse == "" || reponse == "REFUS")
@@ -195,14 +194,10 @@ public static class AccesDistant
         // 'L' opens the tunnel toward the licence service.
         var (cote, fluxRelais, idChiffre, cleTransport) =
             TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
-        Socket local;
-        Thread relie;
         // Two connected local sockets. The thread pumps one end through the tunnel, and this
         // method uses the other end as a plain stream.
-        var (cote2, jeu) = TunnelTelephone.PaireLocale();
-        local = jeu;
-        Socket tunnel = cote2;
-        relie = new Thread(() => TunnelTelephone.Relie(fluxRelais, new NetworkStream(tunnel, true), idChiffre, cleTransport))
+        var (tunnel, local) = TunnelTelephone.PaireLocale();
+        var relie = new Thread(() => TunnelTelephone.Relie(fluxRelais, new NetworkStream(tunnel, true), idChiffre, cleTransport))
         { IsBackground = true };
         relie.Start();
         try
