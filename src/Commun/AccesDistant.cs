@@ -80,7 +80,7 @@ public static class AccesDistant
         string nomPC = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
         // Sent straight to the server host on 3095, without the relay. The proof ties the key to
         // alea and to the decoded PC name.
-        string reponse = Demande(hote, 3095,
+        string reponse = Demande(hote, ServiceLicence.Port,
             "TELRALOR-TEL-APPAIRE " + alea + " " + alea2 + " " + nomPC + " "
             + ProtocoleTelephone.Preuve(comptoir, alea, ProtocoleTelephone.NomDepuisReseau(nomPC)));
         if (reponse == "" || reponse == "REFUS")
@@ -122,7 +122,7 @@ public static class AccesDistant
         using (var c = new System.Net.Sockets.TcpClient())
         {
             // No server address is known before joining, so the relay is the only way in.
-            if (!c.ConnectAsync(Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")), 443).Wait(10000))
+            if (!c.ConnectAsync(Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")), TunnelTelephone.PortRelais).Wait(10000))
                 throw new InvalidOperationException(
                     "Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
             c.ReceiveTimeout = 20000;
@@ -221,7 +221,7 @@ public static class AccesDistant
     /// Connexion jetable au service de licence pour obtenir l'adresse du relais actuelle.
     /// "" si le PC serveur ne reconnaît pas ce PC ou si l'accès à distance n'est pas actif.
     /// </summary>
-    private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = 3095)
+    private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = ServiceLicence.Port)
     {
         string alea = ProtocoleTelephone.NouvelAlea();
         string reponse = Demande(hote, port, "TELRALOR-TEL-MDP " + idTel + " " + alea, 5000);
@@ -261,7 +261,7 @@ public static class AccesDistant
         if (identite == null) return;
         var (id, cle, relais) = identite.Value;
         // A 1.5 s probe of the licence port decides between direct access and the tunnel.
-        if (!ForcerRelais && Joignable(serveur, 3095, 1500))
+        if (!ForcerRelais && Joignable(serveur, ServiceLicence.Port, 1500))
         {
             // Serveur joignable directement : seule l'identité du relais est mise à jour.
             try
@@ -339,7 +339,7 @@ public static class AccesDistant
         // Host names are compared trimmed and case-insensitively. Any other host, or any port
         // other than the licence and Firebird ones, goes direct.
         if (!Actif || !string.Equals(hote?.Trim(), _serveur?.Trim(), StringComparison.OrdinalIgnoreCase)) return (hote, port);
-        if (port == 3095 && _porteLicence != null)
+        if (port == ServiceLicence.Port && _porteLicence != null)
             return ("127.0.0.1", ((IPEndPoint)_porteLicence.LocalEndpoint).Port);
         if (port == _portFirebirdServeur && _porteFirebird != null)
             return ("127.0.0.1", ((IPEndPoint)_porteFirebird.LocalEndpoint).Port);
