@@ -467,7 +467,7 @@ public class GrilleTresorerie : Control
         }
         int lReperes = reperes == "" ? 0 : TextRenderer.MeasureText(g, reperes, Theme.Police).Width;
         TextRenderer.DrawText(g, Montant(op.Montant), Theme.PoliceTitre, new Rectangle(z.Left + 6, z.Top + 2, z.Width - 10 - lReperes, 18),
-            Tresorerie.Texte(op.CoulLib, Color.FromArgb(36, 48, 61)), TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
+            Tresorerie.Texte(op.CoulLib, Theme.Texte), TextFormatFlags.Left | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
         if (reperes != "")
             TextRenderer.DrawText(g, reperes, Theme.Police, new Rectangle(z.Right - 4 - lReperes, z.Top + 2, lReperes, 18), Look.TexteTitre, TextFormatFlags.Right | TextFormatFlags.NoPrefix);
         TextRenderer.DrawText(g, op.Libelle, Theme.Police, new Rectangle(z.Left + 6, z.Top + 19, z.Width - 10, 17),
