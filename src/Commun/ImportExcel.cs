@@ -217,7 +217,7 @@ public static class ImportExcel
             ["IDSIMULATION"] = r.Simulation ? r.IdSimulation : DBNull.Value,
             ["IDABONNEMENT"] = DBNull.Value,
             ["POINTEE"] = pointee ? 1 : 0,
-            ["IDMODEPAIEMENT"] = modes.TryGetValue(idSf, out var mp) ? mp : (object)DBNull.Value,
+            ["IDMODEPAIEMENT"] = modes.TryGetValue(idSf, out var mp) ? mp : DBNull.Value,
             ["OPDETRANSFERT"] = 0,
             ["IDOPORIGINETRASNFERT"] = DBNull.Value,
             ["IDCOMPTETRANSFERT"] = DBNull.Value,
