@@ -25,12 +25,10 @@ public class FenetreTitre : Form
 
     /// <summary>
     /// <paramref name="redimensionnable"/> : la fenêtre s'agrandit en tirant son bord droit ou bas.
-    /// <paramref name="dossier"/> et <paramref name="defaut"/> sont d'autres noms du même réglage, employés par
-    /// certaines fenêtres.
     /// </summary>
-    public FenetreTitre(string titre, int largeur, int hauteur, bool redimensionnable = false, bool dossier = false, bool defaut = false)
+    public FenetreTitre(string titre, int largeur, int hauteur, bool redimensionnable = false)
     {
-        _redimensionnable = redimensionnable || dossier || defaut;
+        _redimensionnable = redimensionnable;
         Text = titre;
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.CenterParent;
@@ -61,15 +59,12 @@ public class FenetreTitre : Form
 
     /// <summary>
     /// Ajoute au bandeau les boutons réduire (<paramref name="minimiser"/>) et agrandir (<paramref name="plein"/>).
-    /// Les autres paramètres sont les mêmes boutons sous les noms qu'emploient certaines fenêtres : optMin et conseil
-    /// pour réduire, optMax et fermer pour agrandir.
     /// </summary>
-    protected void BoutonsTitre(bool minimiser = false, bool plein = false, bool optMin = false, bool optMax = false,
-        bool conseil = false, bool fermer = false)
+    protected void BoutonsTitre(bool minimiser = false, bool plein = false)
     {
-        if (plein || optMax || fermer)
+        if (plein)
             _agrandir = BoutonTitre("□", "Agrandir", Agrandit);
-        if (minimiser || optMin || conseil)
+        if (minimiser)
             BoutonTitre("–", "Réduire", () => WindowState = FormWindowState.Minimized);
     }
 

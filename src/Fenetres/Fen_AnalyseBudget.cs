@@ -50,11 +50,11 @@ public class Fen_AnalyseBudget : FenetreTitre
     private List<AnalyseBudget.Ligne> _lignes = new();
     private string FichierPeriode => Path.Combine(Globales.RepDossier, "PERIODE.INI");
 
-    public Fen_AnalyseBudget() : base("Analyse des budgets", 1240, 720, defaut: false)
+    public Fen_AnalyseBudget() : base("Analyse des budgets", 1240, 720, redimensionnable: false)
     {
         _annee = DateTime.Today.Year;
 
-        BoutonsTitre(optMax: true, optMin: true);
+        BoutonsTitre(plein: true, minimiser: true);
         StartPosition = FormStartPosition.CenterParent;
         BackColor = Look.Fond;
 

@@ -24,7 +24,7 @@ public class Fen_ChangeFamille : ZalriTix.Commun.FenetreTitre
     private readonly ImageList _pastilles = new ImageList { ColorDepth = System.Windows.Forms.ColorDepth.Depth32Bit, ImageSize = new System.Drawing.Size(14, 14) };
     private readonly System.Drawing.Font _gras = new System.Drawing.Font(ZalriTix.Commun.Theme.Police, System.Drawing.FontStyle.Bold);
 
-    public Fen_ChangeFamille() : base("Changer la sous-famille de certaines écritures", 900, 600, dossier: false)
+    public Fen_ChangeFamille() : base("Changer la sous-famille de certaines écritures", 900, 600, redimensionnable: false)
     {
         StartPosition = FormStartPosition.CenterScreen;
         BackColor = ZalriTix.Commun.Look.Fond;

@@ -23,10 +23,10 @@ public abstract class TableauTarif : FenetreTitre
     /// </summary>
     private readonly string _cle;
 
-    protected TableauTarif(string titre, int largeur, int hauteur, string cle) : base(titre, largeur, hauteur, dossier: false)
+    protected TableauTarif(string titre, int largeur, int hauteur, string cle) : base(titre, largeur, hauteur, redimensionnable: false)
     {
         _cle = cle;
-        BoutonsTitre(conseil: true, fermer: true);
+        BoutonsTitre(minimiser: true, plein: true);
     }
 
     protected abstract DataTable Lit();
