@@ -131,13 +131,13 @@ public static class AccesDistant
             // The relay receives only the fingerprint of the code. It answers "OK" and its own
             // identifier as two words; any other answer means the code was not found.
             TunnelTelephone.EcritLigne(f, "APPAIRE " + ProtocoleTelephone.EmpreinteCode(code));
-            string[] cel = TunnelTelephone.LitLigne(f).Trim().Split(' ');
-            if (cel.Length != 2 || cel[0] != "OK")
+            string[] mots = TunnelTelephone.LitLigne(f).Trim().Split(' ');
+            if (mots.Length != 2 || mots[0] != "OK")
                 throw new InvalidOperationException(
                     "Code inconnu ou expiré."
                     + Environment.NewLine + Environment.NewLine
                     + "Vérifiez le code (il ne sert qu'une fois et n'est valable que 5 minutes), ou demandez-en un nouveau au bureau. L'accès à distance doit aussi être activé sur le PC serveur.");
-            idRelais = cel[1];
+            idRelais = mots[1];
             // The pairing request travels on the same relay connection, which is closed before the
             // answer is decrypted.
             TunnelTelephone.EcritLigne(f, demande);
