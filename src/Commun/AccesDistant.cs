@@ -78,10 +78,9 @@ public static class AccesDistant
         string alea2 = ProtocoleTelephone.NouvelAlea();
         byte[] comptoir = ProtocoleTelephone.CleAppairage(code, alea2);
         string nomPC = ProtocoleTelephone.NomVersReseau("PC " + Environment.MachineName);
-        string reponse;
         // Sent straight to the server host on 3095, without the relay. The proof ties the key to
         // alea and to the decoded PC name.
-        reponse = Demande(hote, 3095,
+        string reponse = Demande(hote, ServiceLicence.Port,
             "TELRALOR-TEL-APPAIRE " + alea + " " + alea2 + " " + nomPC + " "
             + ProtocoleTelephone.Preuve(comptoir, alea, ProtocoleTelephone.NomDepuisReseau(nomPC)));
         if (reponse == "" || reponse == "REFUS")
@@ -123,7 +122,7 @@ public static class AccesDistant
         using (var c = new System.Net.Sockets.TcpClient())
         {
             // No server address is known before joining, so the relay is the only way in.
-            if (!c.ConnectAsync(Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")), 443).Wait(10000))
+            if (!c.ConnectAsync(Outils.IniLit("RELAIS", "ADRESSE", "127.0.0.1", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connexion.ini")), TunnelTelephone.PortRelais).Wait(10000))
                 throw new InvalidOperationException(
                     "Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
             c.ReceiveTimeout = 20000;
@@ -132,13 +131,13 @@ public static class AccesDistant
             // The relay receives only the fingerprint of the code. It answers "OK" and its own
             // identifier as two words; any other answer means the code was not found.
             TunnelTelephone.EcritLigne(f, "APPAIRE " + ProtocoleTelephone.EmpreinteCode(code));
-            string[] cel = TunnelTelephone.LitLigne(f).Trim().Split(' ');
-            if (cel.Length != 2 || cel[0] != "OK")
+            string[] mots = TunnelTelephone.LitLigne(f).Trim().Split(' ');
+            if (mots.Length != 2 || mots[0] != "OK")
                 throw new InvalidOperationException(
                     "Code inconnu ou expiré."
                     + Environment.NewLine + Environment.NewLine
                     + "Vérifiez le code (il ne sert qu'une fois et n'est valable que 5 minutes), ou demandez-en un nouveau au bureau. L'accès à distance doit aussi être activé sur le PC serveur.");
-            idRelais = cel[1];
+            idRelais = mots[1];
             // The pairing request travels on the same relay connection, which is closed before the
             // answer is decrypted.
             TunnelTelephone.EcritLigne(f, demande);
@@ -170,20 +169,20 @@ public static class AccesDistant
         // The third line gives the database path on the server. When it is empty, the path is
         // derived from the folder name.
         string base_ = info.Length > 2 ? info[2].Trim() : "";
-        string base2 = nomDossier;
+        string nomLocal = nomDossier;
         // Avoids overwriting a local folder of the same name: "Compta" becomes "Compta 2", then
         // "Compta 3".
-        for (int n = 2; Dossiers.Existe(base2); n++) base2 = nomDossier + " " + n;
-        Dossiers.Cree(base2, "CS");
+        for (int n = 2; Dossiers.Existe(nomLocal); n++) nomLocal = nomDossier + " " + n;
+        Dossiers.Cree(nomLocal, "CS");
         // The globals are filled before the connection of the new folder is recorded.
         Globales.gsAdresseServeur = serveur != "" ? serveur : "localhost";
         Globales.gnPort = 3090;
         Globales.gsCheminBaseServeur = base_ != "" ? base_ : Dossiers.BaseSurServeur(nomDossier);
-        Dossiers.EnregistreConnexionClientServeur(base2);
+        Dossiers.EnregistreConnexionClientServeur(nomLocal);
         // The identity is written last. If anything above fails, no identity file exists and
         // Choisit treats the folder as not paired.
-        Enregistre(base2, alea, cle, idRelais);
-        return base2;
+        Enregistre(nomLocal, alea, cle, idRelais);
+        return nomLocal;
     }
 
     /// <summary>
@@ -195,14 +194,10 @@ public static class AccesDistant
         // 'L' opens the tunnel toward the licence service.
         var (cote, fluxRelais, idChiffre, cleTransport) =
             TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
-        Socket local;
-        Thread relie;
         // Two connected local sockets. The thread pumps one end through the tunnel, and this
         // method uses the other end as a plain stream.
-        var (cote2, jeu) = TunnelTelephone.PaireLocale();
-        local = jeu;
-        Socket tunnel = cote2;
-        relie = new Thread(() => TunnelTelephone.Relie(fluxRelais, new NetworkStream(tunnel, true), idChiffre, cleTransport))
+        var (tunnel, local) = TunnelTelephone.PaireLocale();
+        var relie = new Thread(() => TunnelTelephone.Relie(fluxRelais, new NetworkStream(tunnel, true), idChiffre, cleTransport))
         { IsBackground = true };
         relie.Start();
         try
@@ -226,7 +221,7 @@ public static class AccesDistant
     /// Connexion jetable au service de licence pour obtenir l'adresse du relais actuelle.
     /// "" si le PC serveur ne reconnaît pas ce PC ou si l'accès à distance n'est pas actif.
     /// </summary>
-    private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = 3095)
+    private static string DemandeIdRelais(string hote, string idTel, byte[] cle, int port = ServiceLicence.Port)
     {
         string alea = ProtocoleTelephone.NouvelAlea();
         string reponse = Demande(hote, port, "TELRALOR-TEL-MDP " + idTel + " " + alea, 5000);
@@ -266,7 +261,7 @@ public static class AccesDistant
         if (identite == null) return;
         var (id, cle, relais) = identite.Value;
         // A 1.5 s probe of the licence port decides between direct access and the tunnel.
-        if (!ForcerRelais && Joignable(serveur, 3095, 1500))
+        if (!ForcerRelais && Joignable(serveur, ServiceLicence.Port, 1500))
         {
             // Serveur joignable directement : seule l'identité du relais est mise à jour.
             try
@@ -344,7 +339,7 @@ public static class AccesDistant
         // Host names are compared trimmed and case-insensitively. Any other host, or any port
         // other than the licence and Firebird ones, goes direct.
         if (!Actif || !string.Equals(hote?.Trim(), _serveur?.Trim(), StringComparison.OrdinalIgnoreCase)) return (hote, port);
-        if (port == 3095 && _porteLicence != null)
+        if (port == ServiceLicence.Port && _porteLicence != null)
             return ("127.0.0.1", ((IPEndPoint)_porteLicence.LocalEndpoint).Port);
         if (port == _portFirebirdServeur && _porteFirebird != null)
             return ("127.0.0.1", ((IPEndPoint)_porteFirebird.LocalEndpoint).Port);
