@@ -183,17 +183,17 @@ public class Fen_ChangeFamille : ZalriTix.Commun.FenetreTitre
         // The ids are longs written with the invariant culture; for example 3 and 17 give "3,17".
         // The check above means the list is never empty here.
         string idComptes = string.Join(",", comptes.Select(c => c.ToString(CultureInfo.InvariantCulture)));
-        // Only entries of the checked accounts that are currently in the old subfamily change. n2
+        // Only entries of the checked accounts that are currently in the old subfamily change. nbModifiees
         // is the number of rows updated.
-        int n2 = ZalriTix.Commun.Bdd.Execute(
+        int nbModifiees = ZalriTix.Commun.Bdd.Execute(
             "UPDATE OPERATION SET IDSOUSFAMILLE = @N WHERE IDSOUSFAMILLE = @A AND IDCOMPTE IN (" + idComptes + ")",
             ("@N", nouvelle), ("@A", ancienne));
         // When no row matched, Modifie keeps its previous value.
-        if (n2 == 0) { ZalriTix.Commun.Outils.Info("Aucune écriture existe pour la sous-famille sélectionnée sur le(s) compte(s) sélectionné(s)."); return; }
+        if (nbModifiees == 0) { ZalriTix.Commun.Outils.Info("Aucune écriture existe pour la sous-famille sélectionnée sur le(s) compte(s) sélectionné(s)."); return; }
         // Tells the caller that entries changed. Once set, it stays true for the life of the
         // window.
         Modifie = true;
-        ZalriTix.Commun.Outils.Info("La modification des écritures s'est bien déroulée." + Environment.NewLine + Environment.NewLine + n2 + (n2 == 1 ? " écriture a été modifiée." : " écritures ont été modifiées."));
+        ZalriTix.Commun.Outils.Info("La modification des écritures s'est bien déroulée." + Environment.NewLine + Environment.NewLine + nbModifiees + (nbModifiees == 1 ? " écriture a été modifiée." : " écritures ont été modifiées."));
     }
 
     // Élément de la liste de comptes : le texte seul s'affiche, l'identifiant voyage à part.
