@@ -207,10 +207,10 @@ namespace ZalriTix.Fenetres
             // Tab on December goes to the first column of the next row, and Shift+Tab on the first
             // column goes to December of the row above.
             int derniere = Table_BUDGET.Columns.IndexOf(Table_BUDGET.Columns["DECEMBRE"]);
-            int df = Table_BUDGET.Columns.IndexOf(cell.Column) + sens;
+            int colonne = Table_BUDGET.Columns.IndexOf(cell.Column) + sens;
             int ligne = Syncfusion.WinForms.DataGrid.DataGridIndexResolver.ResolveToRecordIndex(Table_BUDGET.TableControl, cell.RowIndex);
-            if (df > derniere) { df = 0; ligne++; }
-            if (df < 0) { df = derniere; ligne--; }
+            if (colonne > derniere) { colonne = 0; ligne++; }
+            if (colonne < 0) { colonne = derniere; ligne--; }
             // If there is no row before the first or after the last, this returns false so the
             // standard Tab handling applies.
             if (ligne < 0 || ligne >= Table_BUDGET.View.Records.Count) return false;
@@ -218,7 +218,7 @@ namespace ZalriTix.Fenetres
             cell.EndEdit(true);
             Table_BUDGET.MoveToCurrentCell(new RowColumnIndex(
                 Syncfusion.WinForms.DataGrid.DataGridIndexResolver.ResolveToRowIndex(Table_BUDGET.TableControl, ligne),
-                Syncfusion.WinForms.DataGrid.DataGridIndexResolver.ResolveToScrollColumnIndex(Table_BUDGET.TableControl, df)));
+                Syncfusion.WinForms.DataGrid.DataGridIndexResolver.ResolveToScrollColumnIndex(Table_BUDGET.TableControl, colonne)));
             Table_BUDGET.CurrentCell.BeginEdit();
             return true;
         }
