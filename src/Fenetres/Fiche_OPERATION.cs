@@ -23,7 +23,7 @@ namespace ZalriTix.Fenetres
             public int DC = 1;
             public bool Simulation, Transfert;
         }
-        private readonly Nouvelle _c;
+        private readonly Nouvelle _prerempli;
 
         private readonly ChampDate Sai_Date;
         private readonly ChampSaisie Sai_Montant, Libelle, Note;
@@ -47,7 +47,7 @@ namespace ZalriTix.Fenetres
         public Fiche_OPERATION(string mode, long id, Nouvelle creation = null) : base("Gestion des écritures", 1046, 652, mode, id, 952, 44)
         {
             // Without a prefill, every field starts from these defaults.
-            _c = creation ?? new Nouvelle();
+            _prerempli = creation ?? new Nouvelle();
 
             Sai_Date = Ajoute(new ChampDate { Libelle = "Date", LargeurLibelle = 120, Location = new System.Drawing.Point(14, 44), Size = new System.Drawing.Size(250, 28) });
             Sai_Montant = Montant("Montant", 14, 76, 250, 120);
@@ -134,20 +134,20 @@ namespace ZalriTix.Fenetres
         protected override void Creation()
         {
             // An unset date in the prefill falls back to today.
-            Sai_Date.Valeur = _c.Date == default ? DateTime.Today : _c.Date;
+            Sai_Date.Valeur = _prerempli.Date == default ? DateTime.Today : _prerempli.Date;
             AfficheMontant(Sai_Montant, 0);
             // Only DC = 2 means credit; any other value shows as debit.
-            RadDebit.Checked = _c.DC != 2; RadCredit.Checked = _c.DC == 2;
-            Combo_IDCompte.Valeur = _c.IdCompte;
-            Combo_IDSOUSFAMILLE.Valeur = _c.IdSousFamille;
-            Combo_IDModePaiement.Valeur = _c.IdModePaiement;
-            Libelle.Valeur = _c.Libelle;
-            INT_OPDETRANSFERT.Checked = _c.Transfert;
-            Combo_IDCompteTransfert.Valeur = _c.IdCompteTransfert;
-            BloqueCompteTransfert(_c.Transfert || _c.IdCompteTransfert != 0);
-            Int_Simulation.Checked = _c.Simulation; Combo_IDSimulation.Enabled = _c.Simulation;
+            RadDebit.Checked = _prerempli.DC != 2; RadCredit.Checked = _prerempli.DC == 2;
+            Combo_IDCompte.Valeur = _prerempli.IdCompte;
+            Combo_IDSOUSFAMILLE.Valeur = _prerempli.IdSousFamille;
+            Combo_IDModePaiement.Valeur = _prerempli.IdModePaiement;
+            Libelle.Valeur = _prerempli.Libelle;
+            INT_OPDETRANSFERT.Checked = _prerempli.Transfert;
+            Combo_IDCompteTransfert.Valeur = _prerempli.IdCompteTransfert;
+            BloqueCompteTransfert(_prerempli.Transfert || _prerempli.IdCompteTransfert != 0);
+            Int_Simulation.Checked = _prerempli.Simulation; Combo_IDSimulation.Enabled = _prerempli.Simulation;
             // The simulation is only applied when the prefill is flagged as a simulation.
-            if (_c.Simulation) Combo_IDSimulation.Valeur = _c.IdSimulation;
+            if (_prerempli.Simulation) Combo_IDSimulation.Valeur = _prerempli.IdSimulation;
             MajPostes(); Documents.Creation();
         }
 
