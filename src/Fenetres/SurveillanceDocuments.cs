@@ -116,7 +116,7 @@ internal static class SurveillanceDocuments
         if (Convert.ToInt32(lignes.Rows[0]["POINTEE"]) != 0) return true;
 
         // The refusal applies to this exact content only; a later, different edit asks again.
-        lock (Verrou) { if (_refuse.TryGetValue(id, out string? ref0) && ref0 == empreinte) return true; }
+        lock (Verrou) { if (_refuse.TryGetValue(id, out string? empreinteRefusee) && empreinteRefusee == empreinte) return true; }
         string nomActuel = Convert.ToString(lignes.Rows[0]["NOMFICHIER"])!;
         if (!Outils.OuiNon("Le document « " + nomActuel + " » a été modifié sur ce PC." + Environment.NewLine + Environment.NewLine + "Enregistrer la nouvelle version dans SelviVia Trésorerie ? L'ancienne sera remplacée."))
         { lock (Verrou) _refuse[id] = empreinte; return true; }
