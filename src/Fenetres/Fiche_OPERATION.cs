@@ -294,7 +294,7 @@ namespace ZalriTix.Fenetres
                 ["IDSOUSFAMILLE"] = Lien(Combo_IDSOUSFAMILLE),
                 ["IDCOMPTE"] = Combo_IDCompte.ValeurId,
                 ["SIMULATION"] = Int_Simulation.Checked ? 1 : 0,
-                ["IDSIMULATION"] = Int_Simulation.Checked ? Lien(Combo_IDSimulation) : (object)DBNull.Value,
+                ["IDSIMULATION"] = Int_Simulation.Checked ? Lien(Combo_IDSimulation) : DBNull.Value,
                 ["POINTEE"] = Int_Pointee.Checked ? 1 : 0,
                 ["IDMODEPAIEMENT"] = Lien(Combo_IDModePaiement),
                 ["OPDETRANSFERT"] = INT_OPDETRANSFERT.Checked ? 1 : 0,
