@@ -43,7 +43,7 @@ public class Fiche_ABONNEMENT : FicheSimple
         Int_Simulation.CheckedChanged += (_, _) =>
         {
             Combo_IDSimulation.Enabled = Int_Simulation.Checked && Int_Simulation.Enabled;
-            if (!Int_Simulation.Checked) { Combo_IDSimulation.Valeur = 0L; };
+            if (!Int_Simulation.Checked) { Combo_IDSimulation.Valeur = 0L; }
         };
 
         Sai_DateDebut = Ajoute(new ChampDate { Libelle = "Date de début", LargeurLibelle = 140, Location = new Point(14, 282), Size = new Size(270, 28) });
@@ -64,7 +64,7 @@ public class Fiche_ABONNEMENT : FicheSimple
             {
                 object m = Bdd.Valeur("SELECT IDMODEPAIEMENT FROM SOUSFAMILLE WHERE IDSOUSFAMILLE = @S",
                     ("@S", Combo_IDSOUSFAMILLE.ValeurId));
-                if (m != null && m is not DBNull) { Combo_IDMODEPAIEMENT.Valeur = Convert.ToInt64(m); };
+                if (m != null && m is not DBNull) { Combo_IDMODEPAIEMENT.Valeur = Convert.ToInt64(m); }
             }
         });
         Combo_IDMODEPAIEMENT = Combo("Mode de paiement", 14, 478, 444,
@@ -74,7 +74,7 @@ public class Fiche_ABONNEMENT : FicheSimple
 
         Sai_DateDebut.Modification += (_, _) =>
         {
-            if (Sai_DateDebut.Enabled && Sai_DateDebut.Valeur is DateTime d && d.Day == DateTime.DaysInMonth(d.Year, d.Month)) { Int_DernierJourMois.Checked = true; };
+            if (Sai_DateDebut.Enabled && Sai_DateDebut.Valeur is DateTime d && d.Day == DateTime.DaysInMonth(d.Year, d.Month)) { Int_DernierJourMois.Checked = true; }
         };
         ChampInitial = Sai_NOMABONNEMENT;
     }
@@ -88,9 +88,9 @@ public class Fiche_ABONNEMENT : FicheSimple
 
     private void NouveauMode()
     {
-        if (!Droits.Autorise("P_MODEPAIEMENT")) { return; };
+        if (!Droits.Autorise("P_MODEPAIEMENT")) { return; }
         using Fiche_MODEPAIEMENT f = new("Création", 0);
-        if (f.ShowDialog(this) != DialogResult.OK) { return; };
+        if (f.ShowDialog(this) != DialogResult.OK) { return; }
         Combo_IDMODEPAIEMENT.Remplit(Bdd.Requete("SELECT IDMODEPAIEMENT, NOMMODEPAIEMENT FROM MODEPAIEMENT ORDER BY " + Bdd.Alpha("NOMMODEPAIEMENT")), "NOMMODEPAIEMENT", "IDMODEPAIEMENT", "");
         Combo_IDMODEPAIEMENT.Valeur = f.IdCree;
     }
@@ -104,7 +104,7 @@ public class Fiche_ABONNEMENT : FicheSimple
     protected override bool Lit()
     {
         DataRow l = Bdd.LitRecherchePremier("ABONNEMENT", "IDABONNEMENT", Id);
-        if (l == null) { return false; };
+        if (l == null) { return false; }
         Sai_NOMABONNEMENT.Valeur = Txt(l["NOMABONNEMENT"]).Trim();
         DESCRIPTIF.Valeur = Txt(l["DESCRIPTIF"]);
         Combo_IDCompte.Valeur = IdDe(l["IDCOMPTE"]);
@@ -135,29 +135,29 @@ public class Fiche_ABONNEMENT : FicheSimple
         if (Sai_NOMABONNEMENT.Valeur.Trim() == "")
         {
             return Refuse(Sai_NOMABONNEMENT, "Vous devez donner un nom à votre abonnement.");
-        };
-        if (Sai_DateDebut.Valeur == null) { return Refuse(Sai_DateDebut, "Vous devez indiquer une date de début."); };
-        if (Sai_DateFin.Valeur == null) { return Refuse(Sai_DateFin, "Vous devez indiquer une date de fin."); };
+        }
+        if (Sai_DateDebut.Valeur == null) { return Refuse(Sai_DateDebut, "Vous devez indiquer une date de début."); }
+        if (Sai_DateFin.Valeur == null) { return Refuse(Sai_DateFin, "Vous devez indiquer une date de fin."); }
         if (Sai_DateDebut.Valeur > Sai_DateFin.Valeur)
         {
             return Refuse(Sai_DateFin, "La date de début ne peut être supérieure à la date de fin.");
-        };
+        }
         if (Combo_IDSOUSFAMILLE.ValeurId == 0)
         {
             return Refuse(Combo_IDSOUSFAMILLE, "Vous devez impérativement sélectionner une sous-famille.");
-        };
+        }
         if (Combo_IDMODEPAIEMENT.ValeurId == 0)
         {
             return Refuse(Combo_IDMODEPAIEMENT, "Vous devez impérativement sélectionner un mode de paiement par défaut.");
-        };
+        }
         if (Combo_IDCompte.ValeurId == 0)
         {
             return Refuse(Combo_IDCompte, "Vous devez impérativement sélectionner un compte sur lequel cet abonnement s'appliquera.");
-        };
+        }
         if (Int_Simulation.Checked && Combo_IDSimulation.ValeurId == 0)
         {
             return Refuse(Combo_IDSimulation, "Vous avez coché l'interrupteur <Abonnement de simulation> sans sélectionner un nom de simulation.");
-        };
+        }
         decimal montant = ValMontant(Sai_Montant);
         Dictionary<string, object> v = new()
         {
@@ -192,7 +192,7 @@ public class Fiche_ABONNEMENT : FicheSimple
             if (reporte)
             {
                 using Popup_ApartirdeQuand p = new(Sai_DateDebut.Valeur!.Value);
-                if (p.ShowDialog(this) != DialogResult.OK) { return false; };
+                if (p.ShowDialog(this) != DialogResult.OK) { return false; }
                 effet = p.DateEffet;
             }
             Bdd.Modifie("ABONNEMENT", v, "IDABONNEMENT", Id);
@@ -231,7 +231,7 @@ public class Popup_ApartirdeQuand : FenetreTitre
         RadioButton choix1 = new() { Text = "Début de l'abonnement (" + debutAbonnement.ToString("dd/MM/yyyy") + ")", Location = new Point(20, 74), Size = new Size(300, 24), Checked = true, ForeColor = Theme.Texte };
         RadioButton choix2 = new() { Text = "Date spécifique (précisez ci-contre)", Location = new Point(20, 106), Size = new Size(240, 24), ForeColor = Theme.Texte };
         ChampDate date = new() { Libelle = "Date", LargeurLibelle = 44, Location = new Point(270, 104), Size = new Size(190, 28), Enabled = false };
-        choix2.CheckedChanged += (_, _) => { date.Enabled = choix2.Checked; if (choix2.Checked && date.Valeur == null) { date.Valeur = DateTime.Today; }; };
+        choix2.CheckedChanged += (_, _) => { date.Enabled = choix2.Checked; if (choix2.Checked && date.Valeur == null) { date.Valeur = DateTime.Today; } };
         Controls.AddRange(new Control[] { choix1, choix2, date });
         BoutonCampinGest ok = new() { Text = "OK", Location = new Point(300, 148), Size = new Size(88, 26), Principal = true };
         BoutonCampinGest annuler = new() { Text = "Annuler", Location = new Point(396, 148), Size = new Size(88, 26) };
