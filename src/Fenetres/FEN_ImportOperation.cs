@@ -37,7 +37,7 @@ public class FEN_ImportOperation : FenetreTitre
         StartPosition = FormStartPosition.CenterParent;
         BackColor = Look.Fond;
 
-        /// Le volet de gauche (les commandes) défile tout seul si la fenêtre est trop basse.
+        // Le volet de gauche (les commandes) défile tout seul si la fenêtre est trop basse.
         Panel commandes = new()
         {
             Location = new Point(14, 44), Size = new Size(380, 702),
@@ -142,9 +142,9 @@ public class FEN_ImportOperation : FenetreTitre
             Location = new Point(406, 712), Size = new Size(520, 22), Visible = false,
             Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
         };
-        /// Rapprochement : si coché, les lignes du relevé qui correspondent à des écritures déjà
-        /// saisies les pointent au lieu d'être dupliquées. Les autres sont créées, déjà pointées.
-        /// Décoché : import simple.
+        // Rapprochement : si coché, les lignes du relevé qui correspondent à des écritures déjà
+        // saisies les pointent au lieu d'être dupliquées. Les autres sont créées, déjà pointées.
+        // Décoché : import simple.
         Int_Rapprocher = new CheckBox
         {
             Text = "Rapprocher avec les écritures déjà saisies (pointage automatique)", Checked = true,
@@ -155,7 +155,7 @@ public class FEN_ImportOperation : FenetreTitre
         Bulle(Int_Rapprocher, "Coché : les lignes du relevé qui correspondent à une écriture déjà saisie (même montant, date proche) la pointent ;" + Environment.NewLine
             + "les autres sont créées, déjà pointées. Vous validez tout avant." + Environment.NewLine
             + "Décoché : toutes les lignes sont créées, non pointées (import simple).");
-        /// Sans objet lors d'une importation dans une simulation.
+        // Sans objet lors d'une importation dans une simulation.
         Int_Simulation.CheckedChanged += (_, _) => Int_Rapprocher.Enabled = !Int_Simulation.Checked;
         Controls.Add(Int_Rapprocher);
         BoutonCampinGest Bouton_Importer = new()
@@ -280,7 +280,7 @@ public class FEN_ImportOperation : FenetreTitre
 
             LibInfo.Text = _fichier.Lignes.Count + " ligne(s) chargée(s) depuis " + Path.GetFileName(path) + ". Affectez les colonnes à gauche, puis cliquez sur IMPORTER.";
 
-            /// Relevé OFX : colonnes fixes - date, libellé, montant (négatif = débit) et note.
+            // Relevé OFX : colonnes fixes - date, libellé, montant (négatif = débit) et note.
             if (_fichier.Ofx)
             {
                 Combo_Date.Valeur = 1L; Combo_Libelle.Valeur = 2L; Combo_MontantDebit.Valeur = 3L; Combo_Note.Valeur = 4L;
