@@ -49,7 +49,7 @@ public abstract class FenetreAccesParam : Form
         FI_CLAVIER.ChampDestination = Sai_PassWord.Saisie;
         ok.Click += (_, _) => OK_Clic();
         annuler.Click += (_, _) => { Resultat = false; Close(); };
-        Load += ok_Load;
+        Load += FenetreAccesParam_Load;
         Shown += (_, _) => Sai_PassWord.Saisie.Focus();
     }
 
@@ -85,7 +85,7 @@ public abstract class FenetreAccesParam : Form
         }
     }
 
-    private void ok_Load(object? sender, EventArgs e)
+    private void FenetreAccesParam_Load(object? sender, EventArgs e)
     {
         if (Globales.bNePasUtiliseClavierVirtuel || !Edition.ClavierVirtuel)
         {
