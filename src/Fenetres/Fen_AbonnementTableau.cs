@@ -4,7 +4,7 @@ using Syncfusion.WinForms.DataGrid;
 namespace ZalriTix.Fenetres;
 
 /// <summary>
-/// TABLEAU DES ABONNEMENTS – Version Syncfusion
+/// Tableau des abonnements.
 /// </summary>
 public class Fen_AbonnementTableau : TableauSP
 {
