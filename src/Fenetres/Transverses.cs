@@ -556,7 +556,7 @@ public class Fiche_SOUSFAMILLE : FicheSimple
         using var stylo = new Pen(Tresorerie.Bord(_coulType));
         g.DrawPath(stylo, chemin);
 
-        var couleurTexte = Tresorerie.Texte(_coulLib, Color.FromArgb(36, 48, 61));
+        var couleurTexte = Tresorerie.Texte(_coulLib, Theme.Texte);
         // A sample amount shows how amounts will look with the chosen text colour.
         TextRenderer.DrawText(g, "1 234,56", Theme.PoliceTitre, new Rectangle(6, 3, zone.Width - 8, 18), couleurTexte, TextFormatFlags.Left);
 
