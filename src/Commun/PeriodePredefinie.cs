@@ -4,7 +4,7 @@ using System.Windows.Forms;
 namespace ZalriTix.Commun;
 
 /// <summary>
-/// "Périodes" en complément des filtres des contrôles "Du"/"Au" (RG_CV_0063) : un
+/// "Périodes" en complément des filtres des contrôles "Du"/"Au" : un
 /// menu sous un bouton propose des périodes prédéfinies et transmet les bornes de
 /// la période choisie.
 /// </summary>
@@ -63,7 +63,7 @@ public static class PeriodePredefinie
     ];
 
     /// <summary>
-    /// Entrées du futur (AI10), affichées à la suite de leur pendant du menu.
+    /// Entrées du futur, affichées à la suite de leur pendant du menu.
     /// </summary>
     private static readonly (string Nom, string Futur, Func<(DateTime, DateTime)> Calcul)[] PeriodesAVenir =
     [
@@ -84,7 +84,7 @@ public static class PeriodePredefinie
 
     /// <summary>Affiche le menu des périodes sous le bouton et applique la période choisie.</summary>
     /// <remarks>
-    /// <paramref name="aVenir"/> ajoute les équivalents au futur (AI10) à la suite de
+    /// <paramref name="aVenir"/> ajoute les équivalents au futur à la suite de
     /// leur période d'origine.
     /// </remarks>
     public static void Ouvre(Control bouton, Action<DateTime, DateTime> choix, bool aVenir = false)

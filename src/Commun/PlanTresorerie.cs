@@ -3,7 +3,7 @@ using System.Data;
 namespace ZalriTix.Commun;
 
 /// <summary>
-/// Plan de trésorerie annuel des comptes retenus (spec "Plan tres" / RG_TRES_0343).
+/// Plan de trésorerie annuel des comptes retenus.
 /// Tableau croisé du détail des opérations par sous-famille en ligne et par mois en
 /// colonne, suivi du solde de fin de mois.
 /// </summary>
@@ -19,17 +19,17 @@ public static class PlanTresorerie
     /// <summary>Type d'une ligne du plan.</summary>
     public enum TypeLigne
     {
-        /// <summary>Ligne "Solde précédent" (RG_TRES_0344).</summary>
+        /// <summary>Ligne "Solde précédent".</summary>
         SoldePrecedent,
         /// <summary>Ligne de sous-famille de dépenses.</summary>
         Depense,
-        /// <summary>Ligne "Total Dépenses" (RG_TRES_0347).</summary>
+        /// <summary>Ligne "Total Dépenses".</summary>
         TotalDepenses,
         /// <summary>Ligne de sous-famille de revenus.</summary>
         Revenu,
-        /// <summary>Ligne "Total Revenus" (RG_TRES_0347).</summary>
+        /// <summary>Ligne "Total Revenus".</summary>
         TotalRevenus,
-        /// <summary>Ligne "Solde fin de mois" (RG_TRES_0348).</summary>
+        /// <summary>Ligne "Solde fin de mois".</summary>
         SoldeFin,
     }
 
@@ -166,7 +166,7 @@ public static class PlanTresorerie
             }
         }
 
-        // Solde de fin de mois cumulé (spec "Plan tres"/RG_TRES_0348) :
+        // Solde de fin de mois cumulé :
         // soldes initiaux + revenus antérieurs - dépenses antérieures - total
         // dépenses du mois + total revenus du mois.
         var soldeFin = new Ligne { Type = TypeLigne.SoldeFin, Mouvement = "Solde fin de mois" };

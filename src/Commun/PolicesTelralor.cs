@@ -2,10 +2,10 @@ using System.Runtime.CompilerServices;
 
 namespace ZalriTix.Commun;
 
-/// <summary>Polices des fenêtres Telralor (spec "Cav") : 10 pt, voir <see cref="Taille"/>.</summary>
+/// <summary>Polices des fenêtres Telralor : 10 pt, voir <see cref="Taille"/>.</summary>
 public static class PolicesTelralor
 {
-    /// <summary>Les fenêtres Telralor utilisent une police de 10 pt (spec "Cav").</summary>
+    /// <summary>Les fenêtres Telralor utilisent une police de 10 pt.</summary>
     public const float Taille = 10f;
 
     // Fenêtres et conteneurs déjà traités.
@@ -65,7 +65,7 @@ public static class PolicesTelralor
         }
         Applique(c);
         // Abonnement une seule fois par conteneur : la hiérarchie s'étend en cours de
-        // route (FrmParametre, FrmCheques).
+        // route.
         if (!_traites.TryGetValue(c, out _))
         {
             _traites.Add(c, null);
@@ -93,7 +93,7 @@ public static class PolicesTelralor
         if (f is null || f.Bold || f.SizeInPoints < 8f || f.SizeInPoints > 11.5f
             || Math.Abs(f.SizeInPoints - Taille) < 0.01f)
         {
-            return; // Bold = niveau hiérarchique (spec) ; bornes sûres
+            return; // Bold = niveau hiérarchique ; bornes sûres
         }
         if (c is Label && c.ForeColor.ToArgb() == Color.White.ToArgb())
         {
