@@ -135,7 +135,7 @@ public static class ImportWinDev
     }
 
     /// <summary>Vrai si la base ne contient encore aucune opération.</summary>
-    public static bool BaseSansTicket(string chaineConnexion)
+    public static bool BaseSansOperation(string chaineConnexion)
     {
         using FbConnection cnx = new(chaineConnexion);
         cnx.Open();
@@ -156,7 +156,7 @@ public static class ImportWinDev
 
         // The check runs before anything is deleted. An existing operation stops the import with
         // the database untouched.
-        if (!BaseSansTicket(chaineConnexion))
+        if (!BaseSansOperation(chaineConnexion))
         {
             res.Erreur = MessageBaseNonVide;
             return res;
