@@ -420,13 +420,13 @@ public static class ImportWinDev
             {
                 object? v = valeurs[l.Colonne];
                 if (v is null) continue;
-                string table2 = l.TableLiee + "." + l.ColonneLiee;
+                string colonneLiee = l.TableLiee + "." + l.ColonneLiee;
                 string cle = Cle(v);
                 // Cle gives both sides one text form, so an integer link and its referenced key
                 // compare equal whatever their .NET type.
-                if (cles[table2].Contains(cle)) continue;
+                if (cles[colonneLiee].Contains(cle)) continue;
                 // Écriture avec d'autres majuscules : corrigée.
-                if (v is string && clesMaj[table2].TryGetValue(cle, out string? reel))
+                if (v is string && clesMaj[colonneLiee].TryGetValue(cle, out string? reel))
                 {
                     valeurs[l.Colonne] = reel;
                     bilan.Casse++;
