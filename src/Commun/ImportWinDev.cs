@@ -342,7 +342,7 @@ public static class ImportWinDev
         {
             // Headings are matched without accents, spaces or case, so "Désignation" finds
             // DESIGNATION.
-            string nom = ImportWinDev.SansAccents(entetes[i]).Trim().ToUpperInvariant();
+            string nom = SansAccents(entetes[i]).Trim().ToUpperInvariant();
             // « Commentaire » n'est pas une colonne de PRODUIT : il est écrit dans CommentaireCaviste.
             if (nom == "COMMENTAIRE" && table.Equals("PRODUIT", StringComparison.OrdinalIgnoreCase) &&
                 !entetes.Any(e => SansAccents(e).Trim().Equals("COMMENTAIRECAVISTE", StringComparison.OrdinalIgnoreCase)))
