@@ -178,12 +178,12 @@ public static class Tresorerie
     public static void Deplace(long id, System.DateTime date, int dc)
     {
         // Only DC and the date columns change. Amount, tick and links stay as they are.
-        System.Collections.Generic.Dictionary<string, object?> reel = new()
+        System.Collections.Generic.Dictionary<string, object?> champs = new()
         {
             ["DC"] = dc
         };
-        DateDans(reel, date);
-        Bdd.Modifie("OPERATION", reel, "IDOPERATION", id);
+        DateDans(champs, date);
+        Bdd.Modifie("OPERATION", champs, "IDOPERATION", id);
     }
 
     /// <summary>Ctrl+V d'un glisser-déposé : duplique l'opération à sa nouvelle date. Renvoie l'identifiant créé.</summary>
@@ -197,7 +197,7 @@ public static class Tresorerie
         }
         // The copy keeps its simulation but starts unticked, not imported, and with no
         // subscription or transfer link.
-        System.Collections.Generic.Dictionary<string, object?> reel = new()
+        System.Collections.Generic.Dictionary<string, object?> champs = new()
         {
             ["MONTANT"] = src["MONTANT"],
             ["LIBELLE"] = src["LIBELLE"],
@@ -215,8 +215,8 @@ public static class Tresorerie
             ["IDCOMPTETRANSFERT"] = System.DBNull.Value,
             ["OPIMPORT"] = 0
         };
-        DateDans(reel, date);
-        return Bdd.AjouteId("OPERATION", reel, "IDOPERATION");
+        DateDans(champs, date);
+        return Bdd.AjouteId("OPERATION", champs, "IDOPERATION");
     }
 
     /// <summary>Coche/décoche le pointage d'une opération.</summary>
@@ -254,7 +254,7 @@ public static class Tresorerie
         // the origin's. DC 1 becomes 2, and any other value becomes 1.
         long idSous = Id(o["IDSOUSFAMILLE"]);
         System.Data.DataRow? sous = idSous != 0 ? Bdd.LitRecherchePremier("SOUSFAMILLE", "IDSOUSFAMILLE", idSous) : null;
-        System.Collections.Generic.Dictionary<string, object?> reel = new()
+        System.Collections.Generic.Dictionary<string, object?> champs = new()
         {
             ["IDCOMPTE"] = idCompteDestination,
             ["IDSIMULATION"] = o["IDSIMULATION"],
@@ -272,8 +272,8 @@ public static class Tresorerie
             ["IDCOMPTETRANSFERT"] = idCompteOrigine,
             ["OPIMPORT"] = 0
         };
-        DateDans(reel, System.Convert.ToDateTime(o["DATE_"]));
-        Bdd.Ajoute("OPERATION", reel);
+        DateDans(champs, System.Convert.ToDateTime(o["DATE_"]));
+        Bdd.Ajoute("OPERATION", champs);
     }
 
     #endregion
