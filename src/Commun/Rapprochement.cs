@@ -200,7 +200,7 @@ ORDER BY O.DATE_, O.IDOPERATION", ("@C", idCompte), ("@D", debut), ("@F", fin)).
       var prises = new HashSet<long>(lignes.Where(x => x != l).SelectMany(x => x.Groupe.Select(e => e.Id).Append(x.IdOperation)));
       var m = l.Mouvement;
       // This window is fixed and does not depend on the tolerance used in Calcule.
-      return Ecritures(idCompte, m.Date.AddDays(-45), m.Date.AddDays(10))
+      return Ecritures(idCompte, m.Date.AddDays(-JoursGroupe), m.Date.AddDays(10))
          .Where(e => (avecPointees || !e.Pointee) && e.DC == m.DC && !prises.Contains(e.Id)).ToList();
    }
 
