@@ -44,12 +44,12 @@ public static class Toast
                 System.Math.Min(560, taille.Width + 40), taille.Height + 26);
 
             // The working area excludes the taskbar, and the bottom position keeps 60 px above it.
-            var voisin = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+            var zone = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
             fenetre.Location = new System.Drawing.Point(
-                voisin.Left + (voisin.Width - fenetre.Width) / 2,
+                zone.Left + (zone.Width - fenetre.Width) / 2,
                 milieu
-                    ? voisin.Top + (voisin.Height - fenetre.Height) / 2
-                    : voisin.Bottom - fenetre.Height - 60);
+                    ? zone.Top + (zone.Height - fenetre.Height) / 2
+                    : zone.Bottom - fenetre.Height - 60);
 
             var minuterie = new System.Windows.Forms.Timer { Interval = long_ ? 6000 : 3000 };
             // Timeout and click use the same teardown. Stopping the timer first keeps it from
