@@ -22,8 +22,8 @@ public static class Ofx
          return LitQif(chemin);
       byte[] octets = File.ReadAllBytes(chemin);
       // Only the first 400 bytes are read as ASCII, to find the ENCODING header.
-      string defaut = Encoding.ASCII.GetString(octets, 0, Math.Min(octets.Length, 400));
-      bool utf8 = Regex.IsMatch(defaut, @"ENCODING\s*[:=]\s*""?UTF-?8", RegexOptions.IgnoreCase)
+      string entete = Encoding.ASCII.GetString(octets, 0, Math.Min(octets.Length, 400));
+      bool utf8 = Regex.IsMatch(entete, @"ENCODING\s*[:=]\s*""?UTF-?8", RegexOptions.IgnoreCase)
                   || (octets.Length >= 3 && octets[0] == 0xEF && octets[1] == 0xBB);
       string texte = (utf8 ? Encoding.UTF8 : Encoding.GetEncoding(1252)).GetString(octets);
 
