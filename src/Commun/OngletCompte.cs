@@ -21,9 +21,9 @@ public class OngletCompte : Control
         Font = Theme.Police;
         Cursor = Cursors.Hand;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
-        int texte = Math.Max(TextRenderer.MeasureText(nom, PoliceNom).Width, TextRenderer.MeasureText(numero, Font).Width);
+        int largeurTexte = Math.Max(TextRenderer.MeasureText(nom, PoliceNom).Width, TextRenderer.MeasureText(numero, Font).Width);
         // Very long account names are cut with an ellipsis rather than pushing the other tabs away.
-        Size = new Size(Math.Min(260, Math.Max(110, texte + (logo != null ? 58 : 22))), 42);
+        Size = new Size(Math.Min(260, Math.Max(110, largeurTexte + (logo != null ? 58 : 22))), 42);
     }
 
     /// <summary>Onglet du compte affiché.</summary>
