@@ -135,7 +135,7 @@ public static class ImportWinDev
     }
 
     /// <summary>Vrai si la base ne contient encore aucune opération.</summary>
-    public static bool BaseSansTicket(string chaineConnexion)
+    public static bool BaseSansOperation(string chaineConnexion)
     {
         using FbConnection cnx = new(chaineConnexion);
         cnx.Open();
@@ -156,7 +156,7 @@ public static class ImportWinDev
 
         // The check runs before anything is deleted. An existing operation stops the import with
         // the database untouched.
-        if (!BaseSansTicket(chaineConnexion))
+        if (!BaseSansOperation(chaineConnexion))
         {
             res.Erreur = MessageBaseNonVide;
             return res;
@@ -342,7 +342,7 @@ public static class ImportWinDev
         {
             // Headings are matched without accents, spaces or case, so "Désignation" finds
             // DESIGNATION.
-            string nom = ImportWinDev.SansAccents(entetes[i]).Trim().ToUpperInvariant();
+            string nom = SansAccents(entetes[i]).Trim().ToUpperInvariant();
             // « Commentaire » n'est pas une colonne de PRODUIT : il est écrit dans CommentaireCaviste.
             if (nom == "COMMENTAIRE" && table.Equals("PRODUIT", StringComparison.OrdinalIgnoreCase) &&
                 !entetes.Any(e => SansAccents(e).Trim().Equals("COMMENTAIRECAVISTE", StringComparison.OrdinalIgnoreCase)))
@@ -420,13 +420,13 @@ public static class ImportWinDev
             {
                 object? v = valeurs[l.Colonne];
                 if (v is null) continue;
-                string table2 = l.TableLiee + "." + l.ColonneLiee;
+                string colonneLiee = l.TableLiee + "." + l.ColonneLiee;
                 string cle = Cle(v);
                 // Cle gives both sides one text form, so an integer link and its referenced key
                 // compare equal whatever their .NET type.
-                if (cles[table2].Contains(cle)) continue;
+                if (cles[colonneLiee].Contains(cle)) continue;
                 // Écriture avec d'autres majuscules : corrigée.
-                if (v is string && clesMaj[table2].TryGetValue(cle, out string? reel))
+                if (v is string && clesMaj[colonneLiee].TryGetValue(cle, out string? reel))
                 {
                     valeurs[l.Colonne] = reel;
                     bilan.Casse++;
