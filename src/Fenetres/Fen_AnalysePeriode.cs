@@ -149,12 +149,12 @@ namespace ZalriTix.Fenetres
             });
 
             // Poste d'analyse (recoupement facultatif)
-            Carte("Quel poste d'analyse ?", 0, 142, 240, 72, gauche, out var fCarteL);
+            Carte("Quel poste d'analyse ?", 0, 142, 240, 72, gauche, out var cartePoste);
             Combo_IDPoste = new ChampCombo { Libelle = "", LargeurLibelle = 0, Location = new Point(10, 8), Size = new Size(218, 26) };
             Combo_IDPoste.SelectionLigne += (s, e) => { if (!_remplit) Protege(Calcule); };
-            fCarteL.Controls.Add(Combo_IDPoste);
+            cartePoste.Controls.Add(Combo_IDPoste);
 
-            Carte("Consultation de ?", 0, 224, 240, 170, gauche, out var fCart1);
+            Carte("Consultation de ?", 0, 224, 240, 170, gauche, out var carteConsultation);
             TABLE_SIMULATION = new CheckedListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, CheckOnClick = true, IntegralHeight = false, Font = Theme.Police };
             TABLE_SIMULATION.ItemCheck += (s, e) =>
             {
@@ -163,9 +163,9 @@ namespace ZalriTix.Fenetres
                 // been applied; a direct call would chart the previous selection.
                 if (!_remplit) BeginInvoke(new Action(() => Protege(Calcule)));
             };
-            fCart1.Controls.Add(TABLE_SIMULATION);
+            carteConsultation.Controls.Add(TABLE_SIMULATION);
 
-            Carte("Pour quels comptes ?", 0, 404, 240, 256, gauche, out var fCart2).Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
+            Carte("Pour quels comptes ?", 0, 404, 240, 256, gauche, out var carteComptes).Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             TABLE_COMPTE = new CheckedListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, CheckOnClick = true, IntegralHeight = false, Font = Theme.Police };
             TABLE_COMPTE.ItemCheck += (s, e) =>
             {
@@ -173,14 +173,14 @@ namespace ZalriTix.Fenetres
                 // with BeginInvoke to run once CheckedItems is up to date.
                 if (!_remplit) BeginInvoke(new Action(() => Protege(Calcule)));
             };
-            var liste2 = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White };
+            var boutonsComptes = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.White };
             var bouTous = new BoutonCampinGest { Text = "Tous", Location = new Point(10, 6), Size = new Size(104, 28) };
             var bouAucun = new BoutonCampinGest { Text = "Aucun", Location = new Point(124, 6), Size = new Size(104, 28) };
             bouTous.Click += delegate { Protege(() => CocheComptes(true)); };
             bouAucun.Click += delegate { Protege(() => CocheComptes(false)); };
-            liste2.Controls.AddRange(new Control[] { bouTous, bouAucun });
-            fCart2.Controls.Add(TABLE_COMPTE);
-            fCart2.Controls.Add(liste2);
+            boutonsComptes.Controls.AddRange(new Control[] { bouTous, bouAucun });
+            carteComptes.Controls.Add(TABLE_COMPTE);
+            carteComptes.Controls.Add(boutonsComptes);
             // Docking is laid out from the back of the z-order forward. Bringing the filled list
             // to the front makes it take the space left below the Top button bar.
             TABLE_COMPTE.BringToFront();
