@@ -395,7 +395,7 @@ public class Fen_AnalyseBudget : FenetreTitre
                     decimal? p = AnalyseBudget.Ligne.Pourcentage(b, realise);
                     // When Pourcentage gives no value, the cell holds DBNull and shows empty.
                     // StyleCellule then leaves it uncoloured because it is not a decimal.
-                    r["P" + mois] = p.HasValue ? p.Value : (object)DBNull.Value;
+                    r["P" + mois] = p.HasValue ? p.Value : DBNull.Value;
                 }
                 t.Rows.Add(r);
             }

@@ -175,7 +175,7 @@ public class Fiche_ABONNEMENT : FicheSimple
             v["IDCOMPTE"] = Combo_IDCompte.ValeurId;
             v["DC"] = RadCredit.Checked ? 2 : 1;
             v["SIMULATION"] = Int_Simulation.Checked ? 1 : 0;
-            v["IDSIMULATION"] = Int_Simulation.Checked ? Combo_IDSimulation.ValeurId : (object)DBNull.Value;
+            v["IDSIMULATION"] = Int_Simulation.Checked ? Combo_IDSimulation.ValeurId : DBNull.Value;
             v["DATEDEBUT"] = (DateTime)Sai_DateDebut.Valeur!;
             v["FREQUENCE"] = (int)Combo_Frequence.ValeurId;
             Id = Bdd.AjouteId("ABONNEMENT", v, "IDABONNEMENT");
