@@ -122,7 +122,7 @@ public class DemarrageFenetresTests : DossierEssai
     public void UneSauvegardeRestaureeRameneLesEcrituresSupprimeesEtLaFenetreRepartDeZero()
     {
         long compte = Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Courant"));
-        Ecriture(compte, DateTime.Today, 1, 12.5m);
+        long loyer = Ecriture(compte, DateTime.Today, 1, 12.5m);
         Ecriture(compte, DateTime.Today, 2, 40m);
         string periode = Path.Combine(_rep, "PERIODE.INI"), zip = Path.Combine(_rep, "sauvegarde.zip");
         File.WriteAllText(periode, "[AFFICHAGE]\nREPERES=1\n");
@@ -132,6 +132,10 @@ public class DemarrageFenetresTests : DossierEssai
             SauvegardeFirebird.Sauvegarde(archive);
             IniDossier.Ajoute(archive);
         }
+        // An entry opened for modification, then closed: the restore must not find the base still in use.
+        var fiche = new Fiche_OPERATION("Modif", loyer);
+        fiche.Show();
+        fiche.Close();
         Bdd.Execute("DELETE FROM OPERATION");
         File.Delete(periode);
         Ajoute("COMPTE", "IDCOMPTE", ("NOMCOMPTE", "Livret"));
@@ -142,6 +146,7 @@ public class DemarrageFenetresTests : DossierEssai
             if (fenetre is not FEN_Restaure) { fenetre.Close(); return; }
             Tous(fenetre).OfType<ChampSaisie>().Single().Valeur = zip;
             Tous(fenetre).OfType<Button>().Single(b => b.Text == "Restaurer").PerformClick();
+            fenetre.Close();   // a failed restore leaves it open
         });
         Assert.Equal(2, Nombre("OPERATION"));
         Assert.Equal(52.5m, Convert.ToDecimal(Bdd.Valeur("SELECT SUM(MONTANT) FROM OPERATION")));

@@ -28,6 +28,13 @@ public static class Verrous
         return _cnx;
     }
 
+    /// <summary>Ferme la connexion des verrous, ce qui les rend tous (avant de remplacer la base, par exemple).</summary>
+    public static void Ferme()
+    {
+        _cnx?.Dispose();
+        _cnx = null;
+    }
+
     /// <summary>Nom du poste qui tient l'enregistrement, "" s'il est libre ou tenu par ce poste.</summary>
     public static string BloquePar(string table, long id) =>
         Bdd.Valeur("SELECT FIRST 1 V.POSTE FROM VERROU V JOIN MON$ATTACHMENTS A ON A.MON$ATTACHMENT_ID = V.CONNEXION"

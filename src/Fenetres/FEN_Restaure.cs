@@ -93,6 +93,7 @@ public class FEN_Restaure : FenetreTitre
     {
         // Replace needs the database free: this program's own connections are closed first.
         Bdd.FermeLecture();
+        Verrous.Ferme();
         SauvegardeFirebird.Restaure(entree, Bdd.ChaineConnexion(), FbRestoreFlags.Create | FbRestoreFlags.Replace);
         IniDossier.Restaure(archive, Globales.RepDossier, "SAUVEGARDE.INI", "LOGINAUTO.ini");
         // A backup from an older version gets the current structure, as at start-up.
