@@ -33,6 +33,8 @@ public static class Verrous
     {
         _cnx?.Dispose();
         _cnx = null;
+        // Its attachment number is gone with it: BloquePar must not skip another station that gets it.
+        _connexion = 0;
     }
 
     /// <summary>Nom du poste qui tient l'enregistrement, "" s'il est libre ou tenu par ce poste.</summary>
