@@ -22,15 +22,19 @@ public class SuiviDocumentsTests : DossierEssai
         foreach (string nom in new[] { "facture.pdf", "ticket.png", "outil.exe" })
             File.WriteAllText(Path.Combine(_fichiers, nom), "contenu de " + nom);
         _dossier = _fichiers;
-        // Mono's file dialog takes several names only from its current folder, so it goes there first.
+        // Mono's file dialog takes several names only from its current folder, so it goes there first. It makes its
+        // thumbnails on a thread that holds a lock while it waits for this one, and a folder change takes that lock:
+        // their messages are let through before each click.
         _reponses = new Messages(f =>
         {
             var nom = Tous(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
             var ouvrir = Tous(f).OfType<Button>().First(b => b.Text == "Open");
-            nom.Text = _dossier;
-            ouvrir.PerformClick();
-            nom.Text = _noms;
-            ouvrir.PerformClick();
+            foreach (string texte in new[] { _dossier, _noms })
+            {
+                for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                nom.Text = texte;
+                ouvrir.PerformClick();
+            }
         });
     }
 
