@@ -39,12 +39,6 @@ public class AffichageTests : DossierEssai
         Bdd.Ajoute("OPERATION", r);
     }
 
-    private static void Attend(int millisecondes)
-    {
-        var fin = DateTime.Now.AddMilliseconds(millisecondes);
-        while (DateTime.Now < fin) { Application.DoEvents(); Thread.Sleep(20); }
-    }
-
     private static Fen_Demarrage Ouvre()
     {
         var f = new Fen_Demarrage();

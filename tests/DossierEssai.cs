@@ -40,6 +40,13 @@ public abstract class DossierEssai : IDisposable
     protected static T Champ<T>(object o, string nom) =>
         (T)o.GetType().GetField(nom, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o);
 
+    /// <summary>Laisse tourner la boucle des messages pendant le délai.</summary>
+    protected static void Attend(int millisecondes)
+    {
+        var fin = DateTime.Now.AddMilliseconds(millisecondes);
+        while (DateTime.Now < fin) { Application.DoEvents(); Thread.Sleep(20); }
+    }
+
     protected static long Ajoute(string table, string id, params (string, object)[] champs) =>
         Bdd.AjouteId(table, champs.ToDictionary(c => c.Item1, c => c.Item2), id);
 }

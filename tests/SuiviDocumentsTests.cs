@@ -31,7 +31,7 @@ public class SuiviDocumentsTests : DossierEssai
             var ouvrir = Tous(f).OfType<Button>().First(b => b.Text == "Open");
             foreach (string texte in new[] { _dossier, _noms })
             {
-                for (int i = 0; i < 10; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                Attend(200);
                 nom.Text = texte;
                 ouvrir.PerformClick();
             }
